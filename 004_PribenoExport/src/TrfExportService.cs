@@ -1,0 +1,103 @@
+using Pribeno.Core.Fide;
+using Pribeno.Core.Models;
+using Pribeno.Core.Licensing;
+
+namespace Pribeno.Export;
+
+/// <summary>v0.6.37: TRF(x)-тежм үүсгэх (FIDE экспортлох) үйлчилгээ.</summary>
+public static class TrfExportService
+{
+    /// <summary>
+    /// Checks the licence before building anything, so an unlicensed call never touches the target
+    /// file.
+    /// </summary>
+    public static void Export(Tournament t, List<TournamentPlayer> players, List<Round> rounds, string filePath)
+    {
+        LicenseService.Instance.RequireFeature(Feature.TrfXExport);
+        TrfTournament tt = BuildModel(t, players, rounds);
+        File.WriteAllBytes(filePath, TrfWriter.WriteBytes(tt, TrfWriteMode.TrfXCp866));
+    }
+
+    public static TrfTournament BuildModel(Tournament t, List<TournamentPlayer> players, List<Round> rounds)
+    {
+        // Players are ordered by starting rank, so the file lists them in start-number order
+        // regardless of input order.
+        List<TournamentPlayer> active = players.OrderBy(p => p.StartingRank).ToList();
+        List<Round> rs = rounds.OrderBy(r => r.RoundNumber).ToList();
+        // Only non-withdrawn players are counted, yet every player still gets a row below.
+        int n = (active).Count<Pribeno.Core.Models.TournamentPlayer>(p => !p.IsWithdrawn);
+        TrfTournament tt = new()
+        {
+            Name = t.Name ?? "",
+            City = t.Location,
+            Federation = "MGL",
+            StartDate = t.StartDate,
+            EndDate = t.EndDate ?? t.StartDate,
+            NumberOfPlayers = n,
+            RatedPlayers = n,
+            NumberOfTeams = 0,
+            TypeDescription = "Swiss System " + (t.Mode == TournamentMode.Team ? "(team)" : "(individual)"),
+            Arbiter = t.Arbiter ?? "",
+            TimeControlText = TimeControlText(t.TimeControl),
+            TotalRounds = Math.Max(t.TotalRounds, t.CurrentRound),
+            FirstRoundColorOfRankOne = t.FirstRoundColor == FirstRoundColorRule.BlackFirst ? 'b' : 'w',
+        };
+
+        foreach (TournamentPlayer tp in active)
+        {
+            // Trimming commas and spaces drops the separator when one name part is empty, e.g.
+            // "Bat, " becomes "Bat".
+            string name = (tp.Player.LastName + ", " + tp.Player.FirstName).Trim(',', ' ');
+            TrfPlayer tr = new TrfPlayer
+            {
+                StartNo = tp.StartingRank,
+                Title = tp.Player.Title ?? "",
+                Name = name,
+                Rating = tp.RatingAtStart ?? 0,
+                FideId = tp.Player.FideId ?? "",
+                BirthDate = tp.Player.BirthYear is > 0 ? $"{tp.Player.BirthYear:0000}/01/01" : "",
+                Points = tp.Points,
+                Rank = tp.StartingRank,
+            };
+            foreach (Round round in rs)
+            {
+                Pairing? pr = round.Pairings.FirstOrDefault(px => px.WhitePlayerId == tp.Id || px.BlackPlayerId == tp.Id);
+                // No pairing in a round means the player sat out: no opponent, no colour, code
+                // 'Z'.
+                if (pr == null) { tr.Rounds.Add(new TrfRound(0, '-', 'Z')); continue; }
+                // A bye is checked before colour, since a bye pairing has no real opponent to look
+                // up.
+                if (pr.IsBye) { tr.Rounds.Add(new TrfRound(0, '-', 'U')); continue; }
+                bool white = pr.WhitePlayerId == tp.Id;
+                int? oppId = white ? pr.BlackPlayerId : pr.WhitePlayerId;
+                // The opponent is looked up by id among all players; an id not found gives
+                // opponent number 0.
+                TournamentPlayer? opp = active.FirstOrDefault(o => o.Id == oppId);
+                int opponentNo = opp?.StartingRank ?? 0;
+                // Results are taken from this player's side, so the same game gives '1' to one
+                // player and '0' to the other; an unknown result is left blank.
+                char res = pr.Result switch
+                {
+                    GameResult.WhiteWins => white ? '1' : '0',
+                    GameResult.BlackWins => white ? '0' : '1',
+                    GameResult.Draw => '=',
+                    GameResult.WhiteWonByDefault => white ? '+' : '-',
+                    GameResult.BlackWonByDefault => white ? '-' : '+',
+                    _ => ' ',
+                };
+                tr.Rounds.Add(new TrfRound(opponentNo, white ? 'w' : 'b', res));
+            }
+            tt.Players.Add(tr);
+        }
+        return tt;
+    }
+
+    private static string TimeControlText(TimeControl tc) => tc switch
+    {
+        TimeControl.Standard90_30 => "90 min + 30sec per move",
+        TimeControl.Rapid15_10 => "15 min + 10sec per move",
+        TimeControl.Blitz5_3 => "5 min + 3sec per move",
+        TimeControl.Bullet1 => "1 min + 0sec per move",
+        _ => "-",
+    };
+}
