@@ -9,6 +9,7 @@
  * serves the missing-binary and failure paths when allowRematchFallback is true.
  */
 using Pribeno.Core.Fide;
+using Pribeno.Core.Localization;
 using Pribeno.Core.Models;
 
 namespace Pribeno.Core.Engines;

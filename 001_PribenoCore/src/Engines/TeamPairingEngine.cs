@@ -101,9 +101,9 @@ public class TeamPairingEngine
         var boards = JsonSerializer.Deserialize<List<BoardResultEntry>>(record.BoardResultsJson)
                      ?? new List<BoardResultEntry>();
 
-        // A match counts as complete only when no board is NotPlayed. An empty board list counts
+        // A match counts as complete only when no board is Ongoing. An empty board list counts
         // as complete and is scored as a 1:1 draw.
-        bool allDone = boards.All(b => b.Result != (int)GameResult.NotPlayed);
+        bool allDone = boards.All(b => b.Result != (int)GameResult.Ongoing);
 
         double homeBoardPts = 0, awayBoardPts = 0;
         double homeBerliner = 0, awayBerliner = 0;
@@ -248,15 +248,15 @@ public class TeamPairingEngine
             IsWithdrawn = false
         }).ToList();
 
-        // The team count is passed as the round number twice. totalRoundsPlanned is never smaller
+        // The team count is passed as the round number twice. totalRounds is never smaller
         // than the current round, even when TotalRounds lags behind.
         var bbpPairings = _bbpEngine.GenerateRound(
             tournamentPlayers, roundNumber, roundNumber,
             FirstRoundColorRule.White,
-            totalRoundsPlanned: Math.Max(tournament.TotalRounds, roundNumber),
-            previousRounds: prevRounds,
+            totalRounds: Math.Max(tournament.TotalRounds, roundNumber),
+            completedRounds: prevRounds,
             system: BbpSystem.Dutch,
-            allowRematch: allowRematch);
+            allowRematchFallback: allowRematch);
 
         // A Swiss bye is dropped here, so the bye team gets no record in that round. Non-bye
         // pairings are expected to carry both ids.
@@ -449,7 +449,7 @@ public class TeamPairingEngine
                     WhiteTpId   = white.Id,
                     BlackTpId   = black.Id,
                     HomeIsWhite = homeIsWhiteOnBoard,
-                    Result      = (int)GameResult.NotPlayed,
+                    Result      = (int)GameResult.Ongoing,
                     WhiteName   = white.Player?.FullName ?? "—",
                     BlackName   = black.Player?.FullName ?? "—"
                 });
@@ -705,7 +705,7 @@ public class TeamPairingEngine
         // Brettpunkte gleich → Tie-Break nach konfigurierter Strategie
         switch (tournament.TeamKoTieBreakMode)
         {
-            case TeamKoTieBreakMode.Berlin:
+            case TeamKoTieBreakMode.BerlinerWertung:
                 if (record.HomeBerlinerPoints > record.AwayBerlinerPoints)
                 {
                     record.HomeTeamAdvanced = true;
@@ -738,7 +738,7 @@ public class TeamPairingEngine
                 break;
 
             case TeamKoTieBreakMode.TopBoardStichkampf:
-            case TeamKoTieBreakMode.TopNBoardsStichkampf:
+            case TeamKoTieBreakMode.FullMatchStichkampf:
                 // No winner is set here. The caller is expected to create a tie-break match with
                 // CreateTieBreakMatch.
                 return (false, true); // → Tie-Break-Stichkampf erforderlich

@@ -4,22 +4,6 @@ using Pribeno.Core.Services;
 namespace Pribeno.Core.Fide;
 
 /// <summary>
-/// Mismatch between a value recorded in the file (points, rank) and the recalculated one.
-/// </summary>
-public sealed record StandingsIssue(int StartingRank, string Property, string Message);
-
-public sealed class StandingsReport
-{
-    public List<StandingsIssue> Issues { get; } = [];
-
-    /// <summary>Tie-break criteria from the file that are used for the ranking.</summary>
-    public List<string> AppliedTieBreaks { get; } = [];
-
-    /// <summary>Tie-break codes that are not supported — ignored when comparing standings.</summary>
-    public List<string> UnsupportedTieBreaks { get; } = [];
-}
-
-/// <summary>
 /// Recomputes points and tie-breaks and compares the resulting ranking with the points and ranks recorded
 /// in the file.
 /// </summary>

@@ -36,12 +36,12 @@ public static class TrfRoundTrip
                 {
                     continue;
                 }
-                TiebreakerType? t = TieBreakMapping.ToTiebreakerType(d);
+                TiebreakerType? type = TieBreakMapping.ToTiebreakerType(d);
                 // Descriptors that do not map to a TiebreakerType are dropped here, yet they stay
                 // in the 212 line, so the ranking can use fewer criteria than the file lists.
-                if (t.HasValue)
+                if (type.HasValue)
                 {
-                    tb.Add(t.Value);
+                    tb.Add(type.Value);
                 }
             }
         }

@@ -33,6 +33,9 @@ public sealed class TrfTeamScoring
 {
     public Dictionary<string, double> Points = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Accepted symbols (match, game, board points) in the order they are written.</summary>
+    public const string Keys = "MP GP BP";
+
     /// <summary>
     /// Keys are matched case-insensitively; unknown symbols score 0.
     /// </summary>

@@ -17,6 +17,9 @@ namespace Pribeno.Core.Fide;
 /// </summary>
 public static class TrfText
 {
+    /// <summary>Colour digits of the first-round colour record: 0 = white, 1 = black.</summary>
+    public const int ColourWhite = 0, ColourBlack = 1;
+
     /// <summary>
     /// Transliterates accented letters to base letters and any other character outside
     /// ASCII to '#'.

@@ -14,7 +14,7 @@ public static class TrfWriter
         if (mode == TrfWriteMode.Trf26) return WriteTrf26(t);
 
         var sb = new StringBuilder();
-        if (mode == TrfWriteMode.TrfPortable) WritePortableHeader(sb, t);
+        if (mode == TrfWriteMode.Full) WritePortableHeader(sb, t);
         else WriteStandardHeader(sb, t);
         foreach (var p in t.Players) { sb.Append(FormatPlayerLine(p, mode)); sb.Append('\n'); }
         return sb.ToString();
@@ -190,7 +190,7 @@ public static class TrfWriter
     private static string FormatPlayerLine(TrfPlayer p, TrfWriteMode mode)
     {
         var nRounds = p.Rounds.Count;
-        var maxLen = mode == TrfWriteMode.TrfPortable ? 91 + Math.Max(nRounds, 1) * 10 : 89 + nRounds * 10;
+        var maxLen = mode == TrfWriteMode.Full ? 91 + Math.Max(nRounds, 1) * 10 : 89 + nRounds * 10;
         var buf = new char[maxLen];
         for (var i = 0; i < maxLen; i++) buf[i] = ' ';
         TrfText.Put(buf, 1, "001");
@@ -198,7 +198,7 @@ public static class TrfWriter
         if (!string.IsNullOrEmpty(p.Title)) TrfText.Put(buf, 11, p.Title.Length > 3 ? p.Title[..3] : p.Title);
         TrfText.Put(buf, 15, p.Name);
         if (p.Rating > 0) TrfText.PutRight(buf, 49, 4, p.Rating.ToString());
-        if (mode == TrfWriteMode.TrfPortable)
+        if (mode == TrfWriteMode.Full)
         {
             if (!string.IsNullOrEmpty(p.FideId)) TrfText.Put(buf, 58, p.FideId.Length > 11 ? p.FideId[..11] : p.FideId);
             if (!string.IsNullOrEmpty(p.BirthDate)) TrfText.Put(buf, 70, p.BirthDate);   // YYYY/MM/DD

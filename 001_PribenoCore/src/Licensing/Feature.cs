@@ -28,6 +28,7 @@ public enum Feature
 
     // ----- Datenimport + Datenbank-Suche -----
     DsbSearch,
+    FideSearch,
     ClubImport,
 
     // ----- Druck + Datenaustausch -----

@@ -7,9 +7,13 @@ namespace Pribeno.Core.Licensing;
 /// </summary>
 public sealed class LicenseViolationException : Exception
 {
-    /// <summary>
-    /// Set only by code not shown here; this class declares no constructor.
-    /// </summary>
+    public LicenseViolationException(Feature feature, LicenseViolationReason reason)
+        : base($"{feature}: {reason}")
+    {
+        Feature = feature;
+        Reason = reason;
+    }
+
     public Feature Feature { get; }
     public LicenseViolationReason Reason { get; }
 }

@@ -20,7 +20,7 @@ public class Pairing
     /// Game result of this pairing.
     /// IsBye pairings have one null player and a Bye/HalfPointBye result.
     /// </summary>
-    public GameResult Result { get; set; } = GameResult.Unfinished;
+    public GameResult Result { get; set; } = GameResult.Ongoing;
 
     /// <summary>
     /// Number of tie-breaks played for this pairing.

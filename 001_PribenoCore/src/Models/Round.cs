@@ -12,7 +12,7 @@ public class Round
     public DateTime? Date { get; set; }
 
     /// <summary>A round is complete when all pairings have results.</summary>
-    public bool IsComplete => Pairings.All(p => p.Result != GameResult.Unfinished);
+    public bool IsComplete => Pairings.All(p => p.Result != GameResult.Ongoing);
 
     public List<Pairing> Pairings { get; set; } = new();
 }

@@ -25,7 +25,7 @@ public sealed class FideRatingListService
         FideRatingListKind.Standard => Res.RaStd,
         FideRatingListKind.Rapid => Res.RaRapid,
         FideRatingListKind.Blitz => Res.RaBlitz,
-        _ => Res.RaWomen,
+        _ => Res.RaCombined,
     };
 
     /// <summary>Downloads the zip and extracts it. Returns the path of the extracted XML.</summary>
@@ -124,8 +124,8 @@ public sealed class FideRatingListService
             // Records without a positive id cannot be matched against players, so they are never
             // yielded.
             if (fideId <= 0) continue;
-            yield return new FideRatingEntry(fideId, name, sex, title, wt, rating, rapid, blitz,
-                birthYear, fed);
+            yield return new FideRatingEntry(fideId, name, fed, sex, title, rating, rapid, blitz,
+                birthYear, wt);
         }
     }
 

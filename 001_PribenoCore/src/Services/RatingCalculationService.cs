@@ -16,15 +16,15 @@ public static class RatingCalculationService
         List<Round> rounds)
     {
         var ratingFeature = tournament.RatingSystem == RatingSystem.Fide
-            ? Licensing.Feature.RatingCalculationFide
-            : Licensing.Feature.RatingCalculationDwz;
+            ? Licensing.Feature.EloCalculation
+            : Licensing.Feature.DwzCalculation;
         if (!LicenseService.Instance.IsEnabled(ratingFeature))
             throw new LicenseViolationException(ratingFeature, LicenseViolationReason.NotLicensed);
 
         var playerById = players.ToDictionary(p => p.Id);
         // Pending and bye pairings are left out, so only played games move a rating and count
         // toward GamesPlayed.
-        var pairings = rounds.SelectMany(r => r.Pairings).Where(p => p.Result != GameResult.Pending && !p.IsBye).ToList();
+        var pairings = rounds.SelectMany(r => r.Pairings).Where(p => p.Result != GameResult.Ongoing && !p.IsBye).ToList();
 
         var results = new List<RatingResult>();
 

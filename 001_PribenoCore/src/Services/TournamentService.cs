@@ -288,7 +288,7 @@ namespace Pribeno.Core.Services
                 {
                     // Pending games are skipped entirely, so they add neither points nor a colour
                     // letter.
-                    if (pairing.Result == GameResult.NotPlayed) continue;
+                    if (pairing.Result == GameResult.Ongoing) continue;
 
                     if (pairing.WhitePlayerId.HasValue && playerDict.TryGetValue(pairing.WhitePlayerId.Value, out var whitePlayer))
                     {
