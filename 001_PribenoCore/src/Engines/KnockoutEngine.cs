@@ -30,7 +30,7 @@ public class KnockoutEngine
     {
         // The licence check comes before any other work, so an unlicensed call throws
         // LicenseViolationException without reading the player list.
-        if (!LicenseService.Instance.HasFeature(Feature.Knockout))
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.Knockout))
             throw new LicenseViolationException(Feature.Knockout, LicenseViolationReason.NotLicensed);
         // Only withdrawn players are dropped here; absent players stay in the bracket, unlike in
         // RandomPairingEngine.

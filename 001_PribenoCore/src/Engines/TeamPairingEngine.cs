@@ -28,7 +28,7 @@ public class TeamPairingEngine
         List<TeamMatchRecord>? previousMatches = null,
         bool                   allowRematch = false)
     {
-        if (!LicenseService.Instance.Has(Feature.TeamTournament))
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.TeamTournament))
             throw new LicenseViolationException(Feature.TeamTournament, LicenseViolationReason.NotLicensed);
 
         // KO-Turniere: eigene Paarungslogik

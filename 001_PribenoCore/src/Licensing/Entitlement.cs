@@ -34,6 +34,7 @@ public static class Entitlement
 
     // ----- Import + Exportformate -----
     public const string DsbSearch = "FEATURE_DSB_SEARCH";
+    public const string FideSearch = "FEATURE_FIDE_SEARCH";
     public const string ClubImport = "FEATURE_CLUB_IMPORT";
     public const string Pdf = "FEATURE_PDF";
     public const string Xlsx = "FEATURE_XLSX";

@@ -18,7 +18,7 @@ public static class RatingCalculationService
         var ratingFeature = tournament.RatingSystem == RatingSystem.Fide
             ? Licensing.Feature.EloCalculation
             : Licensing.Feature.DwzCalculation;
-        if (!LicenseService.Instance.IsEnabled(ratingFeature))
+        if (!LicenseService.Instance.IsFeatureEnabled(ratingFeature))
             throw new LicenseViolationException(ratingFeature, LicenseViolationReason.NotLicensed);
 
         var playerById = players.ToDictionary(p => p.Id);

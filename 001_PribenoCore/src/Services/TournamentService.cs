@@ -124,7 +124,7 @@ namespace Pribeno.Core.Services
             {
                 // Single round-robin is always allowed; double round-robin needs its feature.
                 if (tournament.IsDoubleRoundRobin
-                    && !lic.HasFeature(Feature.DoubleRoundRobin))
+                    && !lic.IsFeatureEnabled(Feature.DoubleRoundRobin))
                 {
                     throw new LicenseViolationException(Feature.DoubleRoundRobin, LicenseViolationReason.NotLicensed);
                 }
@@ -138,11 +138,11 @@ namespace Pribeno.Core.Services
             {
                 // Each case matches only when the feature is missing; a licensed Serpentine,
                 // Burstein or Manual method falls through to the default arm and returns normally.
-                case PairingMethod.Serpentine when !lic.HasFeature(Feature.Serpentine):
+                case PairingMethod.Serpentine when !lic.IsFeatureEnabled(Feature.Serpentine):
                     throw new LicenseViolationException(Feature.Serpentine, LicenseViolationReason.NotLicensed);
-                case PairingMethod.Burstein when !lic.HasFeature(Feature.BursteinPairing):
+                case PairingMethod.Burstein when !lic.IsFeatureEnabled(Feature.BursteinPairing):
                     throw new LicenseViolationException(Feature.BursteinPairing, LicenseViolationReason.NotLicensed);
-                case PairingMethod.Manual when !lic.HasFeature(Feature.ManualPairing):
+                case PairingMethod.Manual when !lic.IsFeatureEnabled(Feature.ManualPairing):
                     throw new LicenseViolationException(Feature.ManualPairing, LicenseViolationReason.NotLicensed);
                 default:
                     return;

@@ -68,7 +68,7 @@ public static class TrfImportService
         LicenseService license = LicenseService.Instance;
         // Parse is the only entry point here that checks the licence. The validation entry points
         // call ParseCore directly.
-        if (!license.IsFeatureAvailable(Feature.TrfImport))
+        if (!license.IsFeatureEnabled(Feature.TrfImport))
             throw new LicenseViolationException(Feature.TrfImport, LicenseViolationReason.NotLicensed);
         return ParseCore(trfText);
     }
