@@ -11,8 +11,7 @@ public class AppDbContext : DbContext
 {
     /// <summary>
     /// Null when built by the parameterless constructor; GetDbPath then falls back to
-    /// DatabaseFactory.DefaultDirectory. This is a directory, not a file path: the file name is
-    /// appended in OnConfiguring.
+    /// "Turnierdatenbank.sfdb" in DatabaseFactory.DefaultDirectory.
     /// </summary>
     private readonly string? _dbPath;
 
@@ -104,7 +103,7 @@ public class AppDbContext : DbContext
     /// <summary>
     /// Gibt den gesetzten Datenbankpfad zurück, ansonsten das Standardverzeichnis der Factory.
     /// </summary>
-    private string GetDbPath() => _dbPath ?? DatabaseFactory.DefaultDirectory;
+    private string GetDbPath() => _dbPath ?? Path.Combine(DatabaseFactory.DefaultDirectory, "Turnierdatenbank.sfdb");
 
     /// <summary>
     /// Konfiguriert die Datenbankanbindung.
@@ -113,11 +112,9 @@ public class AppDbContext : DbContext
     /// <param name="optionsBuilder">EF Core Options Builder.</param>
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
-        // Options supplied from outside take precedence. Otherwise the database is the file
-        // "Turnierdatenbank.sfdb" inside the directory. For example, a dbPath of
-        // "C:\x\Spielerdatenbank.sfdb" becomes "C:\x\Spielerdatenbank.sfdb\Turnierdatenbank.sfdb".
+        // Options supplied from outside take precedence. Otherwise the database is the given file.
         if (!optionsBuilder.IsConfigured)
-            optionsBuilder.UseSqlite($"Data Source={Path.Combine(GetDbPath(), "Turnierdatenbank.sfdb")}");
+            optionsBuilder.UseSqlite($"Data Source={GetDbPath()}");
     }
 
     /// <summary>
@@ -150,28 +147,28 @@ public class AppDbContext : DbContext
         // White and black get separate indexes so that lookups by either colour can each use an
         // index.
         mb.Entity<Pairing>()
-          .HasIndex(p => p.PlayerWhiteId)
+          .HasIndex(p => p.WhitePlayerId)
           .HasDatabaseName("idx_pairing_white");
 
         mb.Entity<Pairing>()
-          .HasIndex(p => p.PlayerBlackId)
+          .HasIndex(p => p.BlackPlayerId)
           .HasDatabaseName("idx_pairing_black");
 
         // Player – Indizes
-        mb.Entity<Player>()
+        mb.Entity<TournamentPlayer>()
           .HasIndex(p => p.TournamentId)
           .HasDatabaseName("idx_player_tournament");
 
         // These two Player indexes are separate, not composite, so filtering by team alone does
         // not depend on the TournamentId prefix.
-        mb.Entity<Player>()
+        mb.Entity<TeamMember>()
           .HasIndex(p => p.TeamId)
           .HasDatabaseName("idx_player_team");
 
 
         // Default-Werte
         mb.Entity<Tournament>()
-          .Property(t => t.Rounds)
+          .Property(t => t.TotalRounds)
           .HasDefaultValue(7);
 
         // This index has no explicit name, so EF Core generates one. A later rename of the
