@@ -12,7 +12,7 @@ public static class ExcelExportService
     {
         // Runs before the workbook is built, so an unlicensed call fails without creating or
         // touching the file at filePath.
-        LicenseService.Instance.RequireFeature(Feature.Export);
+        LicenseService.Instance.RequireFeature(Feature.XlsxExport);
         using var workbook = new XLWorkbook();
         workbook.Properties.Author = "Pribeno TM";
         workbook.Properties.Title = tournament.Name;

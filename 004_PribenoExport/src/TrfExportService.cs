@@ -13,9 +13,9 @@ public static class TrfExportService
     /// </summary>
     public static void Export(Tournament t, List<TournamentPlayer> players, List<Round> rounds, string filePath)
     {
-        LicenseService.Instance.RequireFeature(Feature.TrfXExport);
+        LicenseService.Instance.RequireFeature(Feature.TrfExport);
         TrfTournament tt = BuildModel(t, players, rounds);
-        File.WriteAllBytes(filePath, TrfWriter.WriteBytes(tt, TrfWriteMode.TrfXCp866));
+        File.WriteAllBytes(filePath, TrfWriter.WriteBytes(tt, TrfWriteMode.Full));
     }
 
     public static TrfTournament BuildModel(Tournament t, List<TournamentPlayer> players, List<Round> rounds)
@@ -36,11 +36,11 @@ public static class TrfExportService
             NumberOfPlayers = n,
             RatedPlayers = n,
             NumberOfTeams = 0,
-            TypeDescription = "Swiss System " + (t.Mode == TournamentMode.Team ? "(team)" : "(individual)"),
+            TypeDescription = "Swiss System " + (t.IsTeamTournament ? "(team)" : "(individual)"),
             Arbiter = t.Arbiter ?? "",
             TimeControlText = TimeControlText(t.TimeControl),
             TotalRounds = Math.Max(t.TotalRounds, t.CurrentRound),
-            FirstRoundColorOfRankOne = t.FirstRoundColor == FirstRoundColorRule.BlackFirst ? 'b' : 'w',
+            FirstRoundColorOfRankOne = t.FirstRoundColor == FirstRoundColorRule.Black ? 'b' : 'w',
         };
 
         foreach (TournamentPlayer tp in active)
@@ -81,8 +81,8 @@ public static class TrfExportService
                     GameResult.WhiteWins => white ? '1' : '0',
                     GameResult.BlackWins => white ? '0' : '1',
                     GameResult.Draw => '=',
-                    GameResult.WhiteWonByDefault => white ? '+' : '-',
-                    GameResult.BlackWonByDefault => white ? '-' : '+',
+                    GameResult.WhiteWinsForfeit => white ? '+' : '-',
+                    GameResult.BlackWinsForfeit => white ? '-' : '+',
                     _ => ' ',
                 };
                 tr.Rounds.Add(new TrfRound(opponentNo, white ? 'w' : 'b', res));
@@ -94,10 +94,10 @@ public static class TrfExportService
 
     private static string TimeControlText(TimeControl tc) => tc switch
     {
-        TimeControl.Standard90_30 => "90 min + 30sec per move",
-        TimeControl.Rapid15_10 => "15 min + 10sec per move",
-        TimeControl.Blitz5_3 => "5 min + 3sec per move",
-        TimeControl.Bullet1 => "1 min + 0sec per move",
+        TimeControl.Standard => "90 min + 30sec per move",
+        TimeControl.Rapid => "15 min + 10sec per move",
+        TimeControl.Blitz => "5 min + 3sec per move",
+        TimeControl.Bullet => "1 min + 0sec per move",
         _ => "-",
     };
 }

@@ -1,8 +1,3 @@
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
-using Pribeno.Core.Color;
-using Pribeno.Core.Norm;
 
 namespace Pribeno.Export.Dsb
 {
