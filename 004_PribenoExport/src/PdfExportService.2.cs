@@ -118,7 +118,7 @@ public static class PdfExportService
         string filePath)
     {
         // The licence is checked before any layout work, so an unlicensed call creates no file.
-        LicenseService.Instance.RequireFeature(Feature.PdfEngine);
+        LicenseService.Instance.RequireFeature(Feature.PdfExport);
 
         Document.Create(container =>
         {
@@ -481,7 +481,7 @@ public static class PdfExportService
     {
         // Every single-purpose export goes through here, so all of them share the same licence
         // check, page size, margins and header/footer layout.
-        LicenseService.Instance.RequireFeature(Feature.PdfEngine);
+        LicenseService.Instance.RequireFeature(Feature.PdfExport);
 
         Document.Create(container =>
         {
@@ -525,9 +525,7 @@ public static class PdfExportService
     /// </summary>
     private static string GetTournamentModeText(TournamentMode mode) => mode switch
     {
-        TournamentMode.Regular => ExportStrings.T(ExportStrings.ModeSwiss),
-        TournamentMode.Team => ExportStrings.T(ExportStrings.ModeTeam),
-        TournamentMode.Both => ExportStrings.T(ExportStrings.ModeSwissTeam),
+        TournamentMode.Swiss => ExportStrings.T(ExportStrings.ModeSwiss),
         _ => mode.ToString()
     };
 
@@ -841,7 +839,7 @@ public static class PdfExportService
     {
         // The extra column is added in three places: definition, header and rows. All three test
         // the same flag so the cell counts match.
-        bool berlinerActive = t.TeamScoringMode == TeamScoringMode.Berliner;
+        bool berlinerActive = t.TeamScoringMode == TeamScoringMode.BerlinerWertung;
 
         ExportDocument(filePath, t,
             ExportStrings.T(ExportStrings.TeamStandings, new object[] { t.CurrentRound }),

@@ -49,7 +49,8 @@ public class ExportTests
         var path = Path.Combine(Path.GetTempPath(), $"pribeno-{Guid.NewGuid():N}");
         Assert.Throws<LicenseViolationException>(() => ExcelExportService.Export(t, players, rounds, path + ".xlsx"));
         Assert.Throws<LicenseViolationException>(() => TrfExportService.Export(t, players, rounds, path + ".trf"));
-        Assert.False(File.Exists(path + ".xlsx") || File.Exists(path + ".trf"));
+        Assert.Throws<LicenseViolationException>(() => PdfExportService.ExportStandingsPdf(t, players, path + ".pdf"));
+        Assert.False(File.Exists(path + ".xlsx") || File.Exists(path + ".trf") || File.Exists(path + ".pdf"));
     }
 
     [Fact]
