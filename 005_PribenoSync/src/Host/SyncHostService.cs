@@ -90,7 +90,7 @@ public sealed class SyncHostService : IAsyncDisposable
     public async Task StartAsync(CancellationToken ct = default)
     {
         if (_app is not null) throw new InvalidOperationException("Sync-Host läuft bereits.");
-        LicenseService.Instance.RequireFeature(Feature.LanSync);
+        LicenseService.Instance.RequireFeature(Feature.MultiDeviceSync);
         SessionEpoch = Guid.NewGuid();
         _cts = new CancellationTokenSource();
 

@@ -18,7 +18,7 @@ internal static class DnsSdCallbackKeeper
 
 		s_inFlight[callback] = 0;
 		_ = Task.Delay(TimeSpan.FromSeconds(15)).ContinueWith(
-			static (_, cb) => s_inFlight.TryRemove((Delegate)cb!, out _),
+			static (task, cb) => s_inFlight.TryRemove((Delegate)cb!, out _),
 			callback,
 			TaskScheduler.Default);
 	}

@@ -1,0 +1,50 @@
+using System.Net;
+using Pribeno.Core.Licensing;
+using Pribeno.Sync.Host;
+using Pribeno.Sync.Protocol;
+
+namespace Pribeno.Tests.Sync;
+
+public class SyncTests
+{
+    private sealed class NoState : ISyncStateProvider
+    {
+        public Task<TournamentSnapshotDto> BuildSnapshotAsync() => throw new InvalidOperationException();
+        public Task<SubmitOutcome> ApplyResultAsync(ResultSubmitPayload submit) => throw new InvalidOperationException();
+    }
+
+    [Fact]
+    public async Task Host_does_not_start_on_the_free_edition()
+    {
+        await using var host = new SyncHostService(new NoState(), new SyncHostOptions
+        {
+            Token = SyncToken.Generate(), JoinCode = JoinCode.Generate(), ListenAddress = IPAddress.Loopback,
+        });
+        await Assert.ThrowsAsync<LicenseViolationException>(() => host.StartAsync());
+        Assert.False(host.IsRunning);
+    }
+
+    [Fact]
+    public void Connect_code_carries_address_port_and_join_code_and_a_wrong_code_is_refused()
+    {
+        var joinCode = JoinCode.Generate();
+        var code = ConnectCode.Encode(IPAddress.Parse("192.168.1.20"), 8443, joinCode);
+
+        Assert.True(ConnectCode.TryDecode(code.ToLowerInvariant().Replace("-", " "), out var host, out var port, out var decoded));
+        Assert.Equal(("192.168.1.20", 8443), (host, port));
+        Assert.True(JoinCode.Matches(joinCode, decoded));
+        Assert.False(JoinCode.Matches(joinCode, joinCode == "ABCDEF" ? "ABCDEG" : "ABCDEF"));
+        Assert.False(JoinCode.Matches(joinCode, null));
+        Assert.False(ConnectCode.TryDecode("0000-0000-00" + joinCode, out _, out _, out _));
+    }
+
+    [Fact]
+    public void Join_link_needs_host_token_and_a_valid_port()
+    {
+        Assert.True(SyncJoinLink.TryParse("pribeno-sync://join?host=10.0.0.5&port=5000&token=abc%2B1&name=Brett%201",
+            out var host, out var port, out var token, out var name));
+        Assert.Equal(("10.0.0.5", 5000, "abc+1", "Brett 1"), (host, port, token, name));
+        Assert.False(SyncJoinLink.TryParse("pribeno-sync://join?host=10.0.0.5&port=70000&token=abc", out _, out _, out _, out _));
+        Assert.False(SyncJoinLink.TryParse("https://join?host=10.0.0.5&port=5000&token=abc", out _, out _, out _, out _));
+    }
+}
