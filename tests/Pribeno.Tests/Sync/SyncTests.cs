@@ -47,4 +47,42 @@ public class SyncTests
         Assert.False(SyncJoinLink.TryParse("pribeno-sync://join?host=10.0.0.5&port=70000&token=abc", out _, out _, out _, out _));
         Assert.False(SyncJoinLink.TryParse("https://join?host=10.0.0.5&port=5000&token=abc", out _, out _, out _, out _));
     }
+
+    [Fact]
+    public void Client_outbox_survives_a_restart_keeps_one_copy_and_clears_on_ack()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"pribeno-outbox-{Guid.NewGuid():N}.json");
+        try
+        {
+            var submit = new ResultSubmitPayload("ev-1", "pairing", 7, null, null, "draw");
+            var outbox = new Pribeno.Sync.Client.ClientOutbox(path);
+            outbox.Add(submit);
+            outbox.Add(submit);
+
+            var reopened = new Pribeno.Sync.Client.ClientOutbox(path);
+            Assert.Equal(submit, Assert.Single(reopened.Pending));
+            Assert.True(reopened.Remove("ev-1"));
+            Assert.Equal(0, new Pribeno.Sync.Client.ClientOutbox(path).Count);
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void Client_replica_takes_pairings_in_sequence_and_reports_a_gap()
+    {
+        var replica = new Pribeno.Sync.Client.ClientReplica();
+        var round1 = new PairingPublishedPayload(1, [new PairingDto(1, 1, 10, 11, null, 0)], null!);
+        Assert.False(replica.ApplyPairingPublished(round1, 1));
+
+        var tournament = new TournamentDto("uid", "Open", "Jena", "swiss", false, 0, "dutch", 0, 5, false, [], 0, false, 0);
+        replica.ApplySnapshot(new TournamentSnapshotDto(tournament, [], [], [], [], []), 3);
+        var gaps = 0;
+        replica.GapDetected += (_, _) => gaps++;
+
+        Assert.True(replica.ApplyPairingPublished(round1, 4));
+        Assert.Equal(10, Assert.Single(Assert.Single(replica.Rounds).Pairings).WhiteTpId);
+        Assert.False(replica.ApplyPairingPublished(round1, 4));
+        Assert.False(replica.ApplyPairingPublished(round1, 6));
+        Assert.Equal((1, 4L), (gaps, replica.LastSeq));
+    }
 }
