@@ -199,32 +199,28 @@ namespace QuestPDF.Fluent
         }
     }
 
+    /// <summary>One line of items laid out like a table row: constant widths first, the rest shared by relative size.</summary>
     public sealed class RowDescriptor : Element
     {
-        private readonly List<(Wrapper Item, float Constant, float Relative)> _items = [];
-        public IContainer RelativeItem(float size = 1) { var w = new Wrapper(); _items.Add((w, 0, size)); return w; }
-        public IContainer ConstantItem(float size) { var w = new Wrapper(); _items.Add((w, size, 0)); return w; }
+        private readonly List<(float Constant, float Relative)> _widths = [];
+        private readonly List<Wrapper> _items = [];
+        public IContainer RelativeItem(float size = 1) => Add(0, size);
+        public IContainer ConstantItem(float size) => Add(size, 0);
 
-        private IEnumerable<(Wrapper Item, float X, float Width)> Layout(float width)
+        private Wrapper Add(float constant, float relative)
         {
-            var free = Math.Max(0, width - _items.Sum(i => i.Constant));
-            var relative = _items.Sum(i => i.Relative);
-            float x = 0;
-            foreach (var (item, constant, rel) in _items)
-            {
-                var w = constant + (relative > 0 ? free * rel / relative : 0);
-                yield return (item, x, w);
-                x += w;
-            }
+            var w = new Wrapper();
+            _widths.Add((constant, relative));
+            _items.Add(w);
+            return w;
         }
 
-        internal override float Measure(Ctx c, float width, TextStyle style) =>
-            Layout(width).Select(i => i.Item.Measure(c, i.Width, style)).DefaultIfEmpty(0).Max();
+        private RowElement AsRow() => new(_widths, _items.ToArray());
 
-        internal override void Draw(Ctx c, float x, float y, float width, float height, TextStyle style)
-        {
-            foreach (var (item, ix, w) in Layout(width)) item.Draw(c, x + ix, y, w, height, style);
-        }
+        internal override float Measure(Ctx c, float width, TextStyle style) => AsRow().Measure(c, width, style);
+
+        internal override void Draw(Ctx c, float x, float y, float width, float height, TextStyle style) =>
+            AsRow().Draw(c, x, y, width, height, style);
     }
 
     public sealed class TableColumnsDefinitionDescriptor
@@ -389,7 +385,7 @@ namespace QuestPDF.Fluent
             RegisteredFontResolver.Install();
             var pdf = new PdfDocument();
             var c = new Ctx();
-            var sheets = new List<(PageDescriptor Page, List<(Element Block, float Y, float Width, TextStyle Style)> Blocks)>();
+            var sheets = new List<(PageDescriptor Page, TextStyle Style, List<(Element Block, float Y, float Height, TextStyle Style)> Blocks)>();
             foreach (var page in Pages)
             {
                 var style = page.Style(TextStyle.Default).Over(new TextStyle { Size = 12 });
@@ -406,22 +402,21 @@ namespace QuestPDF.Fluent
                     var h = block.Measure(c, width, blockStyle);
                     if (current.Count > 0 && y + gap + h > bottom)
                     {
-                        sheets.Add((page, current));
+                        sheets.Add((page, style, current));
                         current = [];
                         y = top;
                     }
                     else if (current.Count > 0) y += gap;
-                    current.Add((block, y, width, blockStyle));
+                    current.Add((block, y, h, blockStyle));
                     y += h;
                 }
-                sheets.Add((page, current));
+                sheets.Add((page, style, current));
             }
 
             c.TotalPages = sheets.Count;
-            foreach (var (page, blocks) in sheets)
+            foreach (var (page, style, blocks) in sheets)
             {
                 c.Page++;
-                var style = page.Style(TextStyle.Default).Over(new TextStyle { Size = 12 });
                 var pdfPage = pdf.AddPage();
                 pdfPage.Width = page.PageSize.Width;
                 pdfPage.Height = page.PageSize.Height;
@@ -431,8 +426,8 @@ namespace QuestPDF.Fluent
                 page.HeaderSlot.Draw(c, m, m, width, page.HeaderSlot.Measure(c, width, style), style);
                 var footerHeight = page.FooterSlot.Measure(c, width, style);
                 page.FooterSlot.Draw(c, m, page.PageSize.Height - m - footerHeight, width, footerHeight, style);
-                foreach (var (block, y, w, blockStyle) in blocks)
-                    block.Draw(c, m, y, w, block.Measure(c, w, blockStyle), blockStyle);
+                foreach (var (block, y, h, blockStyle) in blocks)
+                    block.Draw(c, m, y, width, h, blockStyle);
             }
 
             using var ms = new MemoryStream();

@@ -8,10 +8,6 @@ namespace Pribeno.Export.Localization;
 /// </summary>
 public static class ExportStrings
 {
-    /// <summary>
-    /// The resource base name must match the embedded resource's full name, or every lookup returns
-    /// null.
-    /// </summary>
     // Keys of the texts looked up through T (the key is the German text).
     public const string Absent = "Abwesend";
     public const string Active = "Aktiv";
@@ -71,6 +67,10 @@ public static class ExportStrings
     public const string Vs = ": ";
     public const string YearFormat = "dd.MM.yyyy HH:mm";
 
+    /// <summary>
+    /// The resource base name must match the embedded resource's full name, or every lookup returns
+    /// null.
+    /// </summary>
     private static readonly ResourceManager _rm = new("Pribeno.Export.Localization.ExportStrings", typeof(ExportStrings).Assembly);
 
     /// <summary>Одоогийн соёлын хэлээр (CurrentUICulture) мессежийг авна.</summary>

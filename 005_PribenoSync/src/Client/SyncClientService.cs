@@ -25,7 +25,6 @@ public sealed class SyncClientService(SyncClientOptions options) : IAsyncDisposa
     private readonly CancellationTokenSource _cts = new();
     private ClientWebSocket? _socket;
     private ClientOutbox? _outbox;
-    private readonly List<ResultSubmitPayload> _memoryOutbox = [];
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private string? _epoch;
     private Task? _loop;
@@ -33,7 +32,7 @@ public sealed class SyncClientService(SyncClientOptions options) : IAsyncDisposa
     public ClientReplica Replica { get; } = new();
     public SyncRole Role { get; private set; } = SyncRole.Display;
     public SyncConnectionState State { get; private set; } = SyncConnectionState.Disconnected;
-    public int PendingCount => _outbox?.Count ?? _memoryOutbox.Count;
+    public int PendingCount => _outbox?.Count ?? 0;
 
     public event EventHandler? StateChanged;
     public event EventHandler<ResultAckEventArgs>? ResultAcknowledged;
@@ -78,11 +77,6 @@ public sealed class SyncClientService(SyncClientOptions options) : IAsyncDisposa
         _epoch = welcome.SessionEpoch;
         Role = SyncRoleCodec.Parse(welcome.Role);
         _outbox ??= new ClientOutbox(options.OutboxPath ?? ClientOutbox.DefaultPath(welcome.TournamentUid));
-        lock (_memoryOutbox)
-        {
-            foreach (var pending in _memoryOutbox) _outbox.Add(pending);
-            _memoryOutbox.Clear();
-        }
         SetState(SyncConnectionState.Connected);
         // Everything still unconfirmed is sent again; the host answers repeats from its cache.
         foreach (var pending in _outbox.Pending)
@@ -158,11 +152,10 @@ public sealed class SyncClientService(SyncClientOptions options) : IAsyncDisposa
         }
     }
 
-    /// <summary>Puffert das Ergebnis und sendet es, sobald (oder solange) eine Verbindung besteht.</summary>
+    /// <summary>Puffert das Ergebnis (nach dem Beitritt) und sendet es, solange eine Verbindung besteht.</summary>
     public void SubmitResult(ResultSubmitPayload submit)
     {
-        if (_outbox is not null) _outbox.Add(submit);
-        else lock (_memoryOutbox) _memoryOutbox.Add(submit);
+        (_outbox ?? throw new InvalidOperationException("not joined")).Add(submit);
         StateChanged?.Invoke(this, EventArgs.Empty);
         if (State == SyncConnectionState.Connected)
             _ = SendAsync(SyncWire.Encode("result_submit", submit), _cts.Token)
