@@ -10,6 +10,9 @@ public sealed record KeygenValidation(bool Valid, string Code, string? LicenseId
 public sealed record KeygenMachineResult(bool Success, string Code, string? Detail, string? MachineId);
 public sealed record KeygenCheckout(bool Success, string? Certificate, string? Detail);
 
+public sealed record KeygenUpgrade(bool HasUpgrade, string? Version, string? ReleaseId, string? Notes);
+public sealed record ArtifactInfo(string Url, string? Checksum, string? Signature);
+
 public sealed class KeygenClient
 {
     private const string Refused = "The licence server is not available.";
@@ -24,6 +27,12 @@ public sealed class KeygenClient
         => Task.FromResult(new KeygenCheckout(false, null, Refused));
 
     public Task<bool> DeactivateMachineAsync(string licenseKey, string machineId) => Task.FromResult(false);
+
+    public Task<KeygenUpgrade> CheckUpgradeAsync(string licenseKey, string currentVersion)
+        => Task.FromResult(new KeygenUpgrade(false, null, null, null));
+
+    public Task<ArtifactInfo?> GetInstallerArtifactAsync(string licenseKey, string? releaseId)
+        => Task.FromResult<ArtifactInfo?>(null);
 
     public Task<bool> PingMachineAsync(string licenseKey, string machineId) => Task.FromResult(false);
 }

@@ -4,6 +4,9 @@ using Pribeno.Core.Models;
 
 namespace Pribeno.Core.Services;
 
+/// <summary>A player found by a search, with its source and, for a DSB row, the FIDE player it may be linked to.</summary>
+public sealed record PlayerSearchRow(Player Player, PlayerSource Source, Player? FideSuggestion);
+
 /// <summary>Name folding for player searches and merging of a DSB row with its FIDE match.</summary>
 public static class PlayerSearchMerger
 {

@@ -9,6 +9,12 @@ namespace Pribeno.WPF.Services
     public sealed record ExportGate(Pribeno.Core.Licensing.Feature Feature,
         Pribeno.Core.Licensing.LicenseEdition Edition, string NameKey, string MsgKey);
 
+    /// <summary>What an export holds.</summary>
+    public enum ExportContent { PlayerList, Pairings, AllRounds, Standings, CrossTable, TeamPairings, TeamStandings, Report }
+
+    /// <summary>Where an export goes: the printer or a file format.</summary>
+    public enum ExportFormat { Print, Pdf, Html, Csv, Txt, Excel }
+
     /// <summary>Lizenzregeln und erreichbare Formate je Exportinhalt.</summary>
     public static class ExportCatalog
     {

@@ -5,6 +5,12 @@ using System.Windows.Media;
 
 namespace Pribeno.WPF.Views
 {
+    /// <summary>Icon and colour of a dialog.</summary>
+    public enum AppDialogType { Info, Warning, Error, Confirm }
+
+    /// <summary>The button that closed a dialog.</summary>
+    public enum AppDialogChoice { Primary, Secondary, Cancel }
+
     /// <summary>
     /// Überschichtende Nachrichtendialog-Fenster (Informationen, Warnungen, Fehler, Bestätigungen).
     /// </summary>

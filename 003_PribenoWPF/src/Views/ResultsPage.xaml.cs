@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using Pribeno.Data;
-using Pribeno.Data.Export;
+using Pribeno.Export;
 
 namespace Pribeno.WPF.Views
 {

@@ -5,6 +5,8 @@ using Pribeno.WPF.Localization;
 using Pribeno.WPF.Services.Sync;
 using System.Drawing;
 using System.IO;
+using System.Windows;
+using System.Windows.Controls;
 using ZXing.Windows.Compatibility;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
