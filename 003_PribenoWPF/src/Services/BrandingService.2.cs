@@ -9,7 +9,7 @@ namespace Pribeno.WPF.Services;
 public static class BrandingService
 {
     public static bool IsFreeBranding =>
-        !LicenseService.Instance.IsFeatureEnabled(Feature.FreePlatformBranding);
+        !LicenseService.Instance.IsFeatureEnabled(Feature.UnbrandedExport);
 
     /// <summary>Product name WITHOUT version suffix - window title, export document header, about.</summary>
     public static string ProductLabel =>

@@ -24,26 +24,26 @@ namespace Pribeno.WPF.Services
             // Every file format except direct printing needs the bulk data feature, so one
             // combination can yield several gates.
             if (format != ExportFormat.Print)
-                yield return new ExportGate(Pribeno.Core.Licensing.Feature.BulkData,
-                    Pribeno.Core.Licensing.LicenseEdition.Blitz, "Exp_Gate_DataName", "Exp_Gate_DataMsg");
+                yield return new ExportGate(Pribeno.Core.Licensing.Feature.DataExport,
+                    Pribeno.Core.Licensing.LicenseEdition.Verein, "Exp_Gate_DataName", "Exp_Gate_DataMsg");
             if (content == ExportContent.CrossTable)
                 yield return new ExportGate(Pribeno.Core.Licensing.Feature.CrossTable,
-                    Pribeno.Core.Licensing.LicenseEdition.Blitz, "Exp_Gate_CrossName", "Exp_Gate_CrossMsg");
+                    Pribeno.Core.Licensing.LicenseEdition.Verein, "Exp_Gate_CrossName", "Exp_Gate_CrossMsg");
             // All rounds needs the print-all feature only when it ends on paper or in a PDF; Html,
             // Csv and Txt skip this gate.
             if (content == ExportContent.AllRounds && (format == ExportFormat.Print || format == ExportFormat.Pdf))
-                yield return new ExportGate(Pribeno.Core.Licensing.Feature.PrintAll,
-                    Pribeno.Core.Licensing.LicenseEdition.Blitz, "Exp_Gate_PrintAllName", "Exp_Gate_PrintAllMsg");
+                yield return new ExportGate(Pribeno.Core.Licensing.Feature.PrintAllRounds,
+                    Pribeno.Core.Licensing.LicenseEdition.Verein, "Exp_Gate_PrintAllName", "Exp_Gate_PrintAllMsg");
             // A report needs the print-all feature only for direct printing, not for a PDF.
             if (content == ExportContent.Report && format == ExportFormat.Print)
-                yield return new ExportGate(Pribeno.Core.Licensing.Feature.PrintAll,
-                    Pribeno.Core.Licensing.LicenseEdition.Blitz, "Exp_Gate_PrintAllName", "Exp_Gate_PrintAllMsg");
+                yield return new ExportGate(Pribeno.Core.Licensing.Feature.PrintAllRounds,
+                    Pribeno.Core.Licensing.LicenseEdition.Verein, "Exp_Gate_PrintAllName", "Exp_Gate_PrintAllMsg");
             if (format == ExportFormat.Pdf)
-                yield return new ExportGate(Pribeno.Core.Licensing.Feature.ExportAsPdf,
-                    Pribeno.Core.Licensing.LicenseEdition.Blitz, "Exp_Gate_PdfName", "Exp_Gate_PdfMsg");
+                yield return new ExportGate(Pribeno.Core.Licensing.Feature.PdfExport,
+                    Pribeno.Core.Licensing.LicenseEdition.Verein, "Exp_Gate_PdfName", "Exp_Gate_PdfMsg");
             if (format == ExportFormat.Excel)
-                yield return new ExportGate(Pribeno.Core.Licensing.Feature.ExportAsExcel,
-                    Pribeno.Core.Licensing.LicenseEdition.Blitz, "Exp_Gate_ExcelName", "Exp_Gate_ExcelMsg");
+                yield return new ExportGate(Pribeno.Core.Licensing.Feature.XlsxExport,
+                    Pribeno.Core.Licensing.LicenseEdition.Verein, "Exp_Gate_ExcelName", "Exp_Gate_ExcelMsg");
         }
 
         /// <summary>Ausstattung, die für alle fehlenden Merkmale dieser Kombination nötig ist

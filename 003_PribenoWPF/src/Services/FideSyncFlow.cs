@@ -39,9 +39,9 @@ public static class FideSyncFlow
     public static async Task<bool> RunAsync(AppDbContext globalDb, Action<string>? progress = null)
     {
         if (!OnlineFeatureGate.Ensure(
-                Feature.FideDatabaseLookup,
+                Feature.FideListSync,
                 LocalizationManager.T("Pdb_Gate_FideListName"),
-                LocalizationManager.T(""), LicenseEdition.Coach))
+                LocalizationManager.T(""), LicenseEdition.Verein))
         {
             return false;
         }
@@ -116,7 +116,7 @@ public static class FideSyncFlow
     {
         if (!IsStale) return;
         if (App.Settings.LastFideOfferUtc is { } last && (DateTime.UtcNow - last).TotalDays < OfferCooldownDays) return;
-        if (!LicenseService.Instance.IsOnlineFeatureEnabled(Feature.FideDatabaseLookup)) return;
+        if (!LicenseService.Instance.IsOnlineFeatureEnabled(Feature.FideListSync)) return;
 
         using var db = DatabaseFactory.OpenPlayerDatabase();
         if (!db.Players.AsEnumerable().Any(p => FideRatingListService.TryParseFideId(p.FideId).HasValue)) return;

@@ -55,10 +55,10 @@ public static class PdfDocumentExports
         var t = db.Tournaments.FirstOrDefault();
         if (t is null || t.CurrentRound == 0) return;
         if (!GatePdf()) return;
-        if (!LicenseService.Instance.IsFeatureEnabled(Feature.ExportPdfPrintAll))
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.PrintAllRounds))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("Exp_Gate_PrintAllName"),
-                LocalizationManager.T("Exp_Gate_PrintAllMsg"), targetEdition: LicenseEdition.Basis);
+                LocalizationManager.T("Exp_Gate_PrintAllMsg"), targetEdition: LicenseEdition.Verein);
             return;
         }
         var rounds = db.Rounds
@@ -83,7 +83,7 @@ public static class PdfDocumentExports
         var players = db.TournamentPlayers.Include(tp => tp.Player).Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
             .OrderByDescending(tp => tp.Points).ThenByDescending(tp => tp.BuchholzCut1).ThenBy(tp => tp.StartingRank).ToList();
         var pairings = db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == t.Id).SelectMany(r => r.Pairings)
-            .Where(p => p.Result != GameResult.NotPlayed && p.Result != GameResult.Bye && p.Result != GameResult.Unknown).ToList();
+            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.Ongoing).ToList();
         Save(t, LocalizationManager.T("Exp_File_CrossTable"), path => PdfExportService.ExportCrossTablePdf(t, players, pairings, path));
     }
 
@@ -111,7 +111,7 @@ public static class PdfDocumentExports
     {
         var t = db.Tournaments.FirstOrDefault();
         if (t is null || !GatePdf()) return;
-        var isScore = t.TeamScoringMode == TeamScoringMode.MatchScore;
+        var isScore = t.TeamScoringMode == TeamScoringMode.MatchPoints;
         var teams = db.Teams.Include(team => team.Members).Where(team => team.TournamentId == t.Id).ToList();
         teams = isScore
             ? teams.OrderByDescending(x => x.BerlinerPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank).ToList()
@@ -121,8 +121,8 @@ public static class PdfDocumentExports
 
     private static bool GatePdf()
     {
-        if (LicenseService.Instance.IsFeatureEnabled(Feature.Pdf)) return true;
-        LicenseUpgradePrompt.Show(LocalizationManager.T("Exp_Gate_PdfName"), LocalizationManager.T("Exp_Gate_PdfMsg"), targetEdition: LicenseEdition.Basis);
+        if (LicenseService.Instance.IsFeatureEnabled(Feature.PdfExport)) return true;
+        LicenseUpgradePrompt.Show(LocalizationManager.T("Exp_Gate_PdfName"), LocalizationManager.T("Exp_Gate_PdfMsg"), targetEdition: LicenseEdition.Verein);
         return false;
     }
 

@@ -216,7 +216,7 @@ public static class PrintService
         // Byes and unplayed games are removed, so those cells stay at the dash placeholder.
         var pairings = db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == t.Id)
             .SelectMany(r => r.Pairings)
-            .Where(p => p.Result != GameResult.NotPlayed && p.Result != GameResult.ForfeitOpponentReceivesBye && p.Result != GameResult.HalfPointBye)
+            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.HalfPointBye)
             .ToList();
 
         // Ergebnis aus Sicht „spaltenspieler gegen zeilenspieler" rekonstruieren
@@ -378,7 +378,7 @@ public static class PrintService
 
         // The scoring mode decides both the sort key and whether the extra Berlin column appears.
         // The header and data rows must keep the same column count in both branches.
-        bool berlin = t.TeamScoringMode == TeamScoringMode.Berlin;
+        bool berlin = t.TeamScoringMode == TeamScoringMode.BerlinerWertung;
         var teams = db.Teams.Include(team => team.Members).Where(team => team.TournamentId == t.Id).ToList();
         // Ties fall through to board points, then to the starting rank ascending.
         teams = (berlin
@@ -739,9 +739,9 @@ public static class PrintService
         GameResult.WhiteWins             => "1 – 0",
         GameResult.BlackWins             => "0 – 1",
         GameResult.Draw               => "½ – ½",
-        GameResult.ForfeitWhiteReceivesBye      => "1F– 0",
-        GameResult.ForfeitBlackReceivesBye     => "0 –1F",
-        GameResult.ForfeitOpponentReceivesBye => ExportStrings.T("Bye"),
+        GameResult.WhiteWinsForfeit      => "1F– 0",
+        GameResult.BlackWinsForfeit     => "0 –1F",
+        GameResult.Bye => ExportStrings.T("Bye"),
         GameResult.HalfPointBye            => ExportStrings.T("Result_HalfBye"),
         _                                 => "· · ·"
     };

@@ -331,7 +331,7 @@ namespace Pribeno.WPF.Views
             if (!int.TryParse(border.Tag?.ToString(), out int theme)) return;
 
             // Themen 2 und 3 erfordern eine Lizenz — Free darf Theme 1 nutzen.
-            if (theme != 1 && !Licensing.LicenseService.Instance.IsFeatureEnabled(Licensing.Feature.UnlimitedThemes))
+            if (theme != 1 && !Licensing.LicenseService.Instance.IsFeatureEnabled(Licensing.Feature.AllThemes))
             {
                 LicenseUpgradePrompt.Show(
                     LocalizationManager.T("ASet_Lic_ThemesTitle"),
@@ -594,7 +594,7 @@ namespace Pribeno.WPF.Views
         private void BtnUploadLogo_Click(object sender, RoutedEventArgs e)
         {
             // Profi-Funktion: Vereinslogo.
-            if (!Licensing.LicenseService.Instance.IsFeatureEnabled(Licensing.Feature.LabelLogo))
+            if (!Licensing.LicenseService.Instance.IsFeatureEnabled(Licensing.Feature.LogoBranding))
             {
                 LicenseUpgradePrompt.Show(
                     LocalizationManager.T("ASet_Lic_LogoTitle"),

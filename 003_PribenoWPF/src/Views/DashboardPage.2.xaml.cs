@@ -170,7 +170,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
 
         var (tcText, tcSub) = tournament.TimeControl switch
         {
-            TimeControl.Classical => (LocalizationManager.T("Dash_Tc_Classical"), LocalizationManager.T("Dash_Tc_ClassicalSub")),
+            TimeControl.Standard => (LocalizationManager.T("Dash_Tc_Classical"), LocalizationManager.T("Dash_Tc_ClassicalSub")),
             TimeControl.Rapid     => ("Rapid",     LocalizationManager.T("Dash_Tc_RapidSub")),
             TimeControl.Blitz     => ("Blitz",     LocalizationManager.T("Dash_Tc_BlitzSub")),
             _                     => ("–",         LocalizationManager.T("Dash_Tc_Sub"))
@@ -290,7 +290,7 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
 
             // Byes and pending games add no entry. Board order keeps results within a round in a
             // stable sequence.
-            foreach (var p in round.Pairings.OrderBy(p => p.BoardNumber).Where(p => !p.IsBye && p.Result != GameResult.Pending))
+            foreach (var p in round.Pairings.OrderBy(p => p.BoardNumber).Where(p => !p.IsBye && p.Result != GameResult.Ongoing))
             {
                 var wName = p.WhitePlayer?.Player?.LastName ?? "?";
                 var bName = p.BlackPlayer?.Player?.LastName ?? "?";
@@ -298,8 +298,8 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
                 // Forfeits share the icon of the corresponding win.
                 var icon = p.Result switch
                 {
-                    GameResult.WhiteWins or GameResult.WhiteForfeit => "♔",
-                    GameResult.BlackWins or GameResult.BlackForfeit => "♚",
+                    GameResult.WhiteWins or GameResult.WhiteWinsForfeit => "♔",
+                    GameResult.BlackWins or GameResult.BlackWinsForfeit => "♚",
                     GameResult.Draw => "½",
                     _ => "·"
                 };
@@ -366,16 +366,16 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
             var license = LicenseService.Instance;
             // DWZ needs only the Rating feature. Elo needs both Rating and EloRating, and the
             // prompt offers the edition matching whichever is missing.
-            bool needsElo = tournament.RatingSystem == RatingSystem.Elo;
-            if (!license.IsFeatureEnabled(Feature.Rating)
-                || (needsElo && !license.IsFeatureEnabled(Feature.EloRating)))
+            bool needsElo = tournament.RatingSystem == RatingSystem.Fide;
+            if (!license.IsFeatureEnabled(Feature.DwzCalculation)
+                || (needsElo && !license.IsFeatureEnabled(Feature.EloCalculation)))
             {
                 LicenseUpgradePrompt.Show(
                     needsElo ? LocalizationManager.T("Dash_Lic_EloTitle") : LocalizationManager.T("Dash_Lic_DwzTitle"),
                     needsElo
                         ? LocalizationManager.T("Dash_Lic_EloBody")
                         : LocalizationManager.T("Dash_Lic_DwzBody"),
-                    needsElo ? LicenseEdition.Professional : LicenseEdition.Erweitert);
+                    needsElo ? LicenseEdition.Profi : LicenseEdition.Verein);
                 return;
             }
 

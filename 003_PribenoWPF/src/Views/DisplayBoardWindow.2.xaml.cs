@@ -13,6 +13,9 @@ using MahApps.Metro.Controls;
 
 namespace Pribeno.WPF.Views;
 
+/// <summary>What a display board shows.</summary>
+public enum DisplayBoardMode { Pairings, Standings }
+
 /// <summary>
 /// Paarungs- bzw. Ranglistenanzeige im Vollbild für einen Beamer. Lädt die Daten
 /// periodisch neu, blättert seitenweise (optional automatisch) und merkt sich
@@ -51,12 +54,12 @@ public partial class DisplayBoardWindow : MetroWindow
 	/// einen Upgrade-Hinweis.</summary>
 	public static void OpenGated(AppDbContext db, DisplayBoardMode mode)
 	{
-		if (!LicenseService.Instance.IsFeatureEnabled(Feature.DisplayBoardPresentation))
+		if (!LicenseService.Instance.IsFeatureEnabled(Feature.DisplayBoard))
 		{
 			LicenseUpgradePrompt.Show(
 				LocalizationManager.T("Disp_Gate_Name"),
 				LocalizationManager.T("Disp_Gate_Msg"),
-				LicenseEdition.Professional);
+				LicenseEdition.Profi);
 			return;
 		}
 		// Open skips the license check, so callers from the UI should go through this method.
@@ -260,10 +263,10 @@ public partial class DisplayBoardWindow : MetroWindow
 		GameResult.WhiteWins => "1 – 0",
 		GameResult.BlackWins => "0 – 1",
 		GameResult.Draw => "½ – ½",
-		GameResult.WhiteWinsByForfeit => "1F– 0",
-		GameResult.BlackWinsByForfeit => "0 –1F",
+		GameResult.WhiteWinsForfeit => "1F– 0",
+		GameResult.BlackWinsForfeit => "0 –1F",
 		GameResult.Bye => ExportStrings.T("Bye"),
-		GameResult.HalfBye => ExportStrings.T("Result_HalfBye"),
+		GameResult.HalfPointBye => ExportStrings.T("Result_HalfBye"),
 		_ => "· · ·",
 	};
 

@@ -21,9 +21,6 @@ using Pribeno.WPF.Localization;
 
 namespace Pribeno.WPF.Views;
 
-/// <summary>What a display board shows.</summary>
-public enum DisplayBoardMode { Pairings, Standings }
-
 /// <summary>
 /// Vollbild-Anzeige für den Turniersaal: auf einem zweiten Monitor
 /// (Hallen-Beamer/-Display) für Publikum/Spieler. Zeigt gepaarte Runde oder Rangliste

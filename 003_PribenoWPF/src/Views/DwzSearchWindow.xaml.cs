@@ -74,7 +74,7 @@ namespace Pribeno.WPF.Views
                 // The starting rating comes from the tournament's rating system: FIDE for Elo
                 // tournaments, DWZ otherwise. It can be null if the player has no rating in that
                 // system.
-                int? rating = _tournament.RatingSystem == RatingSystem.Elo
+                int? rating = _tournament.RatingSystem == RatingSystem.Fide
                     ? selected.FideRating
                     : selected.DwzRating;
 

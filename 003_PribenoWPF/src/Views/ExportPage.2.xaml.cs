@@ -46,50 +46,50 @@ public partial class ExportPage : Page
 
     private void BtnExcel_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireFeature(Feature.ExportExcel,
+        if (!RequireFeature(Feature.XlsxExport,
             LocalizationManager.T("Exp_Gate_ExcelName"),
             LocalizationManager.T("Exp_Gate_ExcelMsg"),
-            LicenseEdition.Start))
+            LicenseEdition.Verein))
             return;
         ExportExcel();
     }
 
     private void BtnPrintReport_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireFeature(Feature.ReportsAdvanced,
+        if (!RequireFeature(Feature.PrintAllRounds,
             LocalizationManager.T("Exp_Gate_PrintAllName"),
             LocalizationManager.T("Exp_Gate_PrintAllMsg"),
-            LicenseEdition.Start))
+            LicenseEdition.Verein))
             return;
         PdfDocumentExports.SafeRun(() => PrintService.PrintTournamentReport(_db));
     }
 
     private void BtnPdfReport_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireFeature(Feature.ExportPdf,
+        if (!RequireFeature(Feature.PdfExport,
             LocalizationManager.T("Exp_Gate_PdfName"),
             LocalizationManager.T("Exp_Gate_PdfMsg"),
-            LicenseEdition.Start))
+            LicenseEdition.Verein))
             return;
         ExportPdf();
     }
 
     private void BtnTrf_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireFeature(Feature.ExportTrf,
+        if (!RequireFeature(Feature.TrfExport,
             LocalizationManager.T("Exp_Gate_TrfName"),
             LocalizationManager.T("Exp_Gate_TrfMsg"),
-            LicenseEdition.Pro))
+            LicenseEdition.Profi))
             return;
         ExportTrf();
     }
 
     private void BtnDsbXml_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireFeature(Feature.ExportDwz,
+        if (!RequireFeature(Feature.DwzExport,
             LocalizationManager.T("Exp_Gate_DsbName"),
             LocalizationManager.T("Exp_Gate_DsbMsg"),
-            LicenseEdition.Start))
+            LicenseEdition.Verein))
             return;
         ExportDsbXml();
     }
@@ -109,10 +109,10 @@ public partial class ExportPage : Page
 
     private void BtnPrintAll_Click(object sender, RoutedEventArgs e)
     {
-        if (!RequireFeature(Feature.ReportsAdvanced,
+        if (!RequireFeature(Feature.PrintAllRounds,
             LocalizationManager.T("Exp_Gate_PrintAllName"),
             LocalizationManager.T("Exp_Gate_PrintAllMsg"),
-            LicenseEdition.Start))
+            LicenseEdition.Verein))
             return;
         PdfDocumentExports.SafeRun(() => PrintService.PrintAllPairings(_db));
     }
@@ -484,7 +484,7 @@ public partial class ExportPage : Page
             .Where(r => r.TournamentId == t.Id).OrderBy(r => r.RoundNumber).ToList();
         var players = allPlayers.Where(tp => !tp.IsWithdrawn).ToList();
 
-        string ratingSys = t.RatingSystem == RatingSystem.Elo ? "Elo" : "DWZ";
+        string ratingSys = t.RatingSystem == RatingSystem.Fide ? "Elo" : "DWZ";
         var sb = new StringBuilder();
         var lang = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
         sb.AppendLine($"<!DOCTYPE html><html lang='{lang}'><head><meta charset='UTF-8'>");
@@ -510,7 +510,7 @@ public partial class ExportPage : Page
         if (!string.IsNullOrWhiteSpace(t.Organizer))
             RptMeta(sb, LocalizationManager.T("Rpt_Meta_Organizer"), t.Organizer!);
         RptMeta(sb, LocalizationManager.T("Rpt_Meta_Rating"), t.IsRated
-            ? string.Format(LocalizationManager.T(""), t.RatingSystem == RatingSystem.Elo ? "FIDE Elo" : "DWZ")
+            ? string.Format(LocalizationManager.T(""), t.RatingSystem == RatingSystem.Fide ? "FIDE Elo" : "DWZ")
             : LocalizationManager.T("Rpt_NotRated"));
         RptMeta(sb, LocalizationManager.T("Rpt_Meta_Participants"), string.Format(LocalizationManager.T(""), players.Count));
         sb.AppendLine("</div>");
@@ -609,8 +609,8 @@ public partial class ExportPage : Page
                 var bRating = pg.IsBye ? "" : (pg.BlackPlayer?.RatingAtStart?.ToString() ?? "–");
                 var resultStr = Esc(pg.Result.ToDisplayString());
                 string resCls = pg.Result switch
-                { GameResult.WhiteWins or GameResult.ForfeitBlack => "res-w",
-                  GameResult.BlackWins or GameResult.ForfeitWhite => "res-b",
+                { GameResult.WhiteWins or GameResult.WhiteWinsForfeit => "res-w",
+                  GameResult.BlackWins or GameResult.BlackWinsForfeit => "res-b",
                   GameResult.Draw => "res-d", _ => "" };
 
                 sb.Append($"<tr><td class='num'>{pg.BoardNumber}</td>");
@@ -697,13 +697,13 @@ public partial class ExportPage : Page
                 if (p.WhitePlayerId.HasValue && points.ContainsKey(p.WhitePlayerId.Value))
                 {
                     int id = p.WhitePlayerId.Value;
-                    points[id] += p.Result switch { GameResult.WhiteWins or GameResult.ForfeitBlack => 1.0, GameResult.Draw => 0.5, _ => 0.0 };
+                    points[id] += p.Result switch { GameResult.WhiteWins or GameResult.WhiteWinsForfeit => 1.0, GameResult.Draw => 0.5, _ => 0.0 };
                     whites[id]++; lastClr[id] = LocalizationManager.T("Rpt_Color_White");
                 }
                 if (p.BlackPlayerId.HasValue && points.ContainsKey(p.BlackPlayerId.Value))
                 {
                     int id = p.BlackPlayerId.Value;
-                    points[id] += p.Result switch { GameResult.BlackWins or GameResult.ForfeitWhite => 1.0, GameResult.Draw => 0.5, _ => 0.0 };
+                    points[id] += p.Result switch { GameResult.BlackWins or GameResult.BlackWinsForfeit => 1.0, GameResult.Draw => 0.5, _ => 0.0 };
                     blacks[id]++; lastClr[id] = LocalizationManager.T("Rpt_Color_Black");
                 }
             }
@@ -756,14 +756,14 @@ public partial class ExportPage : Page
             return;
         }
 
-        var ratingIsElo = t.RatingSystem == RatingSystem.Elo;
-        if (!LicenseService.Instance.IsFeatureEnabled(Feature.RatingCalculation)
-            || (ratingIsElo && !LicenseService.Instance.IsFeatureEnabled(Feature.EloRating)))
+        var ratingIsElo = t.RatingSystem == RatingSystem.Fide;
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.DwzCalculation)
+            || (ratingIsElo && !LicenseService.Instance.IsFeatureEnabled(Feature.EloCalculation)))
         {
             LicenseUpgradePrompt.Show(
                 ratingIsElo ? LocalizationManager.T("Exp_Rating_EloName") : LocalizationManager.T("Exp_Rating_DwzName"),
                 ratingIsElo ? LocalizationManager.T("Exp_Rating_EloMsg") : LocalizationManager.T(""),
-                ratingIsElo ? LicenseEdition.Pro : LicenseEdition.Start);
+                ratingIsElo ? LicenseEdition.Profi : LicenseEdition.Verein);
             return;
         }
 
@@ -815,7 +815,7 @@ public partial class ExportPage : Page
     {
         Pribeno.Core.Models.PairingMethod.Dutch                          => LocalizationManager.T("Rpt_PM_Dutch"),
         Pribeno.Core.Models.PairingMethod.Serpentine                     => LocalizationManager.T("Rpt_PM_Serpentine"),
-        Pribeno.Core.Models.PairingMethod.GenerateRandomFirstRound      => LocalizationManager.T("Rpt_PM_Random"),
+        Pribeno.Core.Models.PairingMethod.Random      => LocalizationManager.T("Rpt_PM_Random"),
         Pribeno.Core.Models.PairingMethod.Manual                         => LocalizationManager.T("Rpt_PM_Manual"),
         _ => m.ToString()
     };
@@ -827,18 +827,18 @@ public partial class ExportPage : Page
         return string.Join(" → ", t.Tiebreakers.Select(tb => tb switch
         {
             Pribeno.Core.Models.TiebreakerType.BuchholzCut1       => LocalizationManager.T("Rpt_Tb_BuchholzCut1"),
-            Pribeno.Core.Models.TiebreakerType.Buchholz           => LocalizationManager.T("Rpt_Tb_BuchholzFull"),
+            Pribeno.Core.Models.TiebreakerType.BuchholzFull           => LocalizationManager.T("Rpt_Tb_BuchholzFull"),
             Pribeno.Core.Models.TiebreakerType.BuchholzCut2       => LocalizationManager.T("Rpt_Tb_BuchholzCut2"),
             Pribeno.Core.Models.TiebreakerType.SonnebornBerger    => LocalizationManager.T("Rpt_Tb_SonnebornBerger"),
             Pribeno.Core.Models.TiebreakerType.DirectEncounter    => LocalizationManager.T("Rpt_Tb_DirectEncounter"),
             Pribeno.Core.Models.TiebreakerType.NumberOfWins       => LocalizationManager.T("Rpt_Tb_NumberOfWins"),
-            Pribeno.Core.Models.TiebreakerType.BlackGames         => LocalizationManager.T("Rpt_Tb_SonnebornBerger"),
-            Pribeno.Core.Models.TiebreakerType.NumberOfBlackGames => LocalizationManager.T(""),
+            Pribeno.Core.Models.TiebreakerType.BlackGamesPlayed         => LocalizationManager.T("Rpt_Tb_SonnebornBerger"),
+            Pribeno.Core.Models.TiebreakerType.BlackGamesWon => LocalizationManager.T(""),
             Pribeno.Core.Models.TiebreakerType.AverageOpponent    => LocalizationManager.T("Rpt_Tb_AverageOpponent"),
-            Pribeno.Core.Models.TiebreakerType.AverageOpponentRounds => LocalizationManager.T(""),
+            Pribeno.Core.Models.TiebreakerType.AverageOpponentBuchholz => LocalizationManager.T(""),
             Pribeno.Core.Models.TiebreakerType.MedianBuchholz     => LocalizationManager.T("Rpt_Tb_MedianBuchholz"),
             Pribeno.Core.Models.TiebreakerType.DoubleBuchholz     => LocalizationManager.T("Rpt_Tb_DoubleBuchholz"),
-            Pribeno.Core.Models.TiebreakerType.RankOfIndirectGrouping => LocalizationManager.T(""),
+            Pribeno.Core.Models.TiebreakerType.Koya => LocalizationManager.T(""),
             _ => tb.ToString()
         }));
     }

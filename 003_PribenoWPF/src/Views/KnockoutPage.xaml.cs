@@ -508,7 +508,7 @@ public partial class KnockoutPage : Page
             "WhiteWins" => GameResult.WhiteWins,
             "BlackWins" => GameResult.BlackWins,
             "Draw" => GameResult.Draw,
-            _ => GameResult.Unknown
+            _ => GameResult.Ongoing
         };
 
         // Reselecting the value the row already holds does nothing.

@@ -134,8 +134,8 @@ public partial class OverviewTab: UserControl
         GameResult.WhiteWins => "1 – 0",
         GameResult.BlackWins => "0 – 1",
         GameResult.Draw      => "½ – ½",
-        GameResult.WhiteForfeit => "1F– 0",
-        GameResult.BlackForfeit => "0 –1F",
+        GameResult.WhiteWinsForfeit => "1F– 0",
+        GameResult.BlackWinsForfeit => "0 –1F",
         GameResult.Bye       => "Freilos",
         _                    => "· · ·"
     };

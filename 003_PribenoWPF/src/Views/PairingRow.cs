@@ -116,8 +116,8 @@ public class PairingRow : INotifyPropertyChanged
         GameResult.Draw => "½ — ½",
         GameResult.WhiteWinsForfeit => "+ — −",
         GameResult.BlackWinsForfeit => "− — +",
-        GameResult.ByeFull => LocalizationManager.T("Common_Bye"),
-        GameResult.ByeHalf => LocalizationManager.T("Pair_HalfBye"),
+        GameResult.Bye => LocalizationManager.T("Common_Bye"),
+        GameResult.HalfPointBye => LocalizationManager.T("Pair_HalfBye"),
         _ => "* — *",
     };
 

@@ -408,9 +408,9 @@ public partial class PairingsPage : UserControl
     {
         var license = Pribeno.Core.Licensing.LicenseService.Instance;
         // The Elo feature is always required. DSV rating additionally needs the Dwz feature.
-        if (!license.IsFeatureEnabled(Pribeno.Core.Licensing.Feature.Elo) ||
-            (_tournament.RatingSystem == Core.Models.RatingSystem.DSV &&
-             !license.IsFeatureEnabled(Pribeno.Core.Licensing.Feature.Dwz)))
+        if (!license.IsFeatureEnabled(Pribeno.Core.Licensing.Feature.EloCalculation) ||
+            (_tournament.RatingSystem == Core.Models.RatingSystem.Dwz &&
+             !license.IsFeatureEnabled(Pribeno.Core.Licensing.Feature.DwzCalculation)))
             return;
 
         try

@@ -53,7 +53,7 @@ public partial class PlayerDatabasePage : UserControl
         int cap = LicenseService.Instance.MaxPlayerDatabaseSize;
 
         // Höchste Stufe bereits vorhanden — nur Hinweis, kein Upgrade-Angebot.
-        if (LicenseService.Instance.IsFeatureEnabled(Feature.UnlimitedPlayerDatabase))
+        if (LicenseService.Instance.IsFeatureEnabled(Feature.PlayerDbLarge))
         {
             AppDialog.Info(string.Format(LocalizationManager.T("Pdb_Limit_MaxReachedFmt"), cap),
                 LocalizationManager.T("Pdb_Limit_Title"));
@@ -61,8 +61,8 @@ public partial class PlayerDatabasePage : UserControl
         }
 
         Pribeno.Core.Licensing.LicenseEdition needed =
-            LicenseService.Instance.IsFeatureEnabled(Feature.FreeUnlimitedImport)
-                ? LicenseEdition.Pro : LicenseEdition.Basic;
+            LicenseService.Instance.IsFeatureEnabled(Feature.PlayerDbMedium)
+                ? LicenseEdition.Profi : LicenseEdition.Verein;
         LicenseUpgradePrompt.Show(LocalizationManager.T("Pdb_Limit_Title"), string.Format(LocalizationManager.T("Pdb_Limit_BodyFmt"), cap), needed);
     }
 
@@ -162,7 +162,7 @@ public partial class PlayerDatabasePage : UserControl
     private async Task SearchDsbPlayerAsync()
     {
         if (!OnlineFeatureGate.Ensure(Feature.OnlinePlayerSearch, LocalizationManager.T("Pdb_Gate_OnlineSearchName"),
-                LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Basic))
+                LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Verein))
             return;
 
         string query = TxtDsbQuery.Text.Trim();
@@ -245,7 +245,7 @@ public partial class PlayerDatabasePage : UserControl
     private async Task SearchDsbClubAsync()
     {
         if (!OnlineFeatureGate.Ensure(Feature.OnlinePlayerSearch, LocalizationManager.T("Pdb_Gate_ClubName"),
-                LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Basic))
+                LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Verein))
             return;
 
         string query = TxtClubQuery.Text.Trim();
@@ -679,7 +679,7 @@ public partial class PlayerDatabasePage : UserControl
     private async void BtnSyncDatabase_Click(object sender, RoutedEventArgs e)
     {
         if (!OnlineFeatureGate.Ensure(Feature.OnlinePlayerSearch, LocalizationManager.T("Pdb_Gate_Sync"),
-                LocalizationManager.T("Pdb_Gate_SyncBody"), LicenseEdition.Basic))
+                LocalizationManager.T("Pdb_Gate_SyncBody"), LicenseEdition.Verein))
             return;
 
         var toSync = _globalDb.Players.Where(p => p.DwzId != null).ToList();
@@ -874,10 +874,10 @@ public partial class PlayerDatabasePage : UserControl
     // ----------------------------------------------------------------
     private void BtnImportPlayers_Click(object sender, RoutedEventArgs e)
     {
-        if (!LicenseService.Instance.IsFeatureEnabled(Feature.PlayerDatabaseImport))
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.ClubImport))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("Pdb_Gate_ImportName"),
-                LocalizationManager.T("Pdb_Gate_ImportBody"), LicenseEdition.Basic);
+                LocalizationManager.T("Pdb_Gate_ImportBody"), LicenseEdition.Verein);
             return;
         }
 

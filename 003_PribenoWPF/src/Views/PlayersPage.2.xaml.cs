@@ -60,7 +60,7 @@ public partial class PlayersPage : UserControl
 
     private void UpdateBracketBanner()
     {
-        if (_tournament.Mode != TournamentMode.Bracket)
+        if (_tournament.Mode != TournamentMode.Knockout)
         {
             BannerBracket.Visibility = Visibility.Collapsed;
             return;
@@ -241,7 +241,7 @@ public partial class PlayersPage : UserControl
             int nextRank = (_db.TournamentPlayers
                 .Where(tp => tp.TournamentId == _tournament.Id)
                 .Max(tp => (int?)tp.StartingRank) ?? 0) + 1;
-            int? usedRating = _tournament.RatingSystem == RatingSystem.FIDE ? elo : dwz;
+            int? usedRating = _tournament.RatingSystem == RatingSystem.Fide ? elo : dwz;
 
             _db.TournamentPlayers.Add(new TournamentPlayer
             {
@@ -384,7 +384,7 @@ public partial class PlayersPage : UserControl
                 .Where(tp => tp.TournamentId == _tournament.Id)
                 .Max(tp => (int?)tp.StartingRank) ?? 0) + 1;
 
-            var rating = _tournament.RatingSystem == RatingSystem.FIDE ?
+            var rating = _tournament.RatingSystem == RatingSystem.Fide ?
                 globalPlayer.FideRating : globalPlayer.DwzRating;
 
             _db.TournamentPlayers.Add(new TournamentPlayer
@@ -665,7 +665,7 @@ public partial class PlayersPage : UserControl
             int maxRank = _db.TournamentPlayers
                 .Where(tp => tp.TournamentId == _tournament.Id)
                 .Max(tp => (int?)tp.StartingRank) ?? 0;
-            var rating = _tournament.RatingSystem == RatingSystem.FIDE ? source.FideRating : source.DwzRating;
+            var rating = _tournament.RatingSystem == RatingSystem.Fide ? source.FideRating : source.DwzRating;
             _db.Players.Add(newPlayer);
             _db.TournamentPlayers.Add(new TournamentPlayer
             {

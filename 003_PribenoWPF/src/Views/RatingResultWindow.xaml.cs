@@ -25,7 +25,7 @@ public partial class RatingResultWindow : MetroWindow
         InitializeComponent();
         _tournament = tournament;
 
-        string ratingLabel = tournament.RatingSystem == RatingSystem.FideElo
+        string ratingLabel = tournament.RatingSystem == RatingSystem.Fide
             ? "FIDE Elo" : "DWZ";
 
         TxtTitle.Text = string.Format(
@@ -69,7 +69,7 @@ public partial class RatingResultWindow : MetroWindow
 
     private string BuildHtml()
     {
-        string ratingLabel = _tournament.RatingSystem == RatingSystem.FideElo ? "FIDE Elo" : "DWZ";
+        string ratingLabel = _tournament.RatingSystem == RatingSystem.Fide ? "FIDE Elo" : "DWZ";
         var sb = new StringBuilder();
         sb.AppendLine("<!DOCTYPE html><html lang='de'><head>");
         sb.AppendLine("<meta charset='UTF-8'>");

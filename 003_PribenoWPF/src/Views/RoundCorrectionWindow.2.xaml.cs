@@ -30,9 +30,9 @@ public partial class RoundCorrectionWindow : MahApps.Metro.Controls.MetroWindow
         new(LocalizationManager.T("RCW_Res_WhiteWins"),   GameResult.WhiteWins),
         new(LocalizationManager.T("RCW_Res_BlackWins"),   GameResult.BlackWins),
         new(LocalizationManager.T("RCW_Res_Draw"),        GameResult.Draw),
-        new(LocalizationManager.T("RCW_Res_ForfeitWhite"),GameResult.ForfeitWhite),
-        new(LocalizationManager.T("RCW_Res_ForfeitBlack"),GameResult.ForfeitBlack),
-        new(LocalizationManager.T("Common_Bye"),GameResult.WhiteByeVal),
+        new(LocalizationManager.T("RCW_Res_ForfeitWhite"),GameResult.BlackWinsForfeit),
+        new(LocalizationManager.T("RCW_Res_ForfeitBlack"),GameResult.WhiteWinsForfeit),
+        new(LocalizationManager.T("Common_Bye"),GameResult.Bye),
     };
 
     public RoundCorrectionWindow(AppDbContext db)

@@ -39,7 +39,7 @@ public class PlayerDbRow : System.ComponentModel.INotifyPropertyChanged
     /// <summary>
     /// Any source other than Fide or DsbFide shows as DSB.
     /// </summary>
-    public string SourceLabel => _source switch { PlayerSource.Fide => "FIDE", PlayerSource.DsbFide => "DSB+FIDE", _ => "DSB" };
+    public string SourceLabel => _source switch { PlayerSource.Fide => "FIDE", PlayerSource.Both => "DSB+FIDE", _ => "DSB" };
 
     /// Vorgeschlagener FIDE-Datensatz zur Verknuepfung.
     public Player? FideSuggestionPlayer { get; private set; }
@@ -164,6 +164,6 @@ public class PlayerDbRow : System.ComponentModel.INotifyPropertyChanged
         Raise(nameof(FideSuggestion));
         // Set last so that SourceLabel is notified only after all linked values are in place; any
         // accepted link marks the row as DSB+FIDE.
-        Source = PlayerSource.DsbFide;
+        Source = PlayerSource.Both;
     }
 }

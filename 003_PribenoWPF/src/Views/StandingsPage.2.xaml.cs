@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
-using MahApps.Metro.Controls.Dialogs;
 using Pribeno.Data;
 using Pribeno.WPF.Localization;
 using Pribeno.Core.Models;
@@ -31,7 +30,7 @@ public partial class StandingsPage : UserControl
         _db = db;
         _tournament = db.Tournaments.First();
 
-        bool isRR = _tournament.Mode == TournamentMode.Rundenturnier;
+        bool isRR = _tournament.Mode == TournamentMode.RoundRobin;
         TabCross.Visibility = isRR ? Visibility.Visible : Visibility.Collapsed;
 
         Loaded += (_, _) => {
@@ -120,7 +119,7 @@ public partial class StandingsPage : UserControl
             .Include(r => r.Pairings)
             .Where(r => r.TournamentId == _tournament.Id)
             .SelectMany(r => r.Pairings)
-            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.ByeHalf)
+            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.HalfPointBye)
             .ToList();
 
         // Dict: (whiteId, blackId) → result
@@ -327,7 +326,7 @@ public partial class StandingsPage : UserControl
 
         if (tc.SelectedIndex == 1 && !LicenseService.Instance.IsFeatureEnabled(Feature.CrossTable))
         {
-            LicenseUpgradePrompt.Show(LocalizationManager.T("St_Tab_Cross"), LocalizationManager.T("St_Lic_CrossBody"), LicenseEdition.Pro);
+            LicenseUpgradePrompt.Show(LocalizationManager.T("St_Tab_Cross"), LocalizationManager.T("St_Lic_CrossBody"), LicenseEdition.Profi);
             tc.SelectedIndex = 0;
             return;
         }
@@ -352,7 +351,7 @@ public partial class StandingsPage : UserControl
 
     private void BtnPrint_Click(object sender, RoutedEventArgs e)
     {
-        if (StandingsTabs.SelectedIndex == 1 && _tournament.Mode == TournamentMode.Rundenturnier)
+        if (StandingsTabs.SelectedIndex == 1 && _tournament.Mode == TournamentMode.RoundRobin)
         {
             PdfDocumentExports.PrintOrPdf(
                 () => PrintService.PrintCrossTable(_db),

@@ -57,11 +57,11 @@ public partial class TeamMatchWindow : MahApps.Metro.Controls.MetroWindow
             foreach (var b in _boards)
             {
                 var res = (GameResult)b.Result;
-                if (res == GameResult.Unsaved) continue;
+                if (res == GameResult.Ongoing) continue;
                 if (b.HomeIsWhite) { home += res.WhiteScore(); away += res.BlackScore(); }
                 else               { home += res.BlackScore(); away += res.WhiteScore(); }
             }
-            int done = _boards.Count(b => b.Result != (int)GameResult.Unsaved);
+            int done = _boards.Count(b => b.Result != (int)GameResult.Ongoing);
             TxtMatchScore.Text = $"Zwischenstand: {home:0.#} – {away:0.#}  ({done}/{_boards.Count} Partien beendet)";
         }
     }
@@ -81,7 +81,7 @@ public partial class TeamMatchWindow : MahApps.Metro.Controls.MetroWindow
             1 => GameResult.WhiteWins,
             2 => GameResult.BlackWins,
             3 => GameResult.Draw,
-            _ => GameResult.Unsaved,
+            _ => GameResult.Ongoing,
         };
 
         // Find the matching entry

@@ -129,8 +129,8 @@ public partial class TournamentListPage : System.Windows.Controls.UserControl
                         // Any rating system other than Elo or DwzElo is labelled DWZ.
                         var ratingLabel = t.RatingSystem switch
                         {
-                            RatingSystem.Elo => "ELO",
-                            RatingSystem.DwzElo => "DWZ+ELO",
+                            RatingSystem.Fide => "ELO",
+                            RatingSystem.Both => "DWZ+ELO",
                             _ => "DWZ",
                         };
 

@@ -164,7 +164,7 @@ public partial class TournamentPlayerPickerWindow : MahApps.Metro.Controls.Metro
             nextRank++;
 
             // RatingAtStart: je nach Turnier-Wertungssystem
-            int? rating = _tournament.RatingSystem == Pribeno.Core.Models.RatingSystem.FIDE
+            int? rating = _tournament.RatingSystem == Pribeno.Core.Models.RatingSystem.Fide
                 ? globalPlayer.FideRating
                 : globalPlayer.DwzRating;
 

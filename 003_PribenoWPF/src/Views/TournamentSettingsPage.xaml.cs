@@ -260,7 +260,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
                 Info = c,
                 Name = c.Name,
                 IpAndStatus = $"{c.Ip} · {c.LastSeenUtc.ToLocalTime():HH:mm:ss}",
-                RoleIndex = c.Role == Pribeno.Sync.Protocol.SyncRole.Observer ? 0 : 1
+                RoleIndex = c.Role == Pribeno.Sync.Protocol.SyncRole.Display ? 0 : 1
             })
             .ToList();
 
@@ -281,13 +281,13 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         var ctl = SyncController; if (ctl == null) return;
         bool target = ChkSyncEnabled.IsChecked == true;
 
-        if (target && !LicenseService.Instance.IsFeatureEnabled(Feature.TournamentSync))
+        if (target && !LicenseService.Instance.IsFeatureEnabled(Feature.MultiDeviceSync))
         {
             _syncUiLoading = true;
             ChkSyncEnabled.IsChecked = false;
             _syncUiLoading = false;
             LicenseUpgradePrompt.Show(LocalizationManager.T("Sync_Lic_Title"),
-                LocalizationManager.T("Sync_Lic_Body"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("Sync_Lic_Body"), LicenseEdition.Verein);
             return;
         }
 
@@ -372,8 +372,8 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         if (_syncUiLoading) return;
         if (sender is not ComboBox cb || cb.Tag is not SyncClientRow row) return;
         var ctl = SyncController; if (ctl == null) return;
-        var want = cb.SelectedIndex == 0 ? Pribeno.Sync.Protocol.SyncRole.Observer
-                                         : Pribeno.Sync.Protocol.SyncRole.Helper;
+        var want = cb.SelectedIndex == 0 ? Pribeno.Sync.Protocol.SyncRole.Display
+                                         : Pribeno.Sync.Protocol.SyncRole.Input;
         if (want != row.Info.Role) ctl.SetClientRole(row.Info, want);
     }
 
@@ -442,7 +442,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         TxtOrganizerAddress.Text= _t.OrganizerAddress ?? "";
         SelectComboByTag(CmbRatingSystem, _t.RatingSystem switch
         {
-            RatingSystem.Elo  => "elo",
+            RatingSystem.Fide  => "elo",
             RatingSystem.Both => "both",
             _                 => "dwz"
         });
@@ -491,11 +491,11 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
 
         // Wertung
         RbTScoreStandard.IsChecked= _t.ScoreSystem == ScoreSystem.Standard;
-        RbTScoreFootball.IsChecked= _t.ScoreSystem == ScoreSystem.FootballStyle;
+        RbTScoreFootball.IsChecked= _t.ScoreSystem == ScoreSystem.Football;
         RbTByeWin.IsChecked       = _t.ByeValue >= 1.0;
         RbTByeDraw.IsChecked      = _t.ByeValue < 1.0;
         RbTUnplayedFide2024.IsChecked = _t.TiebreakUnplayedMode == TiebreakUnplayedMode.Fide2024;
-        RbTUnplayedVirtual.IsChecked  = _t.TiebreakUnplayedMode == TiebreakUnplayedMode.Virtual;
+        RbTUnplayedVirtual.IsChecked  = _t.TiebreakUnplayedMode == TiebreakUnplayedMode.VirtualOpponentPre2024;
         RbTColorRandom.IsChecked  = _t.FirstRoundColor == FirstRoundColorRule.Random;
         RbTColorWhite.IsChecked   = _t.FirstRoundColor == FirstRoundColorRule.White;
         RbTColorBlack.IsChecked   = _t.FirstRoundColor == FirstRoundColorRule.Black;
@@ -558,7 +558,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
             RbTeamByeDraw.IsChecked = _t.ByeValue < 1.0;
 
             RbTeamScoringMP.IsChecked = _t.TeamScoringMode == TeamScoringMode.MatchPoints;
-            RbTeamScoringBW.IsChecked = _t.TeamScoringMode == TeamScoringMode.BoardWins;
+            RbTeamScoringBW.IsChecked = _t.TeamScoringMode == TeamScoringMode.BerlinerWertung;
             // Disable after round 1 (scoring mode changes would corrupt standings)
             bool hasRound = _t.CurrentRound > 0;
             RbTeamScoringMP.IsEnabled = !hasRound;
@@ -569,11 +569,11 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
             SelectComboByTag(CmbTeamTb2, _t.TeamTiebreaker2.ToString());
 
             // Farbverteilung
-            RbTeamColorHome.IsChecked = _t.TeamColorScheme == TeamColorScheme.HomeAway;
-            // The "Away" radio button is labelled DSB and maps to TeamColorScheme.Dsb. The
+            RbTeamColorHome.IsChecked = _t.TeamColorScheme == TeamColorScheme.HomeWhiteOnBoard1;
+            // The "Away" radio button is labelled DSB and maps to TeamColorScheme.AwayWhiteOnBoard1. The
             // collapsed RbTeamColorDsb is never read here.
-            RbTeamColorAway.IsChecked = _t.TeamColorScheme == TeamColorScheme.Dsb;
-            RbTeamColorFide.IsChecked = _t.TeamColorScheme == TeamColorScheme.Fide2022;
+            RbTeamColorAway.IsChecked = _t.TeamColorScheme == TeamColorScheme.AwayWhiteOnBoard1;
+            RbTeamColorFide.IsChecked = _t.TeamColorScheme == TeamColorScheme.AlternatePerRound;
             // Wie der Scoring-Modus ab Runde 1 gesperrt.
             RbTeamColorHome.IsEnabled = !hasRound;
             RbTeamColorAway.IsEnabled = !hasRound;
@@ -658,10 +658,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         // The licence is checked both when a tile is clicked and again on save, because the saved
         // mode can come from an earlier pending choice.
         if (newMode == TournamentMode.Knockout &&
-            !LicenseService.Instance.IsFeatureEnabled(Feature.KnockoutMode))
+            !LicenseService.Instance.IsFeatureEnabled(Feature.Knockout))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_KnockoutTitle"),
-                LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.Verein);
             SelectModeTile(_currentMode);
             return;
         }
@@ -732,7 +732,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         _t.OrganizerAddress = Noe(TxtOrganizerAddress.Text);
         _t.RatingSystem     = (CmbRatingSystem.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString() switch
         {
-            "elo"  => RatingSystem.Elo,
+            "elo"  => RatingSystem.Fide,
             "both" => RatingSystem.Both,
             _      => RatingSystem.Dwz
         };
@@ -751,10 +751,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
     private void BtnSaveModus_Click(object sender, RoutedEventArgs e)
     {
         var license = LicenseService.Instance;
-        if (_currentMode == TournamentMode.Knockout && !license.IsFeatureEnabled(Feature.KnockoutMode))
+        if (_currentMode == TournamentMode.Knockout && !license.IsFeatureEnabled(Feature.Knockout))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_KnockoutTitle"),
-                LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.Verein);
             return;
         }
         // Licence checks run before any wipe or write, so a refused save changes nothing.
@@ -762,22 +762,22 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
             && !license.IsFeatureEnabled(Feature.DoubleRoundRobin))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_DoubleRrTitle"),
-                LocalizationManager.T("TSet_Lic_DoubleRrBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_DoubleRrBody"), LicenseEdition.Verein);
             return;
         }
         if (((_currentMode == TournamentMode.Swiss && RbSwissSerpentine.IsChecked == true) ||
              (_currentMode == TournamentMode.Knockout && RbKoSerpentine.IsChecked == true)) &&
-            !license.IsFeatureEnabled(Feature.SerpentinePairing))
+            !license.IsFeatureEnabled(Feature.Serpentine))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_SerpentineTitle"),
-                LocalizationManager.T("TSet_Lic_SerpentineBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_SerpentineBody"), LicenseEdition.Verein);
             return;
         }
         if (_currentMode == TournamentMode.Swiss && RbSwissBurstein.IsChecked == true
             && !license.IsFeatureEnabled(Feature.BursteinPairing))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_BursteinTitle"),
-                LocalizationManager.T("TSet_Lic_BursteinBody"), LicenseEdition.ClubPro);
+                LocalizationManager.T("TSet_Lic_BursteinBody"), LicenseEdition.Profi);
             return;
         }
         if (((_currentMode == TournamentMode.Swiss && RbSwissManual.IsChecked == true) ||
@@ -785,7 +785,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
             !license.IsFeatureEnabled(Feature.ManualPairing))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_ManualTitle"),
-                LocalizationManager.T("TSet_Lic_ManualBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_ManualBody"), LicenseEdition.Verein);
             return;
         }
 
@@ -912,9 +912,9 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         var pairings = _db.Rounds
             .Where(r => r.TournamentId == _t.Id)
             .SelectMany(r => r.Pairings);
-        return pairings.Any(p => p.Result != GameResult.Pending
+        return pairings.Any(p => p.Result != GameResult.Ongoing
                               && p.Result != GameResult.Bye
-                              && p.Result != GameResult.HalfBye);
+                              && p.Result != GameResult.HalfPointBye);
     }
 
     // ── Speichern: Wertung ────────────────────────────────────────────────────
@@ -935,16 +935,16 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         bool tiebreakersChanged = picked.Count > 0
             && !picked.SequenceEqual(_t.Tiebreakers ?? new List<TiebreakerType>());
 
-        if (tiebreakersChanged && !LicenseService.Instance.IsFeatureEnabled(Feature.ExtendedTiebreaks))
+        if (tiebreakersChanged && !LicenseService.Instance.IsFeatureEnabled(Feature.TiebreakConfig))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_TiebreakTitle"),
-                LocalizationManager.T("TSet_Lic_TiebreakBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_TiebreakBody"), LicenseEdition.Verein);
             return;
         }
 
-        _t.ScoreSystem        = RbTScoreFootball.IsChecked == true ? ScoreSystem.FootballStyle : ScoreSystem.Standard;
+        _t.ScoreSystem        = RbTScoreFootball.IsChecked == true ? ScoreSystem.Football : ScoreSystem.Standard;
         _t.ByeValue           = RbTByeDraw.IsChecked == true ? 0.5 : 1.0;
-        _t.TiebreakUnplayedMode = RbTUnplayedVirtual.IsChecked == true ? TiebreakUnplayedMode.Virtual : TiebreakUnplayedMode.Fide2024;
+        _t.TiebreakUnplayedMode = RbTUnplayedVirtual.IsChecked == true ? TiebreakUnplayedMode.VirtualOpponentPre2024 : TiebreakUnplayedMode.Fide2024;
         _t.FirstRoundColor    = RbTColorWhite.IsChecked == true ? FirstRoundColorRule.White
                               : RbTColorBlack.IsChecked == true ? FirstRoundColorRule.Black
                               : FirstRoundColorRule.Random;
@@ -1108,10 +1108,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
             return;
         }
 
-        if (!LicenseService.Instance.IsFeatureEnabled(Feature.WithdrawalDuringEvent))
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.AbsenceWithdrawal))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_WithdrawalTitle"),
-                LocalizationManager.T("TSet_Lic_WithdrawalBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_WithdrawalBody"), LicenseEdition.Verein);
             return;
         }
 
@@ -1134,10 +1134,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
 
     private void BtnWithdrawConfirm_Click(object sender, RoutedEventArgs e)
     {
-        if (!LicenseService.Instance.IsFeatureEnabled(Feature.WithdrawalDuringEvent))
+        if (!LicenseService.Instance.IsFeatureEnabled(Feature.AbsenceWithdrawal))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_WithdrawalTitle"),
-                LocalizationManager.T("TSet_Lic_WithdrawalBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_WithdrawalBody"), LicenseEdition.Verein);
             return;
         }
 
@@ -1292,10 +1292,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         if (newMode == _currentTeamMode) return;
 
         if (newMode == TournamentMode.Knockout &&
-            !LicenseService.Instance.IsFeatureEnabled(Feature.KnockoutMode))
+            !LicenseService.Instance.IsFeatureEnabled(Feature.Knockout))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_KnockoutTitle"),
-                LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.ClubPlus);
+                LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.Verein);
             SelectTeamModeTile(_currentTeamMode);
             return;
         }
@@ -1364,10 +1364,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         // Scoring-Modus + Farbverteilung: nur vor Runde 1 wählbar.
         if (_t.CurrentRound == 0)
         {
-            _t.TeamScoringMode = RbTeamScoringBW.IsChecked  == true ? TeamScoringMode.BoardWins  : TeamScoringMode.MatchPoints;
-            _t.TeamColorScheme = RbTeamColorFide.IsChecked  == true ? TeamColorScheme.Fide2022
-                                  : RbTeamColorAway.IsChecked == true ? TeamColorScheme.Dsb
-                                  : TeamColorScheme.HomeAway;
+            _t.TeamScoringMode = RbTeamScoringBW.IsChecked  == true ? TeamScoringMode.BerlinerWertung  : TeamScoringMode.MatchPoints;
+            _t.TeamColorScheme = RbTeamColorFide.IsChecked  == true ? TeamColorScheme.AlternatePerRound
+                                  : RbTeamColorAway.IsChecked == true ? TeamColorScheme.AwayWhiteOnBoard1
+                                  : TeamColorScheme.HomeWhiteOnBoard1;
         }
 
         if (CmbTeamTb1.SelectedItem is ComboBoxItem p1 &&

@@ -163,16 +163,16 @@ namespace Pribeno.WPF.Views
             bool isKo        = _modeIndex == 2;
 
             TournamentMode mode = _modeIndex switch { 1 => TournamentMode.RoundRobin, 2 => TournamentMode.Knockout, _ => TournamentMode.Swiss };
-            var ratingSys = CmbRating.SelectedIndex switch { 1 => RatingSystem.Elo, 2 => RatingSystem.ELOClassic, _ => RatingSystem.DWZ };
+            var ratingSys = CmbRating.SelectedIndex switch { 1 => RatingSystem.Fide, 2 => RatingSystem.Both, _ => RatingSystem.Dwz };
 
             bool isDoubleRR = (mode == TournamentMode.RoundRobin) && ChkDoubleRR.IsChecked == true;
 
             int teamBoards = (int)(NumTeamBoards.Value ?? App.Settings.Defaults.TeamBoardCount);
-            TeamColorScheme teamColor = TeamColorScheme.AlwaysWhite;
+            TeamColorScheme teamColor = TeamColorScheme.HomeWhiteOnBoard1;
             if (CmbTeamColor.SelectedItem is ComboBoxItem item2 && Enum.TryParse<TeamColorScheme>(item2.Tag?.ToString(), out var c))
                 teamColor = c;
 
-            TeamKoTieBreakMode teamKoMode = TeamKoTieBreakMode.Rapid;
+            TeamKoTieBreakMode teamKoMode = TeamKoTieBreakMode.TopBoardStichkampf;
             if (CmbTeamKoTieBreak.SelectedItem is ComboBoxItem koItem && Enum.TryParse<TeamKoTieBreakMode>(koItem.Tag?.ToString(), out var km))
                 teamKoMode = km;
 
@@ -180,17 +180,17 @@ namespace Pribeno.WPF.Views
             if (CmbTeamTb1.SelectedItem is ComboBoxItem t1 && Enum.TryParse<TeamTiebreaker>(t1.Tag?.ToString(), out var tb1))
                 teamTb1 = tb1;
 
-            TeamTiebreaker teamTb2 = TeamTiebreaker.DirectComparison;
+            TeamTiebreaker teamTb2 = TeamTiebreaker.BerlinerWertung;
             if (CmbTeamTb2.SelectedItem is ComboBoxItem t2 && Enum.TryParse<TeamTiebreaker>(t2.Tag?.ToString(), out var tb2))
                 teamTb2 = tb2;
 
             var lic = LicenseService.Instance;
-            if (isTeam && !lic.IsFeatureEnabled(Feature.TeamTournaments))
-            { LicenseUpgradePrompt.Show(Localization.LocalizationManager.T("TSetup_Lic_TeamTitle"), Localization.LocalizationManager.T("TSetup_Lic_TeamBody"), LicenseEdition.TeamMaster); return; }
-            if (mode == TournamentMode.Knockout && !lic.IsFeatureEnabled(Feature.KnockoutTournament))
-            { LicenseUpgradePrompt.Show(Localization.LocalizationManager.T("TSet_Lic_KnockoutTitle"), Localization.LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.Professional); return; }
+            if (isTeam && !lic.IsFeatureEnabled(Feature.TeamTournament))
+            { LicenseUpgradePrompt.Show(Localization.LocalizationManager.T("TSetup_Lic_TeamTitle"), Localization.LocalizationManager.T("TSetup_Lic_TeamBody"), LicenseEdition.Profi); return; }
+            if (mode == TournamentMode.Knockout && !lic.IsFeatureEnabled(Feature.Knockout))
+            { LicenseUpgradePrompt.Show(Localization.LocalizationManager.T("TSet_Lic_KnockoutTitle"), Localization.LocalizationManager.T("TSet_Lic_KnockoutBody"), LicenseEdition.Profi); return; }
             if (isDoubleRR && !lic.IsFeatureEnabled(Feature.DoubleRoundRobin))
-            { LicenseUpgradePrompt.Show(Localization.LocalizationManager.T("TSet_Lic_DoubleRrTitle"), Localization.LocalizationManager.T("TSet_Lic_DoubleRrBody"), LicenseEdition.Professional); return; }
+            { LicenseUpgradePrompt.Show(Localization.LocalizationManager.T("TSet_Lic_DoubleRrTitle"), Localization.LocalizationManager.T("TSet_Lic_DoubleRrBody"), LicenseEdition.Profi); return; }
 
             int bracketSize = 0;
             int totalRounds;
@@ -215,7 +215,7 @@ namespace Pribeno.WPF.Views
             else                                            pairing = PairingMethod.Dutch;
 
             var scoreSys = !isKo && RbScoreFootball.IsChecked == true
-                ? ScoreSystem.FootballScore
+                ? ScoreSystem.Football
                 : ScoreSystem.Standard;
             double byeVal = !isKo && RbByeDraw.IsChecked == true ? 0.5 : 1.0;
 
@@ -277,11 +277,11 @@ namespace Pribeno.WPF.Views
                 IsTeamTournament    = isTeam,
                 TeamBoardCount      = isTeam ? teamBoards : 4,
                 TeamIsRoundRobin    = isTeam && (mode == TournamentMode.RoundRobin),
-                TeamScoringMode     = TeamScoringMode.StandardMatchPoints,
-                TeamColorScheme     = isTeam ? teamColor : TeamColorScheme.AlwaysWhite,
-                TeamKoTieBreakMode  = isTeam ? teamKoMode : TeamKoTieBreakMode.Rapid,
+                TeamScoringMode     = TeamScoringMode.MatchPoints,
+                TeamColorScheme     = isTeam ? teamColor : TeamColorScheme.HomeWhiteOnBoard1,
+                TeamKoTieBreakMode  = isTeam ? teamKoMode : TeamKoTieBreakMode.TopBoardStichkampf,
                 TeamTiebreaker1     = isTeam ? teamTb1 : TeamTiebreaker.BoardPoints,
-                TeamTiebreaker2     = isTeam ? teamTb2 : TeamTiebreaker.DirectComparison,
+                TeamTiebreaker2     = isTeam ? teamTb2 : TeamTiebreaker.BerlinerWertung,
                 TimeControl         = _selectedTimeControl,
                 TcSeconds           = totalSecs,
                 TcIncrement         = tcInc,

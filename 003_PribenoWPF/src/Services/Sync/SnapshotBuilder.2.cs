@@ -43,7 +43,7 @@ internal static class SnapshotBuilder
         // Tie-breakers, die der Server nicht berechnen kann (Head-to-Head), werden
         // ausgelassen.
         var tiebreakers = (t.Tiebreakers ?? new List<TiebreakerType>())
-            .Where(tb => tb != TiebreakerType.HeadToHead).ToList();
+            .Where(tb => tb != TiebreakerType.DirectEncounter).ToList();
         // Standings and the label list share this filtered tiebreaker list, so each value index
         // lines up with its label index on the wire.
         var standings = BuildStandings(t, players, tiebreakers);
@@ -138,12 +138,12 @@ internal static class SnapshotBuilder
     private static string TiebreakLabel(TiebreakerType tb) => tb switch
     {
         TiebreakerType.BuchholzFull => LocalizationManager.T("TSet_Tb_BuchholzFull"),
-        TiebreakerType.BuchholzCutOne => LocalizationManager.T("TSet_Tb_BuchholzCut1"),
-        TiebreakerType.BuchholzCutTwo => LocalizationManager.T("TSet_Tb_BuchholzCut2"),
+        TiebreakerType.BuchholzCut1 => LocalizationManager.T("TSet_Tb_BuchholzCut1"),
+        TiebreakerType.BuchholzCut2 => LocalizationManager.T("TSet_Tb_BuchholzCut2"),
         TiebreakerType.MedianBuchholz => LocalizationManager.T("TSet_Tb_MedianBuchholz"),
         TiebreakerType.DoubleBuchholz => LocalizationManager.T("TSet_Tb_DoubleBuchholz"),
         TiebreakerType.SonnebornBerger => LocalizationManager.T("TSet_Tb_SonnebornBerger"),
-        TiebreakerType.SonnebornBergerProgressive => LocalizationManager.T("TSet_Tb_SonnebornBerger"),
+        TiebreakerType.SonnebornBerger => LocalizationManager.T("TSet_Tb_SonnebornBerger"),
         TiebreakerType.Koya => LocalizationManager.T("TSet_Tb_Koya"),
         TiebreakerType.NumberOfWins => LocalizationManager.T("TSet_Tb_Wins"),
         _ => tb.ToString(),

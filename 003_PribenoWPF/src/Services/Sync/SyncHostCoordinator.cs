@@ -99,7 +99,7 @@ internal sealed class SyncHostCoordinator : ISyncStateProvider, IDisposable
             if (outcome.TieBreakCreated is not null)
                 _db.TeamMatchRecords.Add(outcome.TieBreakCreated);
         }
-        else if (tournament.Mode == TournamentMode.KnockoutSingleElimination)
+        else if (tournament.Mode == TournamentMode.Knockout)
         {
             var pairing = tournament.Rounds.SelectMany(r => r.Pairings).First(p => p.Id == submit.PairingId!.Value);
             KnockoutResultService.ApplyDecisiveResult(pairing, result, id => _db.TournamentPlayers.Find(id));

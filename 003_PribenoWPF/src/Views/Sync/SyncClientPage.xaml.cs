@@ -193,7 +193,7 @@ public partial class SyncClientPage : UserControl
                 Foreground = Muted(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 10, 0)
             };
         }
-        else if (!hasBye && current == GameResult.Pending && canInput)
+        else if (!hasBye && current == GameResult.Ongoing && canInput)
         {
             var buttons = new StackPanel { Orientation = Orientation.Horizontal };
             buttons.Children.Add(ResultButton("1 : 0", () => SubmitPairing(pairing, "white_wins", key)));
@@ -267,7 +267,7 @@ public partial class SyncClientPage : UserControl
                     Foreground = Muted(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 10, 0)
                 };
             }
-            else if (current == GameResult.Pending && !match.IsComplete && canInput)
+            else if (current == GameResult.Ongoing && !match.IsComplete && canInput)
             {
                 var buttons = new StackPanel { Orientation = Orientation.Horizontal };
                 buttons.Children.Add(ResultButton("1 : 0", () => SubmitBoard(match, board, "white_wins", key)));
