@@ -23,7 +23,7 @@ public static class GameResultExtensions
     /// Any value of 1.0 or more gives a full bye and everything lower gives a half-point bye, so 0
     /// still maps to HalfPointBye.
     /// </summary>
-    public static GameResult ByeResultFor(double byeValue) =>
+    public static GameResult ByeResultFor(this double byeValue) =>
         byeValue >= 1.0 ? GameResult.Bye : GameResult.HalfPointBye;
 
     /// <summary>

@@ -15,7 +15,7 @@ public static class DsbOnlineReportFlow
 {
     /// <summary>Turnier ist fuer die DSB-Meldung geeignet (nur DWZ).</summary>
     public static bool IsEligible(Tournament t)
-        => t.IsFinished && t.IsRated && t.RatingSystem != RatingSystem.Elo;
+        => t.IsFinished && t.IsRated && t.RatingSystem != RatingSystem.Fide;
 
     public static bool AlreadySubmitted(Tournament t) => t.DsbSubmittedAtUtc.HasValue;
 
@@ -51,7 +51,7 @@ public static class DsbOnlineReportFlow
         if (!DsbSubmissionService.CanSubmit) return;
         if (!IsEligible(t) || AlreadySubmitted(t)) return;
         // Server-gesteuerter Feature-Status.
-        if (!LicenseService.Instance.IsOnlineFeatureEnabled(Feature.DsbOnlineReport))
+        if (!LicenseService.Instance.IsOnlineFeatureEnabled(Feature.DwzOnlineSubmit))
             return;
         if (!AppDialog.Confirm(LocalizationManager.T("Exp_DsbOnline_Offer"),
                 LocalizationManager.T("Exp_DsbOnline_Title")))
@@ -67,8 +67,8 @@ public static class DsbOnlineReportFlow
                 LocalizationManager.T("Exp_DsbOnline_Title"));
             return;
         }
-        if (!OnlineFeatureGate.Ensure(Feature.DsbOnlineReport,
-                LocalizationManager.T("Exp_DsbOnline_GateName"), LocalizationManager.T("Connectivity"), LicenseEdition.AllInOne))
+        if (!OnlineFeatureGate.Ensure(Feature.DwzOnlineSubmit,
+                LocalizationManager.T("Exp_DsbOnline_GateName"), LocalizationManager.T("Connectivity"), LicenseEdition.Profi))
             return;
         if (!IsEligible(t))
         {

@@ -58,7 +58,7 @@ public static class PdfDocumentExports
         if (!LicenseService.Instance.IsFeatureEnabled(Feature.PrintAllRounds))
         {
             LicenseUpgradePrompt.Show(LocalizationManager.T("Exp_Gate_PrintAllName"),
-                LocalizationManager.T("Exp_Gate_PrintAllMsg"), targetEdition: LicenseEdition.Verein);
+                LocalizationManager.T("Exp_Gate_PrintAllMsg"), requiredEdition: LicenseEdition.Verein);
             return;
         }
         var rounds = db.Rounds
@@ -122,7 +122,7 @@ public static class PdfDocumentExports
     private static bool GatePdf()
     {
         if (LicenseService.Instance.IsFeatureEnabled(Feature.PdfExport)) return true;
-        LicenseUpgradePrompt.Show(LocalizationManager.T("Exp_Gate_PdfName"), LocalizationManager.T("Exp_Gate_PdfMsg"), targetEdition: LicenseEdition.Verein);
+        LicenseUpgradePrompt.Show(LocalizationManager.T("Exp_Gate_PdfName"), LocalizationManager.T("Exp_Gate_PdfMsg"), requiredEdition: LicenseEdition.Verein);
         return false;
     }
 

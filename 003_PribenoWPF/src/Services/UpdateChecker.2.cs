@@ -12,6 +12,32 @@ public static class UpdateChecker
 {
     private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
 
+    /// <summary>Address of the update description: JSON with version, downloadUrl and releaseNotes.</summary>
+    public static string UpdateInfoUrl { get; set; } = "https://www.tournament-app.example/update.json";
+
+    /// <summary>The update description, or null when the server cannot be reached or answers no JSON.</summary>
+    public static async Task<UpdateInfo?> FetchUpdateInfoAsync(CancellationToken ct = default)
+    {
+        try
+        {
+            return await System.Net.Http.Json.HttpClientJsonExtensions.GetFromJsonAsync<UpdateInfo>(
+                _http, UpdateInfoUrl, new System.Text.Json.JsonSerializerOptions(System.Text.Json.JsonSerializerDefaults.Web), ct);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException
+                                       or System.Text.Json.JsonException or InvalidOperationException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>True when <paramref name="remote"/> is a later version than <paramref name="current"/>.</summary>
+    public static bool IsNewer(string remote, string current)
+        => Version.TryParse(remote, out var r) && Version.TryParse(current, out var c) && r > c;
+
+    /// <summary>Starts the downloaded installer.</summary>
+    public static void LaunchInstaller(string installerPath)
+        => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installerPath) { UseShellExecute = true });
+
     /// <summary>
     /// Lädt das Installationsprogramm herunter und speichert es im Temp-Ordner.
     /// Falls <paramref name="licenseKey"/> angegeben ist, wird er als "Authorization: License {key}"

@@ -68,7 +68,7 @@ namespace Pribeno.WPF.Views
                 // ranks are 1 to 7, the new player gets rank 8.
                 var maxRank = _db.TournamentPlayers
                     .Where(tp => tp.TournamentId == _tournament.Id)
-                    .Select(tp => tp.StartingRank)
+                    .Select(tp => (int?)tp.StartingRank)
                     .Max() ?? 0;
 
                 // The starting rating comes from the tournament's rating system: FIDE for Elo

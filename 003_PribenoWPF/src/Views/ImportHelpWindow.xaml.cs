@@ -25,8 +25,8 @@ public partial class ImportHelpWindow : MetroWindow
         var rows = PlayerImportService.ColumnInfo
             .Select(c => new
             {
-                c.Col,
-                c.Field,
+                c.Column,
+                c.Mand,
                 Aliases = string.Join(", ", c.Aliases.Take(6))
             })
             .ToList();

@@ -396,9 +396,9 @@ public partial class KnockoutPage : Page
             // fixed progression; both receive the third-place setting.
             var nextPairings = _tournament.KoRandomDraw
                 ? _engine.GenerateNextRoundRandomDraw(currentRound.Pairings.ToList(), players,
-                    thirdPlaceMatch: _tournament.ThirdPlaceMatch)
+                    roundId: 0, thirdPlaceMatch: _tournament.ThirdPlaceMatch)
                 : _engine.GenerateNextRound(currentRound.Pairings.ToList(), players,
-                    thirdPlaceMatch: _tournament.ThirdPlaceMatch);
+                    roundId: 0, thirdPlaceMatch: _tournament.ThirdPlaceMatch);
 
             // The counter is raised first so the new round's RoundNumber matches it, and both are
             // written by the same save, which also supplies nextRound.Id for the pairings.

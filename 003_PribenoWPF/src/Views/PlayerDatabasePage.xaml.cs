@@ -161,7 +161,7 @@ public partial class PlayerDatabasePage : UserControl
 
     private async Task SearchDsbPlayerAsync()
     {
-        if (!OnlineFeatureGate.Ensure(Feature.OnlinePlayerSearch, LocalizationManager.T("Pdb_Gate_OnlineSearchName"),
+        if (!OnlineFeatureGate.Ensure(Feature.DsbSearch, LocalizationManager.T("Pdb_Gate_OnlineSearchName"),
                 LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Verein))
             return;
 
@@ -244,7 +244,7 @@ public partial class PlayerDatabasePage : UserControl
 
     private async Task SearchDsbClubAsync()
     {
-        if (!OnlineFeatureGate.Ensure(Feature.OnlinePlayerSearch, LocalizationManager.T("Pdb_Gate_ClubName"),
+        if (!OnlineFeatureGate.Ensure(Feature.ClubImport, LocalizationManager.T("Pdb_Gate_ClubName"),
                 LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Verein))
             return;
 
@@ -678,7 +678,7 @@ public partial class PlayerDatabasePage : UserControl
     // ----------------------------------------------------------------
     private async void BtnSyncDatabase_Click(object sender, RoutedEventArgs e)
     {
-        if (!OnlineFeatureGate.Ensure(Feature.OnlinePlayerSearch, LocalizationManager.T("Pdb_Gate_Sync"),
+        if (!OnlineFeatureGate.Ensure(Feature.FideListSync, LocalizationManager.T("Pdb_Gate_Sync"),
                 LocalizationManager.T("Pdb_Gate_SyncBody"), LicenseEdition.Verein))
             return;
 

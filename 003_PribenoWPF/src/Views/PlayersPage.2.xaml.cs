@@ -99,7 +99,7 @@ public partial class PlayersPage : UserControl
     private void ShowGate(AddGateResult gate)
     {
         if (gate.ErrorKey == "LIMIT_EXCEEDED")
-            LicenseUpgradePrompt.Show(LocalizationManager.T("Pl_Lic_Over8Title"), gate.UserMessage ?? "");
+            LicenseUpgradePrompt.Show(LocalizationManager.T("Pl_Lic_Over8Title"), gate.UserMessage ?? "", LicenseEdition.Verein);
         else
             AppDialog.Info(gate.UserMessage ?? LocalizationManager.T("Pl_Gate_ActionNotPossible"),
                            LocalizationManager.T("Pl_Gate_ReadOnlyTitle"));

@@ -33,8 +33,8 @@ public static class DsbSubmissionService
     public static async Task<DsbSubmissionResult> SubmitOnlineAsync(DwzReportInput input, CancellationToken ct = default)
     {
         // Submitting needs both the offline XML feature and the online monitoring feature.
-        LicenseService.Instance.RequireFeature(Feature.DwzOfflineXmlExport);
-        LicenseService.Instance.RequireOnlineFeature(Feature.DwzOnlineStatusMonitoring);
+        LicenseService.Instance.RequireFeature(Feature.DwzExport);
+        LicenseService.Instance.RequireOnlineFeature(Feature.DwzOnlineSubmit);
         // The transport is read once, so a later change to it cannot affect this call.
         IDsbReportTransport transport = Transport
             ?? throw new InvalidOperationException("DSB мэдэгдэл илгээх транспорт тохируулагдаагүй байна.");

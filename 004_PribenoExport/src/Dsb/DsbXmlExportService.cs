@@ -5,7 +5,7 @@ namespace Pribeno.Export.Dsb;
 
 /// <summary>
 /// v0.6.36g — DSB/DWZ рейтингийн жагсаалтыг XML файлаар үүсгэх үйлчилгээ —
-/// <see cref="Feature.DwzOfflineXmlExport"/> лицензэд холбогдох.
+/// <see cref="Feature.DwzExport"/> лицензэд холбогдох.
 /// </summary>
 public static class DsbXmlExportService
 {
@@ -17,7 +17,7 @@ public static class DsbXmlExportService
     {
         // Checks the licence before validating, so an unlicensed caller gets no validation
         // details.
-        LicenseService.Instance.RequireFeature(Feature.DwzOfflineXmlExport);
+        LicenseService.Instance.RequireFeature(Feature.DwzExport);
         DwzReportValidation validation = DwzReportValidator.Validate(input);
         if (!validation.IsValid)
         {

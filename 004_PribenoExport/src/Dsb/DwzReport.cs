@@ -20,8 +20,8 @@ public static class DwzReportValidator
         var tournament = input.Tournament;
         // Games and players are built with the writer's own methods, so the checks see exactly the
         // data that would be exported.
-        var games = DwzReportWriter.BuildGames(input);
-        var players = DwzReportWriter.BuildPlayers(input, games);
+        var games = DwzReportWriter.CollectGames(input);
+        var players = DwzReportWriter.CollectPlayers(input, games);
 
         if (string.IsNullOrWhiteSpace(tournament.Name))
             validation.Errors.Add(new DwzReportIssue(DwzReportIssueKind.MissingName, "Turnier-Metadaten"));
@@ -36,7 +36,7 @@ public static class DwzReportValidator
         if (players.Count < 2 && games.Count > 0)
             validation.Errors.Add(new DwzReportIssue(DwzReportIssueKind.TooFewPlayers, players.Count.ToString(CultureInfo.InvariantCulture)));
 
-        var ongoingCount = games.Count(g => g.IsOngoing);
+        var ongoingCount = games.Count(g => g.IsPending);
         if (ongoingCount > 0)
             validation.Errors.Add(new DwzReportIssue(DwzReportIssueKind.OngoingGames, ongoingCount.ToString(CultureInfo.InvariantCulture)));
 

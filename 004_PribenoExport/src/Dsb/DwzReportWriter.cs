@@ -115,7 +115,7 @@ public static class DwzReportWriter
         string modePrefix = tournament.Mode switch
         {
             TournamentMode.Swiss => bz.ci.ax(),
-            TournamentMode.KnockOut => bz.ci.aY(),
+            TournamentMode.Knockout => bz.ci.aY(),
             _ => bz.ci.ay()
         };
 
@@ -161,9 +161,9 @@ public static class DwzReportWriter
         // Categories E and U map to the same code. Any other category leaves the element out.
         return category switch
         {
-            TournamentCategory.A => bz.ci.BF(),
-            TournamentCategory.E => bz.ci.Bf(),
-            TournamentCategory.U => bz.ci.Bf(),
+            TournamentCategory.Open => bz.ci.BF(),
+            TournamentCategory.Seniors => bz.ci.Bf(),
+            TournamentCategory.Youth => bz.ci.Bf(),
             _ => null
         };
     }
@@ -341,7 +341,7 @@ public static class DwzReportWriter
         }
 
         bool knockOutTieBreaks =
-            tournament.Mode == TournamentMode.KnockOut &&
+            tournament.Mode == TournamentMode.Knockout &&
             !tournament.IsTeamTournament;
 
         foreach (Round round in input.Rounds.OrderBy(round => round.RoundNumber))
@@ -383,7 +383,7 @@ public static class DwzReportWriter
         // one-sided pairing never hits the default branch.
         if (whiteAbsent || blackAbsent)
         {
-            bool halfBye = result == GameResult.HalfByeZeroPoint;
+            bool halfBye = result == GameResult.HalfPointBye;
 
             return blackAbsent
                 ? (halfBye ? (bz.ci.BQ(), bz.ci.Bp()) : (bz.ci.BP(), bz.ci.Bo()))
@@ -398,15 +398,15 @@ public static class DwzReportWriter
                 return (bz.ci.Bp(), bz.ci.Bq());
             case GameResult.Draw:
                 return (bz.ci.BQ(), bz.ci.BQ());
-            case GameResult.WhiteForfeitWin:
+            case GameResult.WhiteWinsForfeit:
                 return (bz.ci.BP(), bz.ci.Bo());
-            case GameResult.BlackForfeitWin:
+            case GameResult.BlackWinsForfeit:
                 return (bz.ci.Bo(), bz.ci.BP());
-            case GameResult.DoubleForfeit:
+            case GameResult.BothLoseForfeit:
                 return (bz.ci.Bo(), bz.ci.Bo());
-            case GameResult.ByeFullPoint:
+            case GameResult.Bye:
                 return (bz.ci.BP(), bz.ci.Bo());
-            case GameResult.HalfByeZeroPoint:
+            case GameResult.HalfPointBye:
                 return (bz.ci.BQ(), bz.ci.Bp());
             default:
                 return null;
@@ -468,6 +468,6 @@ public static class DwzReportWriter
         int? BlackTpId,
         GameResult Result)
     {
-        public bool IsPending => Result == GameResult.Pending && WhiteTpId.HasValue && BlackTpId.HasValue;
+        public bool IsPending => Result == GameResult.Ongoing && WhiteTpId.HasValue && BlackTpId.HasValue;
     }
 }

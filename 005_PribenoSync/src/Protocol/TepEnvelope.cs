@@ -54,11 +54,7 @@ public sealed record TeamDto(
     int?                 BracketPosition,
     List<TeamMemberDto>  Members);
 
-/// <summary>
-/// Names are nullable, so a member may carry only TpId and Color.
-/// </summary>
+/// <summary>A team member: the tournament player and the board order in the team.</summary>
 public sealed record TeamMemberDto(
     int     TpId,
-    string  Color,
-    string? FirstName,
-    string? LastName);
+    int     BoardOrder);

@@ -143,7 +143,7 @@ internal static class SnapshotBuilder
         TiebreakerType.MedianBuchholz => LocalizationManager.T("TSet_Tb_MedianBuchholz"),
         TiebreakerType.DoubleBuchholz => LocalizationManager.T("TSet_Tb_DoubleBuchholz"),
         TiebreakerType.SonnebornBerger => LocalizationManager.T("TSet_Tb_SonnebornBerger"),
-        TiebreakerType.SonnebornBerger => LocalizationManager.T("TSet_Tb_SonnebornBerger"),
+        TiebreakerType.Cumulative => LocalizationManager.T("TSet_Tb_SonnebornBerger"),
         TiebreakerType.Koya => LocalizationManager.T("TSet_Tb_Koya"),
         TiebreakerType.NumberOfWins => LocalizationManager.T("TSet_Tb_Wins"),
         _ => tb.ToString(),
