@@ -75,3 +75,16 @@ public sealed class LocExtension : MarkupExtension
         return binding.ProvideValue(serviceProvider);
     }
 }
+
+/// <summary>XAML-Markup: <c>{loc:T L.Pdb.Title}</c> — the key path L.Area.Name stands for the resource key Area_Name, bound like <see cref="LocExtension"/>.</summary>
+[MarkupExtensionReturnType(typeof(string))]
+public sealed class TExtension : MarkupExtension
+{
+    public string Path { get; set; } = "";
+
+    public TExtension() { }
+    public TExtension(string path) => Path = path;
+
+    public override object ProvideValue(IServiceProvider serviceProvider)
+        => new LocExtension(Path.StartsWith("L.") ? Path[2..].Replace('.', '_') : Path).ProvideValue(serviceProvider);
+}
