@@ -1,5 +1,6 @@
 using System.Net;
 using Pribeno.Core.Licensing;
+using Pribeno.Core.Models;
 using Pribeno.Sync.Host;
 using Pribeno.Sync.Protocol;
 
@@ -84,5 +85,22 @@ public class SyncTests
         Assert.False(replica.ApplyPairingPublished(round1, 4));
         Assert.False(replica.ApplyPairingPublished(round1, 6));
         Assert.Equal((1, 4L), (gaps, replica.LastSeq));
+    }
+
+    [Fact]
+    public void Submitted_result_is_valid_once_then_already_applied_and_other_results_are_refused()
+    {
+        var t = new Tournament { CurrentRound = 1 };
+        var pairing = new Pairing { Id = 7, WhitePlayerId = 1, BlackPlayerId = 2 };
+        var rounds = new List<Round> { new() { RoundNumber = 1, Pairings = { pairing } } };
+        ResultSubmitPayload Submit(string result, int id = 7) => new("e1", "pairing", id, null, null, result);
+
+        Assert.True(ResultSubmitValidator.Validate(Submit("white_wins"), t, rounds, []).IsValid);
+        Assert.Equal("invalid_result", ResultSubmitValidator.Validate(Submit("ongoing"), t, rounds, []).ReasonCode);
+        Assert.Equal("unknown_target", ResultSubmitValidator.Validate(Submit("draw", 8), t, rounds, []).ReasonCode);
+
+        pairing.Result = GameResult.WhiteWins;
+        Assert.True(ResultSubmitValidator.Validate(Submit("white_wins"), t, rounds, []).AlreadyApplied);
+        Assert.Equal("result_exists", ResultSubmitValidator.Validate(Submit("draw"), t, rounds, []).ReasonCode);
     }
 }
