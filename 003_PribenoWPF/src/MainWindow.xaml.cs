@@ -39,11 +39,11 @@ public partial class MainWindow : MetroWindow
         Navigate("list");
     }
 
-    private Tournament? ActiveTournament => _db?.Tournaments.Include(t => t.Rounds).FirstOrDefault();
+    private Tournament? LoadTournament() => _db?.Tournaments.Include(t => t.Rounds).FirstOrDefault();
 
     private void Navigate(string key)
     {
-        var t = ActiveTournament;
+        var t = LoadTournament();
         // Screens of a tournament need an open file; without one the list is shown.
         if (t is null && key is "dashboard" or "players" or "pairings" or "standings" or "export" or "tsettings")
             key = "list";
@@ -63,7 +63,7 @@ public partial class MainWindow : MetroWindow
         if (key is not ("fiderules" or "asettings" or "playerdb")) _featurePage = key;
         _vm.SetActiveScreen(key);
         MainContent.Content = page;
-        RefreshTournamentHeader();
+        ShowTournament(t);
     }
 
     private TournamentListPage ListPage()
@@ -94,7 +94,7 @@ public partial class MainWindow : MetroWindow
         _db = DatabaseFactory.Open(path);
         App.Settings.AddRecentFile(path);
         App.Settings.Save();
-        var t = ActiveTournament;
+        var t = LoadTournament();
         if (t is not null) SyncController = new SyncHostController(_db, Dispatcher, t);
     }
 
@@ -149,9 +149,10 @@ public partial class MainWindow : MetroWindow
     }
 
     /// <summary>Re-reads the open tournament into the header, the side bar and the draw button.</summary>
-    public void RefreshTournamentHeader()
+    public void RefreshTournamentHeader() => ShowTournament(LoadTournament());
+
+    private void ShowTournament(Tournament? t)
     {
-        var t = ActiveTournament;
         if (t is null)
         {
             _vm.ClearActiveTournament();
@@ -163,13 +164,14 @@ public partial class MainWindow : MetroWindow
         _vm.SetTournamentModeFlags(t.Mode == TournamentMode.Knockout, t.Mode == TournamentMode.RoundRobin,
             t.IsTeamTournament, t.IsFinished, t.Rounds.Count > 0);
         _vm.SetUserCard(t.Arbiter, t.Organizer);
-        RefreshDrawButtonState();
+        ShowDrawButtonState(t);
     }
 
     /// <summary>A next round can be drawn when the tournament runs and the current round is complete.</summary>
-    public void RefreshDrawButtonState()
+    public void RefreshDrawButtonState() => ShowDrawButtonState(LoadTournament());
+
+    private void ShowDrawButtonState(Tournament? t)
     {
-        var t = ActiveTournament;
         var current = t?.Rounds.FirstOrDefault(r => r.RoundNumber == t.CurrentRound);
         if (current is not null) _db!.Entry(current).Collection(r => r.Pairings).Load();
         _vm.CanDrawNextRound = t is not null && !t.IsFinished && (current is null || current.IsComplete);
@@ -178,7 +180,7 @@ public partial class MainWindow : MetroWindow
     /// <summary>Shows the round the pairings page displays in the subtitle.</summary>
     public void UpdateShellRoundDate(int tournamentId, int round)
     {
-        var t = ActiveTournament;
+        var t = LoadTournament();
         if (t is null || t.Id != tournamentId || round <= 0) return;
         var date = t.Rounds.FirstOrDefault(r => r.RoundNumber == round)?.Date;
         _vm.CurrentSubtitle = string.Format(LocalizationManager.T("Shell_Sub_RoundShortFmt"), round, t.TotalRounds)
@@ -187,7 +189,7 @@ public partial class MainWindow : MetroWindow
 
     private void DrawNextRound()
     {
-        if (ActiveTournament is null) return;
+        if (LoadTournament() is null) return;
         Navigate("pairings");
         (MainContent.Content as PairingsPage)?.TriggerDrawRound();
     }
