@@ -57,6 +57,8 @@ namespace Pribeno.WPF
 
             // Einstellungen laden
             Settings = AppSettings.Load();
+            if (Settings.DwzListUrl.Length > 0) Pribeno.Core.Services.DwzService.DwzListUrl = Settings.DwzListUrl;
+            if (Settings.UpdateInfoUrl.Length > 0) UpdateChecker.UpdateInfoUrl = Settings.UpdateInfoUrl;
 
             // Sprache setzen
             LocalizationManager.Instance.SetCulture(Settings.Language);

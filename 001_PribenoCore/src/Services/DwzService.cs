@@ -14,7 +14,7 @@ namespace Pribeno.Core.Services;
 /// </summary>
 public class DwzService
 {
-    private const string DwzListUrl = "https://schachde-apps.liga.nu/dsbwertungsportal/rs/dwz/dwzliste";
+    public static string DwzListUrl { get; set; } = "https://schachde-apps.liga.nu/dsbwertungsportal/rs/dwz/dwzliste";
     private const int PageSize = 500;
 
     // Networking and cache timings for the club directory.

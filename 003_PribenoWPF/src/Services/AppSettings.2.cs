@@ -57,6 +57,12 @@ public class AppSettings
     /// </summary>
     public double ClubLogoZoom { get; set; } = 1.0;
 
+    /// <summary>
+    /// Addresses of the DSB DWZ list and the update description. Empty = the real services.
+    /// </summary>
+    public string DwzListUrl { get; set; } = "";
+    public string UpdateInfoUrl { get; set; } = "";
+
     public static string LogoAppDataPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Pribeno", "club_logo.png");
 
