@@ -64,7 +64,7 @@ namespace Pribeno.WPF
             LocalizationManager.Instance.SetCulture(Settings.Language);
 
             // Theme setzen
-            ThemeService.Apply(Settings.ThemeFamily, Settings.ThemeMode);
+            ThemeService.Apply(Settings.DesignTheme, Settings.ThemeMode);
 
             // Win11 Fensterrahmen-Aktualisierung registrieren
             Win11WindowChrome.Register();

@@ -1,6 +1,7 @@
 // Stand-in for ControlzEx.Theming (not served here): a theme is a name such as "Dark.Blue"
 // (base colour scheme "." accent). The theme manager keeps the current one per application and
-// sets the window background and text brushes of its base scheme.
+// sets the window background and text brushes of its base scheme, also under the MahApps keys
+// (MahApps.Brushes.ThemeBackground, MahApps.Brushes.Gray8) that Pribeno's XAML reads.
 using System.Windows;
 using System.Windows.Media;
 
@@ -29,6 +30,8 @@ namespace ControlzEx.Theming
             app.Resources[Key] = theme;
             app.Resources[SystemColors.WindowBrushKey] = new SolidColorBrush(dark ? Color.FromRgb(0x25, 0x25, 0x25) : Colors.White);
             app.Resources[SystemColors.WindowTextBrushKey] = new SolidColorBrush(dark ? Colors.White : Colors.Black);
+            app.Resources["MahApps.Brushes.ThemeBackground"] = app.Resources[SystemColors.WindowBrushKey];
+            app.Resources["MahApps.Brushes.Gray8"] = new SolidColorBrush(dark ? Color.FromRgb(0x4A, 0x4A, 0x4A) : Color.FromRgb(0xC6, 0xC6, 0xC6));
             return theme;
         }
     }
