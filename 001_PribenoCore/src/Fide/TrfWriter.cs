@@ -25,8 +25,9 @@ public static class TrfWriter
         sb.Append("012 ").Append(TrfText.Asciify(t.Name)).Append('\n');
         sb.Append("062 ").Append(t.NumberOfPlayers).Append('\n');
         sb.Append("022 ").Append(t.TypeDescription).Append('\n');
-        sb.Append("092 ").Append(t.TotalRounds).Append('\n');
-        sb.Append("102 ").Append(ColorDigit(t.FirstRoundColorOfRankOne)).Append('\n');
+        // bbpPairings reads the round count and the first-round colour of rank 1 from its own records.
+        sb.Append("XXR ").Append(t.TotalRounds).Append('\n');
+        sb.Append("XXC ").Append(char.ToLowerInvariant(t.FirstRoundColorOfRankOne) == 'b' ? "black1" : "white1").Append('\n');
     }
 
     private static void WritePortableHeader(StringBuilder sb, TrfTournament t)

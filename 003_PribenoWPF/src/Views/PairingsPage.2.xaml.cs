@@ -331,6 +331,12 @@ public partial class PairingsPage : UserControl
                 // Dutch system (FIDE C.07 US10).
                 HandleNoValidPairing(activePlayers);
             }
+            catch (PairingEngineFailedException ex)
+            {
+                // The engine could not pair at all (for instance bbpPairings missing or failing):
+                // offer the rematch-allowing fallback with the reason.
+                HandleEngineFailure(activePlayers, ex.Message);
+            }
         }
         catch (Exception ex)
         {
@@ -368,10 +374,59 @@ public partial class PairingsPage : UserControl
         else if (choice == AppDialogChoice.Secondary)
         {
             // Arbiter override: pair anyway with the rule-breaking constraints relaxed (this round only).
-            var newRound = _service.GenerateNextRound(_tournament, activePlayers, true);
-            PersistGeneratedRound(newRound, activePlayers);
+            DrawWithFallback(activePlayers);
         }
         // Cancel/close → do nothing, the round stays unpaired.
+    }
+
+    /// <summary>
+    /// The pairing engine can fail to build a pairing at all, so that
+    /// <see cref="TournamentService.GenerateNextRound"/> surfaces
+    /// <see cref="PairingEngineFailedException"/>. Offers the same
+    /// rematch-allowing fallback as <see cref="HandleNoValidPairing"/>
+    /// (<see cref="DrawWithFallback"/>, which reports any rematches after persisting).
+    /// </summary>
+    private void HandleEngineFailure(List<TournamentPlayer> activePlayers, string reason)
+    {
+        // CurrentRound + 1 is the round that could not be drawn; declining leaves the database
+        // untouched.
+        if (!AppDialog.Confirm(
+            string.Format(LocalizationManager.T("Pair_EngineFail_Text"), _tournament.CurrentRound + 1, reason),
+            LocalizationManager.T("Pair_EngineFail_Title")))
+            return;
+
+        DrawWithFallback(activePlayers);
+    }
+
+    /// <summary>Shared fallback pairing step that allows rematches and reports
+    /// them afterwards.</summary>
+    private void DrawWithFallback(List<TournamentPlayer> activePlayers)
+    {
+        // Same call as the normal draw but with rematches allowed; a failure here propagates
+        // to the caller's outer catch.
+        var fallback = _service.GenerateNextRound(_tournament, activePlayers, allowRematch: true);
+
+        // A rematch is FIDE-irregular → tell the arbiter which ones were paired.
+        var names = activePlayers.GroupBy(p => p.Id)
+            .ToDictionary(g => g.Key, g => g.First().Player.FullName);
+        // Pairings are compared only against rounds numbered below the new one. Names are
+        // keyed by player id after grouping, so duplicate player rows cannot break the
+        // dictionary, and any id not in the dictionary shows as "?".
+        var rematches = TournamentService.FindRematches(fallback.Pairings,
+                _tournament.Rounds.Where(r => r.RoundNumber < fallback.RoundNumber))
+            .Select(p => $"{names.GetValueOrDefault(p.WhitePlayerId!.Value, "?")} – {names.GetValueOrDefault(p.BlackPlayerId!.Value, "?")}")
+            .ToList();
+        
+        // The round is stored before the warning appears, so dismissing the warning keeps the
+        // draw.
+        PersistGeneratedRound(fallback, activePlayers);
+        
+        if (rematches.Count > 0)
+        {
+            AppDialog.Warn(
+                string.Format(LocalizationManager.T("Pair_Rematch_Text"), fallback.RoundNumber, string.Join("\n", rematches)),
+                LocalizationManager.T("Pair_Rematch_Title"));
+        }
     }
 
     private void FinishTournament()

@@ -460,56 +460,6 @@ namespace Pribeno.WPF.Views
             }
         }
 
-        /// <summary>
-        /// The pairing engine can fail to build a pairing at all, so that
-        /// <see cref="TournamentService.GenerateNextRound"/> surfaces
-        /// <see cref="PairingEngineFailedException"/>. Offers the same
-        /// rematch-allowing fallback as <see cref="HandleNoValidPairing"/>
-        /// (<see cref="DrawWithFallback"/>, which reports any rematches after persisting).
-        /// </summary>
-        private void HandleEngineFailure(List<TournamentPlayer> activePlayers, string reason)
-        {
-            // CurrentRound + 1 is the round that could not be drawn; declining leaves the database
-            // untouched.
-            if (!AppDialog.Confirm(
-                string.Format(Localization.LocalizationManager.T("Pair_EngineFail_Text"), _tournament.CurrentRound + 1, reason),
-                Localization.LocalizationManager.T("Pair_EngineFail_Title")))
-                return;
-
-            DrawWithFallback(activePlayers);
-        }
-
-        /// <summary>Shared fallback pairing step that allows rematches and reports
-        /// them afterwards.</summary>
-        private void DrawWithFallback(List<TournamentPlayer> activePlayers)
-        {
-            // Same call as the normal draw but with rematches allowed; a failure here propagates
-            // to the caller's outer catch.
-            var fallback = _service.GenerateNextRound(_tournament, activePlayers, allowRematch: true);
-
-            // A rematch is FIDE-irregular → tell the arbiter which ones were paired.
-            var names = activePlayers.GroupBy(p => p.Id)
-                .ToDictionary(g => g.Key, g => g.First().Player.FullName);
-            // Pairings are compared only against rounds numbered below the new one. Names are
-            // keyed by player id after grouping, so duplicate player rows cannot break the
-            // dictionary, and any id not in the dictionary shows as "?".
-            var rematches = TournamentService.FindRematches(fallback.Pairings,
-                    _tournament.Rounds.Where(r => r.RoundNumber < fallback.RoundNumber))
-                .Select(p => $"{names.GetValueOrDefault(p.WhitePlayerId!.Value, "?")} – {names.GetValueOrDefault(p.BlackPlayerId!.Value, "?")}")
-                .ToList();
-            
-            // The round is stored before the warning appears, so dismissing the warning keeps the
-            // draw.
-            PersistGeneratedRound(fallback, activePlayers);
-            
-            if (rematches.Count > 0)
-            {
-                AppDialog.Warn(
-                    string.Format(Localization.LocalizationManager.T("Pair_Rematch_Text"), fallback.RoundNumber, string.Join("\n", rematches)),
-                    Localization.LocalizationManager.T("Pair_Rematch_Title"));
-            }
-        }
-
         // ── Round correction (Korrigieren) ────────────────────
         private void BtnCorrectRound_Click(object sender, RoutedEventArgs e)
         {
