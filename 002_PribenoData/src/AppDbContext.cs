@@ -166,11 +166,6 @@ public class AppDbContext : DbContext
           .HasDatabaseName("idx_player_team");
 
 
-        // Default-Werte
-        mb.Entity<Tournament>()
-          .Property(t => t.TotalRounds)
-          .HasDefaultValue(7);
-
         // This index has no explicit name, so EF Core generates one. A later rename of the
         // property or table changes the name that is expected.
         mb.Entity<TournamentEvent>()

@@ -108,12 +108,17 @@ public partial class MainWindow : MetroWindow
 
     private void NewTournament()
     {
+        OpenNewFile();
+        _vm.SetActiveScreen("new");
+        MainContent.Content = new TournamentSetupPage(_db!);
+    }
+
+    private void OpenNewFile()
+    {
         Directory.CreateDirectory(DatabaseFactory.DefaultDirectory);
         var path = Path.Combine(DatabaseFactory.DefaultDirectory, $"Turnier_{DateTime.Now:yyyyMMdd_HHmmss}.sfdb");
         CloseFile();
         _db = DatabaseFactory.Open(path);
-        _vm.SetActiveScreen("new");
-        MainContent.Content = new TournamentSetupPage(_db);
     }
 
     /// <summary>Called by the setup page once the new tournament is saved.</summary>
@@ -139,8 +144,30 @@ public partial class MainWindow : MetroWindow
         MainContent.Content = new FideRulesPage(topic);
     }
 
-    /// <summary>Opens a TRF file as a new tournament through the tournament list's import.</summary>
-    public void ImportFromTrf() => Navigate("list");
+    /// <summary>Imports a TRF file as a new tournament in a new file and opens it.</summary>
+    public void ImportFromTrf()
+    {
+        var dlg = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = LocalizationManager.T("Main_TrfImport_Title"),
+            Filter = LocalizationManager.T("Main_TrfImport_Filter")
+        };
+        if (dlg.ShowDialog(this) != true) return;
+        Pribeno.Core.Services.TrfImportResult result;
+        try
+        {
+            result = Pribeno.Core.Services.TrfImportService.ParseFile(dlg.FileName);
+        }
+        catch (Pribeno.Core.Licensing.LicenseViolationException)
+        {
+            LicenseUpgradePrompt.Show(LocalizationManager.T("Main_TrfImport_GateName"),
+                LocalizationManager.T("Main_TrfImport_GateMsg"), Pribeno.Core.Licensing.LicenseEdition.Profi);
+            return;
+        }
+        OpenNewFile();
+        TrfImportPersistence.Save(_db!, result);
+        OpenCreatedTournament();
+    }
 
     public void SetPageHeader(string title, string subtitle)
     {
@@ -162,7 +189,7 @@ public partial class MainWindow : MetroWindow
         int players = _db!.TournamentPlayers.Count(tp => tp.TournamentId == t.Id);
         _vm.SetActiveTournament(t.Name, t.CurrentRound, t.TotalRounds, players);
         _vm.SetTournamentModeFlags(t.Mode == TournamentMode.Knockout, t.Mode == TournamentMode.RoundRobin,
-            t.IsTeamTournament, t.IsFinished, t.Rounds.Count > 0);
+            t.IsTeamTournament, t.IsFinished, t.Rounds.Count > 0, t.KoRandomDraw);
         _vm.SetUserCard(t.Arbiter, t.Organizer);
         ShowDrawButtonState(t);
     }

@@ -185,14 +185,15 @@ public class ShellViewModel : BaseVM
         IsScreen_AppSettings         = key == "asettings";
     }
 
-    public void SetTournamentModeFlags(bool isKnockout, bool isRoundRobin, bool isTeam, bool isFinished, bool bracketDrawn = false)
+    public void SetTournamentModeFlags(bool isKnockout, bool isRoundRobin, bool isTeam, bool isFinished, bool bracketDrawn = false,
+        bool koRandomDraw = false)
     {
         IsKnockoutMode = isKnockout;
         IsRoundRobinMode = isRoundRobin;
         IsTeamTournament = isTeam;
         TournamentIsFinished = isFinished;
         IsBracketDrawn = isKnockout && bracketDrawn;
-        ShowStandings = !isKnockout;
+        ShowStandings = !isKnockout || koRandomDraw;
     }
 
     public void SetActiveTournament(string name, int currentRound, int totalRounds, int playerCount)

@@ -173,7 +173,9 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
             TimeControl.Standard => (LocalizationManager.T("Dash_Tc_Classical"), LocalizationManager.T("Dash_Tc_ClassicalSub")),
             TimeControl.Rapid     => ("Rapid",     LocalizationManager.T("Dash_Tc_RapidSub")),
             TimeControl.Blitz     => ("Blitz",     LocalizationManager.T("Dash_Tc_BlitzSub")),
-            _                     => ("–",         LocalizationManager.T("Dash_Tc_Sub"))
+            _                     => tournament.TcSeconds > 0
+                ? (TcShortNotation(tournament), FormatTcDetail(tournament))
+                : ("–", LocalizationManager.T("Dash_Tc_Sub"))
         };
         TxtTimeControl.Text = tcText;
         TxtTimeControlSub.Text = tcSub;
@@ -251,6 +253,27 @@ public partial class DashboardPage : System.Windows.Controls.UserControl
         // gives an empty string rather than "DWZ 0".
         int? rating = tp.RatingAtStart ?? tp.Player?.DwzRating;
         return rating is > 0 ? $"DWZ {rating}" : "";
+    }
+
+    // ── Tournament settings summary ───────────────────────────────────────────
+
+    private static string TcShortNotation(Tournament t)
+    {
+        int m = t.TcSeconds / 60, s = t.TcSeconds % 60;
+        string time = s == 0 ? m.ToString() : $"{m}:{s:00}";
+        return t.TcIncrement > 0 ? $"{time}+{t.TcIncrement}" : time;
+    }
+
+    private static string FormatTcDetail(Tournament t)
+    {
+        int m = t.TcSeconds / 60, s = t.TcSeconds % 60;
+        string result = s == 0 ? string.Format(LocalizationManager.T("Dash_Tc_MinFmt"), m)
+                      : (m   == 0 ? string.Format(LocalizationManager.T("Dash_Tc_SecFmt"), s) : string.Format(LocalizationManager.T("Dash_Tc_MinSecFmt"), m, s));
+        if (t.TcTwoPhase && t.TcTime2Secs > 0)
+            result += string.Format(LocalizationManager.T("Dash_Tc_TwoPhFmt"), t.TcMoveLimit, t.TcTime2Secs / 60);
+        if (t.TcIncrement > 0)
+            result += string.Format(LocalizationManager.T("Dash_Tc_IncFmt"), t.TcIncrement);
+        return result;
     }
 
     // ── Activity log ─────────────────────────────────────────────────

@@ -272,27 +272,6 @@ namespace Pribeno.WPF.Views
             return r is > 0 ? $"DWZ {r}" : "";
         }
 
-        // ── Tournament settings summary ───────────────────────────────────────────
-
-        private static string TcShortNotation(Tournament t)
-        {
-            int m = t.TcSeconds / 60, s = t.TcSeconds % 60;
-            string time = s == 0 ? m.ToString() : $"{m}:{s:00}";
-            return t.TcIncrement > 0 ? $"{time}+{t.TcIncrement}" : time;
-        }
-
-        private static string FormatTcDetail(Tournament t)
-        {
-            int m = t.TcSeconds / 60, s = t.TcSeconds % 60;
-            string result = s == 0 ? string.Format(LocalizationManager.T("Dash_Tc_MinFmt"), m)
-                          : (m   == 0 ? string.Format(LocalizationManager.T("Dash_Tc_SecFmt"), s) : string.Format(LocalizationManager.T("Dash_Tc_MinSecFmt"), m, s));
-            if (t.TcTwoPhase && t.TcTime2Secs > 0)
-                result += string.Format(LocalizationManager.T("Dash_Tc_TwoPhFmt"), t.TcMoveLimit, t.TcTime2Secs / 60);
-            if (t.TcIncrement > 0)
-                result += string.Format(LocalizationManager.T("Dash_Tc_IncFmt"), t.TcIncrement);
-            return result;
-        }
-
         // ── Activity log ──────────────────────────────────────────────────────────
 
         private void LoadActivityLog(AppDbContext db, Tournament tournament)

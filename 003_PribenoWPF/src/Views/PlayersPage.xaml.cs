@@ -500,69 +500,6 @@ public partial class PlayersPage : UserControl
         }
     }
 
-    /// <summary>
-    /// Partition the selection by games played — removing a player with a game
-    /// would delete their result rows. Returns the locked subset; the removable
-    /// remainder is left in `selected` so its own success message still fires.
-    /// </summary>
-    private List<PlayerRow> SplitOffPlayersWithGames(List<PlayerRow> selected)
-    {
-        var paired = _gate.GetPlayerIdsWithGames(_tournament.Id, selected.Select(r => r.Id).ToList());
-        var locked = selected.Where(r => paired.Contains(r.Id)).ToList();
-        selected.RemoveAll(r => paired.Contains(r.Id));
-        return locked;
-    }
-
-    /// <summary>
-    /// Withdraw instead of remove for the games-locked players. Withdrawal keeps
-    /// the games, and it's a licensed feature, so the upsell travels with it.
-    /// Returns false when the user declined to withdraw or saving failed.
-    /// </summary>
-    private bool WithdrawInsteadOfRemove(List<PlayerRow> locked)
-    {
-        var names = string.Join(", ", locked.Select(r => r.Player.FullName));
-
-        var players = locked.Select(r => _db.TournamentPlayers.Find(r.Id))
-            .Where(tp => tp != null && !tp!.IsWithdrawn).ToList();
-
-        if (players.Count == 0)
-        {
-            // Already withdrawn. Tell them, don't prompt.
-            AppDialog.Info(string.Format(LocalizationManager.T("Pl_Remove_LockedWithdrawnFmt"), names), LocalizationManager.T("Pl_Remove_LockedTitle"));
-            return true;
-        }
-
-        if (!LicenseService.Instance.IsFeatureEnabled(Feature.WithdrawPlayers))
-        {
-            // Withdrawal is not licensed — be explicit that removal is impossible.
-            AppDialog.Warn(string.Format(LocalizationManager.T("Pl_Remove_LockedFmt"), names), LocalizationManager.T("Pl_Remove_LockedTitle"));
-            LicenseUpgradePrompt.Show(LocalizationManager.T("TSet_Lic_WithdrawalTitle"),
-                LocalizationManager.T("TSet_Lic_WithdrawalBody"), LicenseEdition.School);
-            return true;
-        }
-
-        if (!AppDialog.Confirm(
-            string.Format(LocalizationManager.T("Pl_Remove_WithdrawInsteadFmt"), names), LocalizationManager.T("Pl_Remove_LockedTitle")))
-            return false;
-
-        try
-        {
-            foreach (var tp in players)
-            {
-                tp!.IsWithdrawn = true;
-                tp.IsAbsent = false; // withdrawal itself isn't a no-show
-            }
-            _db.SaveChanges();
-            TxtStatusBar.Text = string.Format(LocalizationManager.T("Pl_Withdraw_DoneFmt"), players.Count);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            AppDialog.Error(string.Format(LocalizationManager.T("Pl_Err_Remove"), ex.Message));
-            return false;
-        }
-    }
-
     // ===== Grid events ===================================================
 
     /// <summary>

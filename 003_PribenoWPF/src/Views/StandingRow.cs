@@ -17,6 +17,8 @@ public class StandingRow
     public string BuchholzCut1 { get; }
     public string BuchholzFull { get; }
     public string SonnebornBerger { get; }
+    /// <summary>Knockout placing: winner, runner-up, third, the round a player went out, or still in.</summary>
+    public string KoStatus { get; init; } = "";
     /// <summary>
     /// Requires tp.Player to be loaded, otherwise the name, title and club reads fail.
     /// </summary>

@@ -33,6 +33,14 @@ public partial class StandingsPage : UserControl
         bool isRR = _tournament.Mode == TournamentMode.RoundRobin;
         TabCross.Visibility = isRR ? Visibility.Visible : Visibility.Collapsed;
 
+        // KO: hide all tiebreakers, show the bracket status, and hide PDF/Print export.
+        if (_tournament.Mode == TournamentMode.Knockout)
+        {
+            ColPoints.Visibility = ColBz1.Visibility = Visibility.Collapsed;
+            ColKoStatus.Visibility = Visibility.Visible;
+            BtnExportStandings.Visibility = BtnPrint.Visibility = Visibility.Collapsed;
+        }
+
         Loaded += (_, _) => {
             if (!isRR)
             {
@@ -70,6 +78,12 @@ public partial class StandingsPage : UserControl
 
     private void LoadStandings()
     {
+        if (_tournament.Mode == TournamentMode.Knockout)
+        {
+            LoadKoStandings();
+            return;
+        }
+
         TxtStandingsHeader.Text = _tournament.CurrentRound == 0
             ? LocalizationManager.T("St_NotStarted")
             : string.Format(LocalizationManager.T("St_RoundLabel"), _tournament.CurrentRound);
@@ -95,6 +109,94 @@ public partial class StandingsPage : UserControl
             TxtPodium2Points.Text = rows.Count >= 2 ? rows[1].Points  : "–";
             TxtPodium3Name.Text   = rows.Count >= 3 ? rows[2].FullName : "–";
             TxtPodium3Points.Text = rows.Count >= 3 ? rows[2].Points  : "–";
+        }
+        else
+        {
+            PodiumPanel.Visibility = Visibility.Collapsed;
+        }
+    }
+
+    /// <summary>Knockout-Standings: Reihenfolge nach Bracket-Ergebnis - wer wo ausgeschieden
+    /// ist, wird aus den bisherigen KO-Partien berechnet.</summary>
+    private void LoadKoStandings()
+    {
+        TxtStandingsHeader.Text = _tournament.CurrentRound == 0
+            ? LocalizationManager.T("St_NotStarted")
+            : string.Format(LocalizationManager.T("St_RoundLabel"), _tournament.CurrentRound);
+
+        var players = _db.TournamentPlayers
+            .Include(tp => tp.Player)
+            .Where(tp => tp.TournamentId == _tournament.Id)
+            .ToList();
+
+        var allRounds = _db.Rounds
+            .Include(r => r.Pairings)
+            .Where(r => r.TournamentId == _tournament.Id)
+            .OrderBy(r => r.RoundNumber)
+            .ToList();
+
+        // "Out in round n" fuer jede(n) ausgeschiedene(n) Spieler(in): die erste verlorene
+        // KO-Partie bestimmt die Runde des Ausscheidens.
+        var outRound = new Dictionary<int, int>();
+        foreach (var r in allRounds)
+            foreach (var p in r.Pairings)
+            {
+                var loserId = p.Result switch
+                {
+                    GameResult.WhiteWins or GameResult.WhiteWinsForfeit => p.BlackPlayerId,
+                    GameResult.BlackWins or GameResult.BlackWinsForfeit => p.WhitePlayerId,
+                    _ => null
+                };
+                if (loserId is int lid && !outRound.ContainsKey(lid))
+                    outRound[lid] = r.RoundNumber;
+            }
+
+        TournamentPlayer? champion = null, runnerUp = null, thirdPlace = null;
+        var latest = allRounds.FirstOrDefault(r => r.RoundNumber == _tournament.TotalRounds);
+        if (latest != null)
+        {
+            var engine = new Pribeno.Core.Engines.KnockoutEngine();
+            var latestPairings = latest.Pairings.ToList();
+            champion = engine.GetChampion(latestPairings, players);
+            if (_tournament.ThirdPlaceMatch)
+                thirdPlace = engine.GetThirdPlaceWinner(latestPairings, players);
+
+            var final = latestPairings.OrderBy(p => p.BoardNumber).FirstOrDefault();
+            if (champion != null && final != null)
+                runnerUp = final.WhitePlayerId == champion.Id
+                    ? players.FirstOrDefault(x => x.Id == final.BlackPlayerId)
+                    : players.FirstOrDefault(x => x.Id == final.WhitePlayerId);
+        }
+
+        var sorted = players
+            .OrderBy(tp => tp.Id == champion?.Id ? 0
+                : tp.Id == runnerUp?.Id ? 1
+                : tp.Id == thirdPlace?.Id ? 2
+                : outRound.ContainsKey(tp.Id) ? 4 : 3)
+            .ThenByDescending(tp => outRound.TryGetValue(tp.Id, out var r) ? r : 0)
+            .ThenBy(tp => tp.Player.FullName)
+            .ToList();
+
+        string KoStatus(TournamentPlayer tp) => tp.Id == champion?.Id ? LocalizationManager.T("St_Ko_Winner")
+            : tp.Id == runnerUp?.Id ? LocalizationManager.T("St_Ko_RunnerUp")
+            : tp.Id == thirdPlace?.Id ? LocalizationManager.T("St_Ko_Third")
+            : outRound.TryGetValue(tp.Id, out var r) ? string.Format(LocalizationManager.T("St_Ko_OutFmt"), r)
+            : LocalizationManager.T("St_Ko_Active");
+
+        var rows = sorted.Select((tp, i) => new StandingRow(tp, i + 1) { KoStatus = KoStatus(tp) }).ToList();
+        StandingsGrid.ItemsSource = new ObservableCollection<StandingRow>(rows);
+
+        if (champion != null)
+        {
+            PodiumPanel.Visibility = Visibility.Visible;
+            TxtPodium1Name.Text = champion.Player.FullName;
+            // Language-agnostic trophy label instead of points
+            TxtPodium1Points.Text = "🏆";
+            TxtPodium1Sub.Text = "";
+            TxtPodium2Name.Text = runnerUp?.Player.FullName ?? "–";
+            TxtPodium2Points.Text = "";
+            TxtPodium3Name.Text = thirdPlace?.Player.FullName ?? "–";
+            TxtPodium3Points.Text = "";
         }
         else
         {

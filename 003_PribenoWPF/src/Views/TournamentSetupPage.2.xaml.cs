@@ -208,6 +208,11 @@ namespace Pribeno.WPF.Views
                 totalRounds = _rounds;
             }
 
+            RrPairingSystem rrSystem = mode != TournamentMode.RoundRobin || isTeam ? RrPairingSystem.Berger
+                : RbSetupRrSlideRev.IsChecked == true ? RrPairingSystem.SlideBackward
+                : RbSetupRrSlide.IsChecked == true ? RrPairingSystem.SlideForward
+                : RrPairingSystem.Berger;
+
             PairingMethod pairing;
             if (RbPairingSerpentine.IsChecked == true)      pairing = PairingMethod.Serpentine;
             else if (RbPairingRandom.IsChecked == true)     pairing = PairingMethod.Random;
@@ -291,6 +296,8 @@ namespace Pribeno.WPF.Views
                 TcIncrement2        = tc2Inc,
 
                 ThirdPlaceMatch     = isKo && ChkThirdPlaceMatch.IsChecked == true,
+                KoRandomDraw        = isKo && RbKoModeRandomDraw.IsChecked == true,
+                RrPairingSystem     = rrSystem,
 
                 // Club protection is not offered for round-robin events.
                 ClubProtection        = mode != TournamentMode.RoundRobin && ChkClubProtection.IsChecked == true,
@@ -386,6 +393,7 @@ namespace Pribeno.WPF.Views
             {
                 PanelRoundsStepper.Visibility = isKO ? Visibility.Collapsed : Visibility.Visible;
                 CmbKoBracket.Visibility       = isKO ? Visibility.Visible   : Visibility.Collapsed;
+                PnlKoMode.Visibility          = isKO ? Visibility.Visible   : Visibility.Collapsed;
             }
             UpdateStep3Visibility();
             if (PanelClubProtection != null)
@@ -405,6 +413,7 @@ namespace Pribeno.WPF.Views
             PanelStandardScoring.Visibility = koOrTeam ? Visibility.Collapsed : Visibility.Visible;
             PanelTiebreakers.Visibility     = koOrTeam ? Visibility.Collapsed : Visibility.Visible;
             if (PanelColorStart != null) PanelColorStart.Visibility = isTeam ? Visibility.Collapsed : Visibility.Visible;
+            if (PnlRrSystem != null) PnlRrSystem.Visibility = isTeam ? Visibility.Collapsed : Visibility.Visible;
 
             // Team-score tiebreakers are shown for team mode only.
             if (PanelTeamTiebreakers != null)

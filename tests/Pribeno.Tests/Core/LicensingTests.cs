@@ -1,4 +1,5 @@
 using Pribeno.Core.Licensing;
+using Pribeno.Core.Services;
 
 namespace Pribeno.Tests.Core;
 
@@ -21,6 +22,19 @@ public class LicensingTests
         var ex = Assert.Throws<LicenseViolationException>(() => service.RequireFeature(Feature.PdfExport));
         Assert.Equal(Feature.PdfExport, ex.Feature);
         Assert.Equal(LicenseViolationReason.NotLicensed, ex.Reason);
+    }
+
+    [Fact]
+    public void TrfImportIsRefusedOnTheFreeEdition()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"pribeno-{Guid.NewGuid():N}.trf");
+        File.WriteAllText(path, "012 Vereinsturnier\n062 0\n");
+        try
+        {
+            var ex = Assert.Throws<LicenseViolationException>(() => TrfImportService.ParseFile(path));
+            Assert.Equal(Feature.TrfImport, ex.Feature);
+        }
+        finally { File.Delete(path); }
     }
 
     [Fact]

@@ -48,6 +48,36 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public void New_round_robin_keeps_the_round_count_the_setup_page_set()
+    {
+        using (var db = DatabaseFactory.Open(DbPath))
+        {
+            db.Tournaments.Add(new Tournament { Name = "Rundenturnier", Mode = TournamentMode.RoundRobin, TotalRounds = 0 });
+            db.SaveChanges();
+        }
+        using (var db = DatabaseFactory.Open(DbPath))
+            Assert.Equal(0, db.Tournaments.Single().TotalRounds);
+    }
+
+    [Fact]
+    public void Only_players_with_games_are_kept_from_removal_and_withdrawal_is_gated()
+    {
+        using var db = DatabaseFactory.Open(DbPath);
+        var t = new Tournament { Name = "Open", CurrentRound = 1 };
+        var a = new TournamentPlayer { Tournament = t, StartingRank = 1, Player = new Player { LastName = "Berg" } };
+        var b = new TournamentPlayer { Tournament = t, StartingRank = 2, Player = new Player { LastName = "Dorn" } };
+        var late = new TournamentPlayer { Tournament = t, StartingRank = 3, Player = new Player { LastName = "Eck" } };
+        t.TournamentPlayers.AddRange([a, b, late]);
+        t.Rounds.Add(new Round { Tournament = t, RoundNumber = 1, Pairings = [new Pairing { BoardNumber = 1, WhitePlayer = a, BlackPlayer = b, Result = GameResult.Draw }] });
+        db.Tournaments.Add(t);
+        db.SaveChanges();
+
+        // The players page withdraws the locked players instead of deleting them, where the licence allows it.
+        Assert.Equal([a.Id], new TournamentPlayerService(db).GetPlayerIdsWithGames(t.Id, [a.Id, late.Id]));
+        Assert.False(Pribeno.Core.Licensing.LicenseService.Instance.IsFeatureEnabled(Pribeno.Core.Licensing.Feature.AbsenceWithdrawal));
+    }
+
+    [Fact]
     public void File_from_a_newer_version_is_refused_and_left_unchanged()
     {
         DatabaseFactory.Open(DbPath).Dispose();
