@@ -95,7 +95,13 @@ public partial class MainWindow : MetroWindow
         App.Settings.AddRecentFile(path);
         App.Settings.Save();
         var t = LoadTournament();
-        if (t is not null) SyncController = new SyncHostController(_db, Dispatcher, t);
+        if (t is not null)
+        {
+            SyncController = new SyncHostController(_db, Dispatcher, t);
+            // LAN announcement through DNS-SD runs on Windows only (dnsapi.dll).
+            if (OperatingSystem.IsWindows())
+                SyncController.AnnouncerFactory = () => new Pribeno.Sync.Discovery.Windows.WindowsDnsSdAnnouncer();
+        }
     }
 
     private void CloseFile()

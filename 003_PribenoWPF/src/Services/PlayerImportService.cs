@@ -19,7 +19,7 @@ public static class PlayerImportService
         ["dwz", "dwzrating", "dwz_rating", "wertung", "rating", "elo", "dwzpunkte", "dwz_punkte", "national_rating"];
 
     private static readonly string[] AliasFideRating =
-        ["fiderating", "fide_rating", "fideelo", "fide_elo", "elo_fide", "elo_international", "fide_elo"];
+        ["fiderating", "fide_rating", "fide-rating", "fideelo", "fide_elo", "elo_fide", "elo_international", "fide_elo"];
 
     private static readonly string[] AliasFideId =
         ["fideid", "fide_id", "fide-id", "fidekennzahl", "fide_kennzahl", "fide_nr", "fidenr", "international_id"];

@@ -244,7 +244,7 @@ public partial class PlayerDatabasePage : UserControl
 
     private async Task SearchDsbClubAsync()
     {
-        if (!OnlineFeatureGate.Ensure(Feature.ClubImport, LocalizationManager.T("Pdb_Gate_ClubName"),
+        if (!OnlineFeatureGate.Ensure(Feature.DsbSearch, LocalizationManager.T("Pdb_Gate_ClubName"),
                 LocalizationManager.T("Pdb_Gate_OnlineSearchBody"), LicenseEdition.Verein))
             return;
 

@@ -141,11 +141,12 @@ public partial class RoundCorrectionWindow : MahApps.Metro.Controls.MetroWindow
         _t.CurrentRound = roundNum;
         _t.IsFinished   = false;
 
+        // The results and the deletions are saved first, so the recount no longer sees the
+        // removed rounds; a second save writes the recomputed values.
+        _db.SaveChanges();
 
         // 4. Alles neu berechnen
         RecalculateAllFromScratch();
-        // A single SaveChanges writes the results, the deletions and the recomputed values
-        // together.
         _db.SaveChanges();
 
         // Signal an die aufrufende Seite: weiter auslosen

@@ -54,6 +54,9 @@ public sealed class SyncClientService(SyncClientOptions options) : IAsyncDisposa
             SetState(SyncConnectionState.Disconnected);
             return result;
         }
+        // A skipped update is fetched again by reconnecting: the hello carries the last seen
+        // sequence, and the host answers with the missed entries or a new snapshot.
+        Replica.GapDetected += (_, _) => _socket?.Abort();
         _loop = Task.Run(() => RunAsync(_cts.Token));
         return result;
     }
@@ -74,6 +77,9 @@ public sealed class SyncClientService(SyncClientOptions options) : IAsyncDisposa
             return new JoinResult(false, rejected?.Reason ?? "unreachable", Role, null);
         }
 
+        // Without a delta the host sends a new snapshot; updates queued before it are dropped
+        // instead of being taken for a gap.
+        if (welcome.Resume != "delta") Replica.Reset();
         _epoch = welcome.SessionEpoch;
         Role = SyncRoleCodec.Parse(welcome.Role);
         _outbox ??= new ClientOutbox(options.OutboxPath ?? ClientOutbox.DefaultPath(welcome.TournamentUid));

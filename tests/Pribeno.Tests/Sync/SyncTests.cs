@@ -97,10 +97,14 @@ public class SyncTests
 
         Assert.True(ResultSubmitValidator.Validate(Submit("white_wins"), t, rounds, []).IsValid);
         Assert.Equal("invalid_result", ResultSubmitValidator.Validate(Submit("ongoing"), t, rounds, []).ReasonCode);
-        Assert.Equal("unknown_target", ResultSubmitValidator.Validate(Submit("draw", 8), t, rounds, []).ReasonCode);
+        Assert.Equal("round_not_current", ResultSubmitValidator.Validate(Submit("draw", 8), t, rounds, []).ReasonCode);
 
         pairing.Result = GameResult.WhiteWins;
         Assert.True(ResultSubmitValidator.Validate(Submit("white_wins"), t, rounds, []).AlreadyApplied);
-        Assert.Equal("result_exists", ResultSubmitValidator.Validate(Submit("draw"), t, rounds, []).ReasonCode);
+        Assert.Equal("already_set", ResultSubmitValidator.Validate(Submit("draw"), t, rounds, []).ReasonCode);
+
+        pairing.Result = GameResult.Ongoing;
+        t.Mode = TournamentMode.Knockout;
+        Assert.Equal("ko_draw_host_only", ResultSubmitValidator.Validate(Submit("draw"), t, rounds, []).ReasonCode);
     }
 }
