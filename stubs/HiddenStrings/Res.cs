@@ -18,7 +18,7 @@ internal static class Res
     internal const string PL = "(hidden PL)";
     internal const string R = "(hidden R)";
     internal const string RaBlitz = "(hidden RaBlitz)";
-    internal const string RaCombined = "(hidden RaCombined)";
+    internal const string RaWomen = "(hidden RaWomen)";
     internal const string RaRapid = "(hidden RaRapid)";
     internal const string RaStd = "(hidden RaStd)";
     internal const string Rp = "(hidden Rp)";

@@ -392,6 +392,7 @@ public sealed class LicenseService
         Feature.PlayerDbMedium => EntitlementMap.PlayerDb100,
         Feature.PlayerDbLarge => EntitlementMap.PlayerDbUnlimited,
         Feature.DisplayBoard => EntitlementMap.DisplayBoard,
+        Feature.DataExport => Entitlement.DataExport,
         _ => null
     };
 

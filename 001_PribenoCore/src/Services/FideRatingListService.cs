@@ -25,7 +25,7 @@ public sealed class FideRatingListService
         FideRatingListKind.Standard => Res.RaStd,
         FideRatingListKind.Rapid => Res.RaRapid,
         FideRatingListKind.Blitz => Res.RaBlitz,
-        _ => Res.RaCombined,
+        _ => Res.RaWomen,
     };
 
     /// <summary>Downloads the zip and extracts it. Returns the path of the extracted XML.</summary>

@@ -41,7 +41,7 @@ public static class FideSyncFlow
         if (!OnlineFeatureGate.Ensure(
                 Feature.FideListSync,
                 LocalizationManager.T("Pdb_Gate_FideListName"),
-                LocalizationManager.T(""), LicenseEdition.Verein))
+                LocalizationManager.T("Pdb_Gate_SyncBody"), LicenseEdition.Verein))
         {
             return false;
         }

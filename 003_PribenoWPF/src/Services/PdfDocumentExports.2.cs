@@ -22,7 +22,7 @@ public static class PdfDocumentExports
     public static void PrintOrPdf(Action print, Action pdf)
     {
         var choice = AppDialog.Choose(
-            LocalizationManager.T(""),
+            LocalizationManager.T("PoP_Question"),
             LocalizationManager.T("PoP_Title"),
             LocalizationManager.T("PoP_Print"),
             LocalizationManager.T("PoP_Pdf"),

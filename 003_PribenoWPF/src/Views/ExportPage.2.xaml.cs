@@ -26,6 +26,7 @@ public partial class ExportPage : Page
         InitializeComponent();
         _db = db;
         UpdateDsbOnlineUi();
+        BuildContentList();
     }
 
     /// <summary>True, wenn das Feature lizenziert ist; andernfalls Upgrade-Hinweis.</summary>
@@ -39,6 +40,195 @@ public partial class ExportPage : Page
             return true;
         LicenseUpgradePrompt.Show(featureName, message, minEdition);
         return false;
+    }
+
+    // ── Was wird exportiert? (typabhängig) ───────────
+    private sealed record ContentItem(ExportContent Id, string Icon, string Title, string Desc);
+    private sealed record FormatOption(ExportFormat Fmt, string Label);
+
+    /// <summary>Füllt die Inhalte-Liste passend zum Turniertyp.</summary>
+    private void BuildContentList()
+    {
+        var t = _db.Tournaments.FirstOrDefault();
+        var items = new List<ContentItem>();
+        if (t != null)
+        {
+            items.Add(new(ExportContent.PlayerList, "👥",
+                LocalizationManager.T("Exp_Content_Players"), LocalizationManager.T("Exp_Content_Players_Desc")));
+            items.Add(new(ExportContent.Pairings, "🖨",
+                LocalizationManager.T("Exp_Content_Pairings"), LocalizationManager.T("Exp_Content_Pairings_Desc")));
+            items.Add(new(ExportContent.AllRounds, "📑",
+                LocalizationManager.T("Exp_Content_AllRounds"), LocalizationManager.T("Exp_Content_AllRounds_Desc")));
+            items.Add(new(ExportContent.Standings, "📋",
+                LocalizationManager.T("Exp_Content_Standings"), LocalizationManager.T("Exp_Content_Standings_Desc")));
+
+            if (t.Mode == TournamentMode.RoundRobin)
+            {
+                items.Add(new(ExportContent.CrossTable, "🗂",
+                    LocalizationManager.T("Exp_Content_CrossTable"), LocalizationManager.T("Exp_Content_CrossTable_Desc")));
+            }
+
+            if (t.IsTeamTournament)
+            {
+                items.Add(new(ExportContent.TeamPairings, "🤝",
+                    LocalizationManager.T("Exp_Content_TeamPairings"), LocalizationManager.T("Exp_Content_TeamPairings_Desc")));
+                items.Add(new(ExportContent.TeamStandings, "🏆",
+                    LocalizationManager.T("Exp_Content_TeamStandings"), LocalizationManager.T("Exp_Content_TeamStandings_Desc")));
+            }
+
+            items.Add(new(ExportContent.Report, "📄",
+                LocalizationManager.T("Exp_Content_Report"), LocalizationManager.T("Exp_Content_Report_Desc")));
+        }
+
+        LstContent.ItemsSource = items;
+        if (items.Count > 0) LstContent.SelectedIndex = 0;
+    }
+
+    private void LstContent_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        var item = LstContent.SelectedItem as ContentItem;
+
+        // Turnierbericht-Optionen nur anzeigen, wenn „Turnierbericht" gewählt ist.
+        PnlReportOptions.Visibility = item?.Id == ExportContent.Report
+            ? Visibility.Visible : Visibility.Collapsed;
+
+        RefreshFormats();
+    }
+
+    /// <summary>Stellt die Formate des gewählten Inhalts dar (mit Sperr-Suffix bei fehlender Integration).</summary>
+    private void RefreshFormats()
+    {
+        if (LstContent.SelectedItem is not ContentItem item)
+        {
+            CmbFormat.ItemsSource = null;
+            return;
+        }
+
+        var previous = (CmbFormat.SelectedItem as FormatOption)?.Fmt;
+        var options = ExportCatalog.Matrix[item.Id].Select(fmt =>
+        {
+            var label = LocalizationManager.T($"Exp_Format_{fmt}");
+            var missing = ExportCatalog.MissingEdition(item.Id, fmt);
+            if (missing != null)
+                label += "  " + string.Format(LocalizationManager.T("Exp_LockedSuffixFmt"), missing);
+            return new FormatOption(fmt, label);
+        }).ToList();
+
+        CmbFormat.ItemsSource = options;
+
+        // Bisheriges Format möglichst beibehalten, sonst das erste
+        var idx = previous.HasValue ? options.FindIndex(o => o.Fmt == previous.Value) : -1;
+        CmbFormat.SelectedIndex = idx >= 0 ? idx : 0;
+    }
+
+    // ── Format-/Aktionssteuerung ───────────────────────────────────────────────
+    private void CmbFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (BtnExport == null) return;
+        BtnExport.Content = (CmbFormat.SelectedItem as FormatOption)?.Fmt == ExportFormat.Print
+            ? LocalizationManager.T("Exp_BtnPrint")
+            : LocalizationManager.T("Exp_BtnExport");
+    }
+
+    /// <summary>
+    /// Führt Inhalt + Format aus. Die ggf. benötigte Lizenz-Integration entscheidet das
+    /// Gate-Katalog je Kombination (ExportCatalog.GatesFor).
+    /// </summary>
+    private void BtnExport_Click(object sender, RoutedEventArgs e)
+    {
+        if (LstContent.SelectedItem is not ContentItem item) return;
+        if (CmbFormat.SelectedItem is not FormatOption option) return;
+
+        foreach (var gate in ExportCatalog.GatesFor(item.Id, option.Fmt))
+            if (!RequireFeature(gate.Feature,
+                    LocalizationManager.T(gate.NameKey), LocalizationManager.T(gate.MsgKey), gate.Edition))
+                return;
+
+        var t = _db.Tournaments.FirstOrDefault();
+        if (t == null) return;
+
+        PdfDocumentExports.SafeRun(() => Dispatch(item.Id, option.Fmt, t));
+    }
+
+    /// <summary>Delegiert an die bestehenden Druck-/Export-Methoden; jede darf werfen.</summary>
+    private void Dispatch(ExportContent content, ExportFormat format, Tournament t)
+    {
+        switch (content)
+        {
+            case ExportContent.PlayerList:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintPlayerList(_db); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportPlayerListPdf(_db); break;
+                    default: TabularExports.PlayerList(_db, format); break;
+                }
+                break;
+
+            case ExportContent.Pairings:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintPairings(_db, t.CurrentRound); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportPairingsPdf(_db, t.CurrentRound); break;
+                    default: TabularExports.Pairings(_db, t.CurrentRound, format); break;
+                }
+                break;
+
+            case ExportContent.AllRounds:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintAllPairings(_db); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportAllPairingsPdf(_db); break;
+                    default: TabularExports.AllRounds(_db, format); break;
+                }
+                break;
+
+            case ExportContent.Standings:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintStandings(_db); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportStandingsPdf(_db); break;
+                    default: TabularExports.Standings(_db, format); break;
+                }
+                break;
+
+            case ExportContent.CrossTable:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintCrossTable(_db); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportCrossTablePdf(_db); break;
+                    default: TabularExports.CrossTable(_db, format); break;
+                }
+                break;
+
+            case ExportContent.TeamPairings:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintTeamPairings(_db, t.CurrentRound); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportTeamPairingsPdf(_db, t.CurrentRound); break;
+                }
+                break;
+
+            case ExportContent.TeamStandings:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintTeamStandings(_db); break;
+                    case ExportFormat.Pdf: PdfDocumentExports.ExportTeamStandingsPdf(_db); break;
+                    default: TabularExports.TeamStandings(_db, format); break;
+                }
+                break;
+
+            case ExportContent.Report:
+                switch (format)
+                {
+                    case ExportFormat.Print: PrintService.PrintTournamentReport(_db); break;
+                    case ExportFormat.Pdf: ExportPdf(); break;
+                    case ExportFormat.Excel: ExportExcel(); break;
+                    case ExportFormat.Html: ExportReportHtml(); break;
+                    // CSV kommt aus dem Tabelle-Eintrag.
+                    case ExportFormat.Csv: break;
+                }
+                break;
+        }
     }
 
     // ── HTML Export ───────────────────────────────────────────────────────────
@@ -152,7 +342,7 @@ public partial class ExportPage : Page
         {
             var html = BuildHtml(t);
             File.WriteAllText(dlg.FileName, html, Encoding.UTF8);
-            AppDialog.Info(string.Format(LocalizationManager.T(""), dlg.FileName), LocalizationManager.T("Exp_OkTitle"));
+            AppDialog.Info(string.Format(LocalizationManager.T("Export_Msg_SavedPathFmt"), dlg.FileName), LocalizationManager.T("Exp_OkTitle"));
         }
         catch (Exception ex)
         {
@@ -198,17 +388,17 @@ public partial class ExportPage : Page
 
         sb.AppendLine("<p class='meta'>");
         if (!string.IsNullOrWhiteSpace(t.Location))
-            sb.Append($"{Esc(LocalizationManager.T(""))} {Esc(t.Location)} &nbsp;|&nbsp; ");
-        sb.Append($"{Esc(LocalizationManager.T(""))} {t.StartDate:dd.MM.yyyy}");
+            sb.Append($"{Esc(LocalizationManager.T("Export_Meta_LocationLbl"))} {Esc(t.Location)} &nbsp;|&nbsp; ");
+        sb.Append($"{Esc(LocalizationManager.T("Export_Meta_DateLbl"))} {t.StartDate:dd.MM.yyyy}");
         if (!string.IsNullOrWhiteSpace(t.Arbiter))
             sb.Append($" &nbsp;|&nbsp; {Esc(LocalizationManager.T("Rpt_Lbl_Arbiter"))} {Esc(t.Arbiter)}");
-        sb.Append($" &nbsp;|&nbsp; {Esc(LocalizationManager.T(""))} {Esc(ModeLabelRpt(t.Mode))}");
+        sb.Append($" &nbsp;|&nbsp; {Esc(LocalizationManager.T("Export_Meta_ModeLbl"))} {Esc(ModeLabelRpt(t.Mode))}");
         sb.AppendLine("</p>");
 
         // Rangliste
         sb.AppendLine($"<h2>{Esc(LocalizationManager.T("Rpt_Standings"))}</h2>");
         sb.AppendLine("<table><thead><tr>");
-        sb.AppendLine($"<th>{Esc(LocalizationManager.T("Rpt_Col_Rank"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Title"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Name"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Club"))}</th><th>DWZ</th><th>{Esc(LocalizationManager.T("Rpt_Col_Points"))}</th><th>{Esc(LocalizationManager.T(""))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_BhFull"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_SoBe"))}</th>");
+        sb.AppendLine($"<th>{Esc(LocalizationManager.T("Rpt_Col_Rank"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Title"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Name"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Club"))}</th><th>DWZ</th><th>{Esc(LocalizationManager.T("Rpt_Col_Points"))}</th><th>{Esc(LocalizationManager.T("Porting_Tiebreaker_Buchholz"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_BhFull"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_SoBe"))}</th>");
         sb.AppendLine("</tr></thead><tbody>");
         int rank = 1;
         foreach (var p in players)
@@ -230,7 +420,7 @@ public partial class ExportPage : Page
         // Paarungen
         foreach (var r in rounds)
         {
-            sb.AppendLine($"<h2>{string.Format(LocalizationManager.T(""), r.RoundNumber)}{(r.Date.HasValue ? $" – {r.Date.Value:dd.MM.yyyy}" : "")}</h2>");
+            sb.AppendLine($"<h2>{string.Format(LocalizationManager.T("Rpt_RoundFmt"), r.RoundNumber)}{(r.Date.HasValue ? $" – {r.Date.Value:dd.MM.yyyy}" : "")}</h2>");
             sb.AppendLine("<table><thead><tr>");
             sb.AppendLine($"<th>{Esc(LocalizationManager.T("Rpt_Col_Board"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_White"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Result"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Black"))}</th>");
             sb.AppendLine("</tr></thead><tbody>");
@@ -244,7 +434,7 @@ public partial class ExportPage : Page
             sb.AppendLine("</tbody></table>");
         }
 
-        sb.AppendLine($"<p style='color:#94a3b8;font-size:11px'>{Esc(string.Format(LocalizationManager.T(""), BrandingService.ProductLabel + BrandingService.FooterSuffix, $"{DateTime.Now:dd.MM.yyyy HH:mm}"))}</p>");
+        sb.AppendLine($"<p style='color:#94a3b8;font-size:11px'>{Esc(string.Format(LocalizationManager.T("Export_Footer_CreatedFmt"), BrandingService.ProductLabel + BrandingService.FooterSuffix, $"{DateTime.Now:dd.MM.yyyy HH:mm}"))}</p>");
         sb.AppendLine("</body></html>");
         return sb.ToString();
     }
@@ -296,7 +486,7 @@ public partial class ExportPage : Page
             var (players, rounds) = LoadExportData(t);
             PdfExportService.Export(t, players, rounds, dlg.FileName);
 
-            if (AppDialog.Confirm(string.Format(LocalizationManager.T(""), dlg.FileName), LocalizationManager.T("Exp_OkTitle")))
+            if (AppDialog.Confirm(string.Format(LocalizationManager.T("Export_Msg_SavedOpenPdfFmt"), dlg.FileName), LocalizationManager.T("Exp_OkTitle")))
             {
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(dlg.FileName)
                     { UseShellExecute = true });
@@ -358,7 +548,7 @@ public partial class ExportPage : Page
                 .ToList();
 
             TrfExportService.Export(t, players, rounds, dlg.FileName);
-            AppDialog.Info(string.Format(LocalizationManager.T(""), dlg.FileName), LocalizationManager.T("Exp_OkTitle"));
+            AppDialog.Info(string.Format(LocalizationManager.T("Export_Msg_SavedFmt"), dlg.FileName), LocalizationManager.T("Exp_OkTitle"));
         }
         catch (Exception ex)
         {
@@ -415,7 +605,7 @@ public partial class ExportPage : Page
                 return;
 
             DsbXmlExportService.Export(input, dlg.FileName);
-            AppDialog.Info(string.Format(LocalizationManager.T(""), dlg.FileName), LocalizationManager.T("Exp_OkTitle"));
+            AppDialog.Info(string.Format(LocalizationManager.T("Export_Msg_SavedFmt"), dlg.FileName), LocalizationManager.T("Exp_OkTitle"));
         }
         catch (Exception ex)
         {
@@ -445,12 +635,14 @@ public partial class ExportPage : Page
         if (t?.DsbSubmittedAtUtc != null)
         {
             var local = t.DsbSubmittedAtUtc.Value.ToLocalTime();
-            TxtDsbSubmitted.Text = string.Format(LocalizationManager.T(""), local.ToString("dd.MM.yyyy HH:mm"));
+            TxtDsbSubmitted.Text = string.Format(LocalizationManager.T("Export_Msg_SubmittedAtFmt"), local.ToString("dd.MM.yyyy HH:mm"));
         }
     }
 
     // ── Turnierbericht ────────────────────────────────────────────────────────
-    private void BtnReport_Click(object sender, RoutedEventArgs e)
+    private void BtnReport_Click(object sender, RoutedEventArgs e) => ExportReportHtml();
+
+    private void ExportReportHtml()
     {
         var t = _db.Tournaments.FirstOrDefault();
         if (t == null) return;
@@ -510,17 +702,17 @@ public partial class ExportPage : Page
         if (!string.IsNullOrWhiteSpace(t.Organizer))
             RptMeta(sb, LocalizationManager.T("Rpt_Meta_Organizer"), t.Organizer!);
         RptMeta(sb, LocalizationManager.T("Rpt_Meta_Rating"), t.IsRated
-            ? string.Format(LocalizationManager.T(""), t.RatingSystem == RatingSystem.Fide ? "FIDE Elo" : "DWZ")
+            ? string.Format(LocalizationManager.T("Rpt_RatedFmt"), t.RatingSystem == RatingSystem.Fide ? "FIDE Elo" : "DWZ")
             : LocalizationManager.T("Rpt_NotRated"));
-        RptMeta(sb, LocalizationManager.T("Rpt_Meta_Participants"), string.Format(LocalizationManager.T(""), players.Count));
+        RptMeta(sb, LocalizationManager.T("Rpt_Meta_Participants"), string.Format(LocalizationManager.T("Rpt_PlayersFmt"), players.Count));
         sb.AppendLine("</div>");
 
         if (detailed)
         {
-            sb.AppendLine($"<h2>{Esc(LocalizationManager.T(""))}</h2><div class='info-box'>");
-            sb.AppendLine($"<p><b>{Esc(LocalizationManager.T(""))}</b> {Esc(PairingMethodLabel(t.PairingMethod))}</p>");
-            sb.AppendLine($"<p><b>{Esc(LocalizationManager.T(""))}</b> {Esc(TiebreakerChain(t))}</p>");
-            sb.AppendLine($"<p><b>{Esc(LocalizationManager.T(""))}</b> {Esc(t.ByeValue >= 1.0 ? LocalizationManager.T("Rpt_ByeFull") : LocalizationManager.T("Rpt_ByeHalf"))}</p>");
+            sb.AppendLine($"<h2>{Esc(LocalizationManager.T("Rpt_H_Regulation"))}</h2><div class='info-box'>");
+            sb.AppendLine($"<p><b>{Esc(LocalizationManager.T("Rpt_H_PairingSystem"))}</b> {Esc(PairingMethodLabel(t.PairingMethod))}</p>");
+            sb.AppendLine($"<p><b>{Esc(LocalizationManager.T("Rpt_H_Tiebreaker"))}</b> {Esc(TiebreakerChain(t))}</p>");
+            sb.AppendLine($"<p><b>{Esc(LocalizationManager.T("Rpt_H_PointValues"))}</b> {Esc(t.ByeValue >= 1.0 ? LocalizationManager.T("Rpt_ByeFull") : LocalizationManager.T("Rpt_ByeHalf"))}</p>");
             if (t.ClubProtection)
                 sb.AppendLine($"<p><b>{Esc(LocalizationManager.T("Rpt_Lbl_ClubProtection"))}</b> {Esc(string.Format(LocalizationManager.T("Rpt_ClubProt_ActiveFmt"), (object)(t.ClubProtectionRounds != 0 ? t.ClubProtectionRounds.ToString() : LocalizationManager.T("Rpt_ClubProt_All"))))}</p>");
             if (t.Mode == TournamentMode.Swiss)
@@ -558,7 +750,7 @@ public partial class ExportPage : Page
         // Round results
         foreach (var r in allRounds)
         {
-            sb.AppendLine($"<h2>{string.Format(LocalizationManager.T(""), r.RoundNumber)}{(r.Date.HasValue ? $" – {r.Date.Value:dd.MM.yyyy}" : "")}</h2>");
+            sb.AppendLine($"<h2>{string.Format(LocalizationManager.T("Rpt_RoundFmt"), r.RoundNumber)}{(r.Date.HasValue ? $" – {r.Date.Value:dd.MM.yyyy}" : "")}</h2>");
 
             if (detailed && r.RoundNumber > 1)
             {
@@ -578,7 +770,7 @@ public partial class ExportPage : Page
                     sb.Append($"<td class='num'><b>{ps.Points:0.#}</b></td>");
                     sb.Append($"<td class='num'>{ps.WhiteCount}</td><td class='num'>{ps.BlackCount}</td>");
                     sb.Append($"<td class='num'>{diffStr}</td><td>{Esc(ps.LastColor)}</td>");
-                    sb.Append($"<td class='num'>{Esc(string.Format(LocalizationManager.T(""), ps.Points.ToString("0.#")))}</td></tr>");
+                    sb.Append($"<td class='num'>{Esc(string.Format(LocalizationManager.T("Rpt_ScoreGroupFmt"), ps.Points.ToString("0.#")))}</td></tr>");
                     sb.AppendLine();
                 }
                 sb.AppendLine("</tbody></table>");
@@ -639,7 +831,7 @@ public partial class ExportPage : Page
         sb.AppendLine($"<h2>{Esc(LocalizationManager.T("Rpt_H_FinalStandings"))}</h2>");
         sb.AppendLine("<table class='standings'><thead><tr>");
         sb.AppendLine($"<th>{Esc(LocalizationManager.T("Rpt_Col_Rank"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Title"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Name"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Club"))}</th><th>{Esc(ratingSys)}</th>");
-        sb.AppendLine($"<th>{Esc(LocalizationManager.T("Rpt_Col_PointsLong"))}</th><th>{Esc(LocalizationManager.T(""))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Buchholz"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_SoBe"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Wins"))}</th>");
+        sb.AppendLine($"<th>{Esc(LocalizationManager.T("Rpt_Col_PointsLong"))}</th><th>{Esc(LocalizationManager.T("Porting_Tiebreaker_Buchholz"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Buchholz"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_SoBe"))}</th><th>{Esc(LocalizationManager.T("Rpt_Col_Wins"))}</th>");
         sb.AppendLine("</tr></thead><tbody>");
         for (int i = 0; i < standings.Count; i++)
         {
@@ -663,16 +855,16 @@ public partial class ExportPage : Page
         if (detailed)
         {
             sb.AppendLine($"<div class='info-box'><h3>{Esc(LocalizationManager.T("Rpt_H_TbExplain"))}</h3><ul>");
-            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T(""))}</b> {Esc(LocalizationManager.T(""))}</li>");
-            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T(""))}</b> {Esc(LocalizationManager.T(""))}</li>");
-            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T(""))}</b> {Esc(LocalizationManager.T(""))}</li>");
-            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T(""))}</b> {Esc(LocalizationManager.T(""))}</li>");
-            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T(""))}</b> {Esc(LocalizationManager.T(""))}</li>");
-            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T(""))}</b> {Esc(TiebreakerChain(t))}</li>");
+            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T("Porting_Tiebreaker_Buchholz"))}</b> {Esc(LocalizationManager.T("Rpt_Tb_Explain_Bh"))}</li>");
+            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T("Rpt_Tb_BuchholzFull"))}</b> {Esc(LocalizationManager.T("Rpt_Tb_Explain_BhFull"))}</li>");
+            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T("Rpt_Col_SoBe"))}</b> {Esc(LocalizationManager.T("Rpt_Tb_Explain_SoBe"))}</li>");
+            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T("Rpt_Tb_DoubleBuchholz"))}</b> {Esc(LocalizationManager.T("Rpt_Tb_Explain_Double"))}</li>");
+            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T("Rpt_Tb_MedianBuchholz"))}</b> {Esc(LocalizationManager.T("Rpt_Tb_Explain_Median"))}</li>");
+            sb.AppendLine($"<li><b>{Esc(LocalizationManager.T("Porting_Tiebreaker_Confrontation"))}</b> {Esc(TiebreakerChain(t))}</li>");
             sb.AppendLine("</ul></div>");
         }
 
-        sb.AppendLine($"<p class='footer'>{Esc(string.Format(LocalizationManager.T(""), BrandingService.ProductLabel + BrandingService.FooterSuffix, $"{DateTime.Now:dd.MM.yyyy HH:mm}"))}</p>");
+        sb.AppendLine($"<p class='footer'>{Esc(string.Format(LocalizationManager.T("Rpt_Footer_CreatedFmt"), BrandingService.ProductLabel + BrandingService.FooterSuffix, $"{DateTime.Now:dd.MM.yyyy HH:mm}"))}</p>");
         sb.AppendLine("</body></html>");
         return sb.ToString();
     }
@@ -725,14 +917,14 @@ public partial class ExportPage : Page
 
         string scoreStr = Math.Abs(wState.Points - bState.Points) < 0.1
             ? string.Format(LocalizationManager.T("Rpt_Basis_SameGroupFmt"), wState.Points.ToString("0.#"))
-            : string.Format(LocalizationManager.T(""), wState.Points.ToString("0.#"), bState.Points.ToString("0.#"));
+            : string.Format(LocalizationManager.T("Rpt_Basis_GroupVsFmt"), wState.Points.ToString("0.#"), bState.Points.ToString("0.#"));
 
         int colDiff = wState.WhiteCount - wState.BlackCount;
         int opDiff = bState.WhiteCount - bState.BlackCount;
         string colorStr = colDiff < opDiff
-            ? string.Format(LocalizationManager.T(""), colDiff.ToString("+#;-#;0"), opDiff.ToString("+#;-#;0"))
+            ? string.Format(LocalizationManager.T("Rpt_Basis_White"), colDiff.ToString("+#;-#;0"), opDiff.ToString("+#;-#;0"))
             : colDiff > opDiff
-                ? string.Format(LocalizationManager.T(""), bState.Player.Player.LastName)
+                ? string.Format(LocalizationManager.T("Rpt_Basis_Black"), bState.Player.Player.LastName)
                 : string.Format(LocalizationManager.T("Rpt_Basis_LastColorFmt"), wState.LastColor);
 
         bool rematch = rounds.Where(r => r.RoundNumber < roundNumber)
@@ -762,7 +954,7 @@ public partial class ExportPage : Page
         {
             LicenseUpgradePrompt.Show(
                 ratingIsElo ? LocalizationManager.T("Exp_Rating_EloName") : LocalizationManager.T("Exp_Rating_DwzName"),
-                ratingIsElo ? LocalizationManager.T("Exp_Rating_EloMsg") : LocalizationManager.T(""),
+                ratingIsElo ? LocalizationManager.T("Exp_Rating_EloMsg") : LocalizationManager.T("Exp_Rating_DwzMsg"),
                 ratingIsElo ? LicenseEdition.Profi : LicenseEdition.Verein);
             return;
         }
@@ -838,7 +1030,7 @@ public partial class ExportPage : Page
             Pribeno.Core.Models.TiebreakerType.AverageOpponentBuchholz => LocalizationManager.T(""),
             Pribeno.Core.Models.TiebreakerType.MedianBuchholz     => LocalizationManager.T("Rpt_Tb_MedianBuchholz"),
             Pribeno.Core.Models.TiebreakerType.DoubleBuchholz     => LocalizationManager.T("Rpt_Tb_DoubleBuchholz"),
-            Pribeno.Core.Models.TiebreakerType.Koya => LocalizationManager.T(""),
+            Pribeno.Core.Models.TiebreakerType.Koya => LocalizationManager.T("Rpt_Tb_KoyaSystem"),
             _ => tb.ToString()
         }));
     }
