@@ -54,6 +54,20 @@ public class ExportTests
     }
 
     [Fact]
+    public void Export_texts_follow_the_ui_language()
+    {
+        var before = System.Globalization.CultureInfo.CurrentUICulture;
+        try
+        {
+            System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("en");
+            Assert.Equal("Pairings round 2 of 5", Pribeno.Export.Localization.ExportStrings.T("Doc_PairingsRoundFmt", 2, 5));
+            System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo("de");
+            Assert.Equal("Paarungen Runde 2 von 5", Pribeno.Export.Localization.ExportStrings.T("Doc_PairingsRoundFmt", 2, 5));
+        }
+        finally { System.Globalization.CultureInfo.CurrentUICulture = before; }
+    }
+
+    [Fact]
     public void Text_tables_escape_their_cells_for_csv_and_html()
     {
         var table = new TextTable("Tabelle", ["Name", "Punkte"], [["Berg; \"Anna\"", "1,5"], ["<b>Dorn</b>", "0,5"]]);
