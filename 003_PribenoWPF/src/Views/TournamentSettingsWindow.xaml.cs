@@ -50,10 +50,10 @@ public partial class TournamentSettingsWindow : MetroWindow
         TabSwiss.Visibility = _t.Mode == TournamentMode.Swiss ? Visibility.Visible : Visibility.Collapsed;
         TabRR.Visibility    = _t.Mode == TournamentMode.RoundRobin ? Visibility.Visible : Visibility.Collapsed;
         TabKO.Visibility    = _t.Mode == TournamentMode.Knockout ? Visibility.Visible : Visibility.Collapsed;
-        TabTeam.Visibility  = _t.Mode == TournamentMode.Team ? Visibility.Visible : Visibility.Collapsed;
+        TabTeam.Visibility  = _t.IsTeamTournament ? Visibility.Visible : Visibility.Collapsed;
         // Knockout and team events hide the general round count. Knockout rounds follow from the
         // bracket size, and team events have their own field.
-        BorderRundenanzahl.Visibility = _t.Mode == TournamentMode.Knockout || _t.Mode == TournamentMode.Team
+        BorderRundenanzahl.Visibility = _t.Mode == TournamentMode.Knockout || _t.IsTeamTournament
             ? Visibility.Collapsed
             : Visibility.Visible;
     }
@@ -100,24 +100,24 @@ public partial class TournamentSettingsWindow : MetroWindow
         NumTotalRounds.Value = _t.TotalRounds;
         TxtInfoMode.Text   = _t.Mode switch
         {
+            _ when _t.IsTeamTournament => "Mannschaft",
             TournamentMode.Swiss       => "Schweizer System",
             TournamentMode.RoundRobin  => _t.IsDoubleRoundRobin ? "Rundenturnier (doppelrundig)" : "Rundenturnier",
             TournamentMode.Knockout    => "K.O.-System",
-            TournamentMode.Team        => "Mannschaft",
             _                          => _t.Mode.ToString()
         };
         TxtInfoRating.Text = _t.RatingSystem switch
         {
-            RatingSystem.FIDE    => "ELO (FIDE)",
-            RatingSystem.MigeDeg => "DWZ + ELO",
+            RatingSystem.Fide    => "ELO (FIDE)",
+            RatingSystem.Both => "DWZ + ELO",
             _                    => "DWZ"
         };
 
         // Schweizer Settings
-        RbTSwissDutch.IsChecked      = _t.PairingMethod == PairingMethod.DutchSwiss;
+        RbTSwissDutch.IsChecked      = _t.PairingMethod == PairingMethod.Dutch;
         RbTSwissSerpentine.IsChecked = _t.PairingMethod == PairingMethod.Serpentine;
-        RbTSwissRandom.IsChecked     = _t.PairingMethod == PairingMethod.RandomSwiss;
-        RbTSwissManual.IsChecked     = _t.PairingMethod == PairingMethod.ManualSeat;
+        RbTSwissRandom.IsChecked     = _t.PairingMethod == PairingMethod.Random;
+        RbTSwissManual.IsChecked     = _t.PairingMethod == PairingMethod.Manual;
         RbTScoreStandard.IsChecked   = _t.ScoreSystem == ScoreSystem.Standard;
         RbTScoreFootball.IsChecked   = _t.ScoreSystem == ScoreSystem.Football;
         // The bye counts as a win at 1.0 or more and as a draw below that. Saving writes back
@@ -125,15 +125,15 @@ public partial class TournamentSettingsWindow : MetroWindow
         RbTByeWin.IsChecked          = _t.ByeValue >= 1.0;
         RbTByeDraw.IsChecked         = _t.ByeValue < 1.0;
         RbTColorRandom.IsChecked     = _t.FirstRoundColor == FirstRoundColorRule.Random;
-        RbTColorWhite.IsChecked      = _t.FirstRoundColor == FirstRoundColorRule.HigherRatedWhite;
-        RbTColorBlack.IsChecked      = _t.FirstRoundColor == FirstRoundColorRule.HigherRatedBlack;
+        RbTColorWhite.IsChecked      = _t.FirstRoundColor == FirstRoundColorRule.White;
+        RbTColorBlack.IsChecked      = _t.FirstRoundColor == FirstRoundColorRule.Black;
         ChkTSwissAccelerated.IsChecked = _t.AcceleratedPairing;
 
         // With no stored tiebreakers, this default list fills the combos. The same list feeds the
         // Swiss and round-robin combos, which read its first entries in their own order.
-        var tbs = _t.Tiebreakers ?? new List<TiebreakerType> { TiebreakerType.BuchholzCut1, TiebreakerType.Buchholz, TiebreakerType.SonnebornBerger, TiebreakerType.DirectEncounter };
+        var tbs = _t.Tiebreakers ?? new List<TiebreakerType> { TiebreakerType.BuchholzCut1, TiebreakerType.BuchholzFull, TiebreakerType.SonnebornBerger, TiebreakerType.DirectEncounter };
         SelectTb(CmbTSwissTb1, tbs.Count > 0 ? (int)tbs[0] : (int)TiebreakerType.BuchholzCut1);
-        SelectTb(CmbTSwissTb2, tbs.Count > 1 ? (int)tbs[1] : (int)TiebreakerType.Buchholz);
+        SelectTb(CmbTSwissTb2, tbs.Count > 1 ? (int)tbs[1] : (int)TiebreakerType.BuchholzFull);
         SelectTb(CmbTSwissTb3, tbs.Count > 2 ? (int)tbs[2] : (int)TiebreakerType.SonnebornBerger);
 
         // Rundenturnier Settings
@@ -151,25 +151,25 @@ public partial class TournamentSettingsWindow : MetroWindow
         ChkTKoTieBreak.IsChecked     = _t.KoTieBreakEnabled;
         NumKoMaxTieBreaks.Value      = _t.KoMaxTieBreaks;
         RbTKoSerpentine.IsChecked    = _t.PairingMethod == PairingMethod.Serpentine;
-        RbTKoRandom.IsChecked        = _t.PairingMethod == PairingMethod.RandomSwiss;
-        RbTKoManual.IsChecked        = _t.PairingMethod == PairingMethod.ManualSeat;
+        RbTKoRandom.IsChecked        = _t.PairingMethod == PairingMethod.Random;
+        RbTKoManual.IsChecked        = _t.PairingMethod == PairingMethod.Manual;
         // Dutch is the fallback when none of the other three methods matches. That happens for
         // DutchSwiss and for any method this tab does not offer.
         RbTKoDutch.IsChecked         = !RbTKoSerpentine.IsChecked!.Value && !RbTKoRandom.IsChecked!.Value && !RbTKoManual.IsChecked!.Value;
         RbTKoColorRandom.IsChecked   = _t.FirstRoundColor == FirstRoundColorRule.Random;
-        RbTKoColorWhite.IsChecked    = _t.FirstRoundColor == FirstRoundColorRule.HigherRatedWhite;
-        RbTKoColorBlack.IsChecked    = _t.FirstRoundColor == FirstRoundColorRule.HigherRatedBlack;
+        RbTKoColorWhite.IsChecked    = _t.FirstRoundColor == FirstRoundColorRule.White;
+        RbTKoColorBlack.IsChecked    = _t.FirstRoundColor == FirstRoundColorRule.Black;
 
         // Mannschaft
-        if (_t.Mode == TournamentMode.Team)
+        if (_t.IsTeamTournament)
         {
             NumTeamBoardCount.Value  = _t.TeamBoardCount;
             RbTeamSwiss.IsChecked    = !_t.TeamIsRoundRobin;
             RbTeamRR.IsChecked       = _t.TeamIsRoundRobin;
             // A stored 0 means the count was derived for a round robin. The box shows 7 instead.
             NumTeamRounds.Value      = _t.TotalRounds > 0 ? _t.TotalRounds : 7;
-            RbTeamSeedRandom.IsChecked = _t.PairingMethod == PairingMethod.RandomSwiss;
-            RbTeamSeedManual.IsChecked = _t.PairingMethod == PairingMethod.ManualSeat;
+            RbTeamSeedRandom.IsChecked = _t.PairingMethod == PairingMethod.Random;
+            RbTeamSeedManual.IsChecked = _t.PairingMethod == PairingMethod.Manual;
             // Rating-based seeding is the fallback choice and is saved as DutchSwiss.
             RbTeamSeedRating.IsChecked = !RbTeamSeedRandom.IsChecked!.Value && !RbTeamSeedManual.IsChecked!.Value;
             RbTeamByeWin.IsChecked   = _t.ByeValue >= 1.0;
@@ -223,14 +223,14 @@ public partial class TournamentSettingsWindow : MetroWindow
 
     private void BtnSaveSwissSettings_Click(object sender, RoutedEventArgs e)
     {
-        _t.PairingMethod   = RbTSwissRandom.IsChecked == true ? PairingMethod.RandomSwiss
+        _t.PairingMethod   = RbTSwissRandom.IsChecked == true ? PairingMethod.Random
             : RbTSwissSerpentine.IsChecked == true ? PairingMethod.Serpentine
-            : RbTSwissManual.IsChecked == true ? PairingMethod.ManualSeat
-            : PairingMethod.DutchSwiss;
+            : RbTSwissManual.IsChecked == true ? PairingMethod.Manual
+            : PairingMethod.Dutch;
         _t.ScoreSystem      = RbTScoreFootball.IsChecked == true ? ScoreSystem.Football : ScoreSystem.Standard;
         _t.ByeValue         = RbTByeDraw.IsChecked == true ? 0.5 : 1.0;
-        _t.FirstRoundColor  = RbTColorWhite.IsChecked == true ? FirstRoundColorRule.HigherRatedWhite
-            : RbTColorBlack.IsChecked == true ? FirstRoundColorRule.HigherRatedBlack
+        _t.FirstRoundColor  = RbTColorWhite.IsChecked == true ? FirstRoundColorRule.White
+            : RbTColorBlack.IsChecked == true ? FirstRoundColorRule.Black
             : FirstRoundColorRule.Random;
         _t.AcceleratedPairing = ChkTSwissAccelerated.IsChecked == true;
 
@@ -271,12 +271,12 @@ public partial class TournamentSettingsWindow : MetroWindow
         _t.ThirdPlaceMatch    = ChkTKoThirdPlace.IsChecked == true;
         _t.KoTieBreakEnabled  = ChkTKoTieBreak.IsChecked == true;
         _t.KoMaxTieBreaks     = (int)(NumKoMaxTieBreaks.Value ?? 2);
-        _t.PairingMethod      = RbTKoRandom.IsChecked == true ? PairingMethod.RandomSwiss
+        _t.PairingMethod      = RbTKoRandom.IsChecked == true ? PairingMethod.Random
             : RbTKoSerpentine.IsChecked == true ? PairingMethod.Serpentine
-            : RbTKoManual.IsChecked == true ? PairingMethod.ManualSeat
-            : PairingMethod.DutchSwiss;
-        _t.FirstRoundColor    = RbTKoColorWhite.IsChecked == true ? FirstRoundColorRule.HigherRatedWhite
-            : RbTKoColorBlack.IsChecked == true ? FirstRoundColorRule.HigherRatedBlack
+            : RbTKoManual.IsChecked == true ? PairingMethod.Manual
+            : PairingMethod.Dutch;
+        _t.FirstRoundColor    = RbTKoColorWhite.IsChecked == true ? FirstRoundColorRule.White
+            : RbTKoColorBlack.IsChecked == true ? FirstRoundColorRule.Black
             : FirstRoundColorRule.Random;
 
         _db.SaveChanges();
@@ -397,9 +397,9 @@ public partial class TournamentSettingsWindow : MetroWindow
     {
         _t.TeamBoardCount  = (int)(NumTeamBoardCount.Value ?? 4);
         _t.TeamIsRoundRobin = RbTeamRR.IsChecked == true;
-        _t.PairingMethod   = RbTeamSeedRandom.IsChecked == true ? PairingMethod.RandomSwiss
-            : RbTeamSeedManual.IsChecked == true ? PairingMethod.ManualSeat
-            : PairingMethod.DutchSwiss;
+        _t.PairingMethod   = RbTeamSeedRandom.IsChecked == true ? PairingMethod.Random
+            : RbTeamSeedManual.IsChecked == true ? PairingMethod.Manual
+            : PairingMethod.Dutch;
 
         // In Swiss team mode the round count is checked and saved here. In round robin the count
         // comes from the number of teams.

@@ -29,19 +29,20 @@ namespace Pribeno.WPF.Views
                 return;
             }
 
+            // A team tournament is a Swiss tournament with the team flag.
+            bool isTeam = CmbMode.SelectedIndex == 3;
             var mode = CmbMode.SelectedIndex switch
             {
                 1 => TournamentMode.RoundRobin,
                 2 => TournamentMode.Knockout,
-                3 => TournamentMode.Team,
                 _ => TournamentMode.Swiss
             };
 
             var ratingSystem = CmbRating.SelectedIndex switch
             {
-                1  => RatingSystem.DWZ,
-                2  => RatingSystem.ELO,
-                _  => RatingSystem.FIDE
+                1  => RatingSystem.Dwz,
+                2  => RatingSystem.Fide,
+                _  => RatingSystem.Fide
             };
 
             // Only round robin keeps the double flag. A box left checked in another mode is
@@ -62,7 +63,7 @@ namespace Pribeno.WPF.Views
                 // rounds, 64 give 6. Max with 2 keeps the log at 1 or more.
                 totalRounds = (int)Math.Log2(Math.Max(bracketSize, 2));
             }
-            else if (mode == TournamentMode.RoundRobin || mode == TournamentMode.Team)
+            else if (mode == TournamentMode.RoundRobin || isTeam)
             {
                 // Round robin and team rounds are left at 0 here because the count follows from
                 // the number of entrants and is set when pairing, as the hint text says.
@@ -85,8 +86,9 @@ namespace Pribeno.WPF.Views
                 TotalRounds     = totalRounds,
                 BracketSize     = bracketSize,
                 IsDoubleRoundRobin = isDoubleRR,
-                TeamBoardCount  = mode == TournamentMode.Team ? teamBoardCount : 4,
-                TeamIsRoundRobin= mode == TournamentMode.Team && teamIsRoundRobin
+                IsTeamTournament = isTeam,
+                TeamBoardCount  = isTeam ? teamBoardCount : 4,
+                TeamIsRoundRobin= isTeam && teamIsRoundRobin
             };
             _db.Tournaments.Add(t);
             // The save is synchronous, and DialogResult is set only after it succeeds. If saving
