@@ -139,5 +139,5 @@ public static class PdfDocumentExports
         catch (Exception ex) { AppDialog.Error(string.Format(LocalizationManager.T("Exp_Err_PdfFmt"), ex.Message)); }
     }
 
-    private static string Sanitize(string name) => string.Concat(name.Split(Path.GetInvalidFileNameChars(), StringSplitOptions.RemoveEmptyEntries)).Replace(' ', '_');
+    internal static string Sanitize(string name) => string.Concat(name.Split(Path.GetInvalidFileNameChars(), StringSplitOptions.RemoveEmptyEntries)).Replace(' ', '_');
 }

@@ -1,4 +1,3 @@
-using System.IO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using Pribeno.Core.Models;
@@ -35,7 +34,7 @@ public static class TabularExports
     {
         var t = db.Tournaments.FirstOrDefault();
         if (t == null) return;
-        var rounds = LoadRounds(db, t).Where(r => r.RoundNumber == roundNumber).ToList();
+        var rounds = LoadRounds(db, t, roundNumber);
         if (rounds.Count == 0) return;
         Save(t, string.Format(LocalizationManager.T("Exp_File_PairingsFmt"), roundNumber), format, rounds.Select(r => PairingsTable(r, t)).ToList());
     }
@@ -112,10 +111,12 @@ public static class TabularExports
         Save(t, LocalizationManager.T("Exp_File_TeamStandings"), format, [new TextTable(ExportStrings.T("Doc_TeamStandingsFmt", t.CurrentRound), header, rows)]);
     }
 
-    private static List<Round> LoadRounds(AppDbContext db, Tournament t) => db.Rounds
+    /// <summary>The rounds with their pairings and players: all of them, or only <paramref name="roundNumber"/>.</summary>
+    private static List<Round> LoadRounds(AppDbContext db, Tournament t, int? roundNumber = null) => db.Rounds
         .Include(r => r.Pairings).ThenInclude(p => p.WhitePlayer).ThenInclude(tp => tp!.Player)
         .Include(r => r.Pairings).ThenInclude(p => p.BlackPlayer).ThenInclude(tp => tp!.Player)
-        .Where(r => r.TournamentId == t.Id).OrderBy(r => r.RoundNumber).ToList();
+        .Where(r => r.TournamentId == t.Id && (roundNumber == null || r.RoundNumber == roundNumber))
+        .OrderBy(r => r.RoundNumber).ToList();
 
     private static TextTable PairingsTable(Round round, Tournament t) => new(
         ExportStrings.T("Doc_PairingsRoundFmt", round.RoundNumber, t.TotalRounds),
@@ -133,7 +134,7 @@ public static class TabularExports
             Title = LocalizationManager.T("Exp_TableTitle"),
             Filter = LocalizationManager.T(format switch { ExportFormat.Csv => "Exp_Filter_Csv", ExportFormat.Txt => "Exp_Filter_Txt", _ => "Exp_Filter_Html" }),
             InitialDirectory = DatabaseFactory.DefaultDirectory,
-            FileName = string.Concat(t.Name.Split(Path.GetInvalidFileNameChars(), StringSplitOptions.RemoveEmptyEntries)).Replace(' ', '_') + fileSuffix
+            FileName = PdfDocumentExports.Sanitize(t.Name) + fileSuffix
         };
         if (dlg.ShowDialog() != true) return;
         try
