@@ -65,12 +65,14 @@ public class KnockoutEngine
         var pairings = new List<Pairing>();
         int boardNum = 1;
         // Slot i meets slot bracketSize-1-i. Example: 5 players in 8 slots gives 1-8, 2-7 and 3-6
-        // as byes and 4-5 as the only game.
+        // as byes and 4-5 as the only game. Boards follow bracket order, so seeds 1 and 2 can only
+        // meet in the final.
+        var seedOrder = SeedOrder(bracketSize);
         for (int i = 0; i < bracketSize / 2; i++)
         {
-            var p1 = i < ranked.Count ? ranked[i] : (TournamentPlayer?)null;
-            var p2 = (bracketSize - 1 - i) < ranked.Count
-                ? ranked[bracketSize - 1 - i]
+            var p1 = seedOrder[2 * i] < ranked.Count ? ranked[seedOrder[2 * i]] : (TournamentPlayer?)null;
+            var p2 = seedOrder[2 * i + 1] < ranked.Count
+                ? ranked[seedOrder[2 * i + 1]]
                 : null;
 
             // Only reachable when a caller passes a size at least twice the field; such boards are
@@ -242,6 +244,18 @@ public class KnockoutEngine
     /// </summary>
     public int TotalRoundsForBracket(int bracketSize)
         => (int)Math.Log2(Math.Max(bracketSize, 2));
+
+    private static int[] SeedOrder(int size)
+    {
+        var order = new List<int> { 0 };
+        while (order.Count < size)
+        {
+            int n = order.Count * 2;
+            order = order.SelectMany(s => new[] { s, n - 1 - s }).ToList();
+        }
+        if (order.Count == size) return order.ToArray();
+        return Enumerable.Range(0, size / 2).SelectMany(i => new[] { i, size - 1 - i }).ToArray();
+    }
 
     private static int NextPowerOfTwo(int n)
     {
