@@ -58,11 +58,11 @@ public class KnockoutEngine
         }
 
         // Determine bracket size (next power of 2, or configured)
-        if (bracketSize < 2 || bracketSize < seeded.Count)
+        if (bracketSize < 2 || bracketSize != NextPowerOfTwo(seeded.Count))
             bracketSize = NextPowerOfTwo(seeded.Count);
 
-        // A requested size is kept only when it is at least 2 and can hold every player, and it is
-        // not rounded to a power of two. Otherwise the next power of two is used, e.g. 5 players
+        // A requested size is kept only when it is at least 2 and equals the next power of two at
+        // or above the player count. Otherwise that power of two is used, e.g. 5 players
         // give 8 slots. With 0 or 1 players the size becomes 1, the loop below runs zero times and
         // the bracket has no pairings.
         var bracket = new KnockoutBracket
@@ -78,11 +78,14 @@ public class KnockoutEngine
         int boardNumber = 1;
 
         // Standard bracket seeding: 1 vs N, 2 vs N-1, 3 vs N-2, etc.
-        for (int i = 0; i < bracketSize / 2; i++)
+        var slotOrder = BracketOrder(bracketSize);
+        for (int k = 0; k < bracketSize / 2; k++)
         {
-            // Slot i meets slot bracketSize-1-i. With 5 players in 8 slots, i = 0, 1, 2 mirror
-            // slots 7, 6, 5, which are empty, so seeds 1–3 get byes on boards 1–3. Then i = 3
-            // pairs seed 4 with seed 5 on board 4, so the top seeds always receive the byes.
+            int i = slotOrder[2 * k];
+            // Slot i meets slot bracketSize-1-i, and boards follow bracket order so seeds 1 and 2
+            // can meet only in the final. With 5 players in 8 slots, seed 1 gets a bye on board 1,
+            // seed 4 plays seed 5 on board 2, and seeds 2 and 3 get byes on boards 3 and 4, so the
+            // top seeds always receive the byes.
             var player1 = i < seeded.Count ? seeded[i] : null;
             var player2 = (bracketSize - 1 - i) < seeded.Count ? seeded[bracketSize - 1 - i] : null;
 
@@ -387,9 +390,21 @@ public class KnockoutEngine
     /// </summary>
     public int TotalRoundsForBracket(int bracketSize)
     {
-        // The logarithm is truncated, so a power of two gives an exact count (32 → 5) while other
-        // sizes round down, e.g. 24 → 4.
-        return (int)Math.Log2(Math.Max(bracketSize, 2));
+        // The logarithm is rounded up, so a power of two gives an exact count (32 → 5) while other
+        // sizes round up, e.g. 24 → 5.
+        return (int)Math.Ceiling(Math.Log2(Math.Max(bracketSize, 2)));
+    }
+
+    private static List<int> BracketOrder(int size)
+    {
+        // Slot indices in bracket order, e.g. 8 → 0, 7, 3, 4, 1, 6, 2, 5.
+        var order = new List<int> { 0 };
+        while (order.Count < size)
+        {
+            int n = order.Count * 2;
+            order = order.SelectMany(s => new[] { s, n - 1 - s }).ToList();
+        }
+        return order;
     }
 
     private static int NextPowerOfTwo(int n)

@@ -296,12 +296,11 @@ public partial class KnockoutPage : Page
             return;
         }
 
-        // Without a preset the size is the power of two for the round count; if TotalRoundsNeeded
-        // returns 3 for 5 players, size is 1 << 3 = 8 and freilose is 8 - 5 = 3.
-        int totalRounds = spielgroesse > 0
-            ? _engine.TotalRoundsForBracket(spielgroesse)
-            : _engine.TotalRoundsNeeded(players.Count);
-        int size   = spielgroesse > 0 ? spielgroesse : 1 << totalRounds;
+        // The size is the power of two for the round count, as the engine lays the bracket out
+        // (a preset only caps the field); if TotalRoundsNeeded returns 3 for 5 players, size is
+        // 1 << 3 = 8 and freilose is 8 - 5 = 3.
+        int totalRounds = _engine.TotalRoundsNeeded(players.Count);
+        int size   = 1 << totalRounds;
         int freilose = size - players.Count;
 
         try
