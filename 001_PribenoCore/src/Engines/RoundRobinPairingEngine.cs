@@ -47,11 +47,11 @@ public class RoundRobinPairingEngine
         {
             RrPairingSystem.SlideForward  => CircleTable(oddSize, isEqualNumbers: false),
             RrPairingSystem.SlideBackward => CircleTable(oddSize, isEqualNumbers: true),
-            _ => FideBergerTables.HasTable(active.Count)
+            _ => FideBergerTables.HasTable(oddSize)
                 ? BuildBergerTable(oddSize, hasBye)
                 : HaikoelerTables(oddSize, hasBye),
         };
-        // The Berger branch is used only when FideBergerTables has a table for the active count;
+        // The Berger branch is used only when FideBergerTables has a table for the slot count;
         // otherwise the rotation-based fallback is built.
         var table = tableTable[localRound - 1];
         var pairings = new List<Pairing>();
