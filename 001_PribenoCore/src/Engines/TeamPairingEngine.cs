@@ -522,8 +522,8 @@ public class TeamPairingEngine
                 break;
         }
 
-        // Bracket positions are recorded from the draw order. Later rounds pair active teams by
-        // ascending BracketPosition.
+        // Bracket positions start from the draw order and are then set to the first-round match
+        // slot. Later rounds pair active teams by ascending BracketPosition.
         for (int i = 0; i < sorted.Count; i++)
             sorted[i].BracketPosition = i + 1;
         var result = new List<TeamMatchRecord>();
@@ -559,6 +559,8 @@ public class TeamPairingEngine
             // A missing home slot means the bracket is larger than the entered field. In that case
             // there are no teams left for this slot either.
             if (home == null) continue;
+            home.BracketPosition = i + 1;
+            if (away != null) away.BracketPosition = i + 1;
 
             // A team without an opponent gets a bye record whose home and away ids are both its
             // own. It is marked complete and advanced, so it reaches round 2 without playing.
@@ -566,7 +568,9 @@ public class TeamPairingEngine
             {
                 // BYE — Heimteam gewinnt automatisch (n:0-Freilos)
                 var byeBoards = BuildBoardResults(home, home, tournament.CurrentRound, boardCount, tournament.TeamColorScheme);
-                result.Add(new TeamMatchRecord
+                foreach (var bb in byeBoards)
+                    bb.Result = bb.HomeIsWhite ? (int)GameResult.WhiteWinsForfeit : (int)GameResult.BlackWinsForfeit;
+                var byeRecord = new TeamMatchRecord
                 {
                     TournamentId     = tournament.Id,
                     RoundNumber      = tournament.CurrentRound,
@@ -577,7 +581,9 @@ public class TeamPairingEngine
                     IsComplete       = true,
                     HomeTeamAdvanced = true,
                     MatchType        = (int)TeamMatchType.Normal
-                });
+                };
+                FinalizeMatch(byeRecord);
+                result.Add(byeRecord);
             }
             else
             {
@@ -743,11 +749,11 @@ public class TeamPairingEngine
                 // CreateTieBreakMatch.
                 return (false, true); // → Tie-Break-Stichkampf erforderlich
 
-            // By default home advances without the away team being marked eliminated, unlike the
-            // other branches.
+            // By default home advances and the away team is marked eliminated.
             default:
                 // Heimvorteil: Heim kommt weiter
                 record.HomeTeamAdvanced = true;
+                SetEliminated(awayTeam, record.RoundNumber);
                 return (true, false);
         }
 
@@ -770,7 +776,7 @@ public class TeamPairingEngine
     {
         int boardCount = tournament.TeamKoTieBreakMode == TeamKoTieBreakMode.TopBoardStichkampf
             ? 1
-            : tournament.TeamBoardCount;
+            : (tournament.TeamBoardCount > 0 ? tournament.TeamBoardCount : 4);
 
         int matchType  = tournament.TeamKoTieBreakMode == TeamKoTieBreakMode.TopBoardStichkampf
             ? (int)TeamMatchType.TopBoardStichkampf
