@@ -72,13 +72,6 @@ public static class StandingsChecker
         List<string> unparsed = new List<string>();
         foreach (TieBreakDescriptor descriptor in TieBreakDescriptor.ParseList(import.Header.TieBreaks, unparsed))
         {
-            // Codes whose acronym equals CheckedText.DirectEncounter are dropped here, so they are
-            // listed neither as applied nor as unsupported.
-            if (descriptor.Acronym == CheckedText.DirectEncounter)
-            {
-                continue;
-            }
-
             TiebreakerType? tiebreakerType = TieBreakMapping.ToTiebreakerType(descriptor);
             if (tiebreakerType.HasValue)
             {
