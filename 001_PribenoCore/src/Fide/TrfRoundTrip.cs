@@ -135,14 +135,14 @@ public static class TrfRoundTrip
             // Keep the ZZZ acronym at the head of the list.
             if (!tournament.TieBreaks212[0].Equals(ZZZ.Acronym, StringComparison.OrdinalIgnoreCase))
             {
-                // The check is case-insensitive and looks only at the first entry, so a ZZZ later
-                // in the input stays where it is.
+                // The check is case-insensitive; a ZZZ later in the input is moved to the head.
+                tournament.TieBreaks212.RemoveAll(tb => tb.Equals(ZZZ.Acronym, StringComparison.OrdinalIgnoreCase));
                 tournament.TieBreaks212.Insert(0, ZZZ.Acronym);
             }
         }
 
         // This is the highest round number, not the number of rounds; with rounds 1, 2 and 4 each
-        // line gets three entries from the loop and one padded entry at the end.
+        // line gets a padded entry for round 3 between the entries for rounds 2 and 4.
         int roundCount = rounds.Count == 0 ? 0 : rounds.Max(r => r.RoundNumber);
 
         foreach (TournamentPlayer player in players.OrderBy(p => p.StartingRank))
@@ -165,6 +165,10 @@ public static class TrfRoundTrip
 
             foreach (Round round in rounds.OrderBy(r => r.RoundNumber))
             {
+                while (line.Rounds.Count < round.RoundNumber - 1)
+                {
+                    line.Rounds.Add(new TrfRound(0, '-', 'Z'));
+                }
                 // Uses the first pairing that contains the player; if there is none, ToTrfRound
                 // yields an unplayed 'Z' entry.
                 Pairing? pairing = round.Pairings.FirstOrDefault(pa => pa.WhitePlayerId == player.Id || pa.BlackPlayerId == player.Id);
