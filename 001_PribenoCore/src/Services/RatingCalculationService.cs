@@ -101,12 +101,12 @@ public static class RatingCalculationService
     {
         // Simplified FIDE formula
         int K;
-        // Under 2300 the K is 40 whether or not the player is under 18, so the age branch changes
-        // nothing; from 2300 it is 20, from 2400 it is 10.
+        // Under 2300 the K is 40 for a player under 18 and 20 otherwise; from 2300 it is 20,
+        // from 2400 it is 10.
         if (rating < 2300 && age.HasValue && age.Value < 18)
             K = 40;
         else if (rating < 2300)
-            K = 40;
+            K = 20;
         else if (rating < 2400)
             K = 20;
         else
