@@ -43,7 +43,7 @@ public static class TrfImportService
                 enc = Encoding.Latin1;
         }
 
-        return Parse(enc.GetString(data));
+        return Parse(enc.GetString(data).TrimStart('\uFEFF'));
     }
 
     public static TrfImportResult ParseForValidation(string trfText)
@@ -56,7 +56,7 @@ public static class TrfImportService
         var data = File.ReadAllBytes(path);
         var enc = data.Length >= 3 && data[0] == 0xEF && data[1] == 0xBB && data[2] == 0xBF
             ? Encoding.UTF8 : Encoding.Latin1;
-        return ParseCore(enc.GetString(data));
+        return ParseCore(enc.GetString(data).TrimStart('\uFEFF'));
     }
 
     /// <summary>

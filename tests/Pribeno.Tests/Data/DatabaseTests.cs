@@ -129,4 +129,13 @@ public sealed class DatabaseTests : IDisposable
             Assert.Equal(GameResult.WhiteWins, first.Result);
         }
     }
+
+    [Fact]
+    public void Trf_file_saved_with_a_byte_order_mark_keeps_its_first_record()
+    {
+        var path = Path.Combine(_dir, "bom.trf");
+        File.WriteAllText(path, "012 Vereinsturnier\n062 1\n" + PlayerLine(1, "Berg, Anna", 2100, "  0000 - +") + "\n",
+            new System.Text.UTF8Encoding(true));
+        Assert.Equal("Vereinsturnier", TrfImportService.ParseFileForValidation(path).Tournament.Name);
+    }
 }
