@@ -139,6 +139,10 @@ public sealed class SyncHostController : IDisposable
             }
             catch
             {
+                if (_announcer is not null)
+                {
+                    try { await _announcer.DisposeAsync(); } catch { /* best effort */ }
+                }
                 _announcer = null;
             }
         }
