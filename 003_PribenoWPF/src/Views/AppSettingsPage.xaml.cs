@@ -664,10 +664,10 @@ namespace Pribeno.WPF.Views
             if (!AppDialog.Confirm(LocalizationManager.T("ASet_Logo_RemoveConfirm"), LocalizationManager.T("ASet_Logo_RemoveTitle"))) return;
             try
             {
-                // A failed delete is ignored, and the setting is cleared regardless.
+                // A failed delete is reported, and the setting is kept so it matches the file.
                 if (File.Exists(AppSettings.LogoAppDataPath)) File.Delete(AppSettings.LogoAppDataPath);
             }
-            catch { /* ignorieren */ }
+            catch (Exception ex) { AppDialog.Error(ex.Message); return; }
             App.Settings.ClubLogoPath = "";
             App.Settings.Save();
             RefreshLogoPreview();
