@@ -16,8 +16,8 @@ public partial class ChangeRoundWindow
 
     private void BtnOk_Click(object sender, RoutedEventArgs e)
     {
-        // An emptied field leaves Value null, which yields round 0 here, below the XAML Minimum of
-        // 1.
+        // An emptied field leaves Value null, so the dialog stays open until a round is entered.
+        if (NumRound.Value is null) return;
         SelectedRound = (int)(NumRound.Value ?? 0);
         DialogResult = true;
         Close();
