@@ -82,6 +82,13 @@ namespace Pribeno.WPF.Views
                 var existing = _db.Players.FirstOrDefault(p =>
                     p.DwzId == selected.DwzId && selected.DwzId != null);
 
+                if (existing != null && _db.TournamentPlayers.Any(tp =>
+                        tp.TournamentId == _tournament.Id && tp.Player.DwzId == existing.DwzId))
+                {
+                    TxtStatus.Text = $"{selected.FullName} ist bereits im Turnier.";
+                    return;
+                }
+
                 if (existing == null)
                 {
                     // The search result object itself becomes the tracked entity. It is added with
