@@ -230,13 +230,18 @@ public partial class KnockoutPage : Page
         var bracketSize = bracket > 0 ? bracket : 1 << rounds;
         var byeCount = bracketSize - players.Count;
 
+        var oldTotalRounds = _tournament.TotalRounds;
+        var oldBracketSize = _tournament.BracketSize;
+        Round? round = null;
+        var saved = false;
         try
         {
+            _db.Database.BeginTransaction();
             _tournament.TotalRounds   = rounds;
             _tournament.BracketSize   = bracketSize;
             _tournament.CurrentRound  = 1;
 
-            var round = new Round
+            round = new Round
             {
                 TournamentId = _tournament.Id, RoundNumber = 1,
                 Date         = DateTime.Today
@@ -259,6 +264,8 @@ public partial class KnockoutPage : Page
 
             _db.Pairings.AddRange(bracket2.Pairings);
             _db.SaveChanges();
+            _db.Database.CommitTransaction();
+            saved = true;
 
             _displayRound = _tournament.CurrentRound;
             LoadRound();
@@ -275,6 +282,13 @@ public partial class KnockoutPage : Page
         }
         catch (Exception ex)
         {
+            if (!saved)
+            {
+                UndoNewRound(round);
+                _tournament.TotalRounds  = oldTotalRounds;
+                _tournament.BracketSize  = oldBracketSize;
+                _tournament.CurrentRound = 0;
+            }
             AppDialog.Error(string.Format(LocalizationManager.T("Ko_Err_GenericFmt"), ex.Message),
                 LocalizationManager.T("Ko_Title_Error"));
         }
@@ -314,6 +328,9 @@ public partial class KnockoutPage : Page
             return;
         }
 
+        var oldCurrentRound = _tournament.CurrentRound;
+        Round? newRound = null;
+        var savedNext = false;
         try
         {
             var players    = _db.TournamentPlayers.Include(tp => tp.Player)
@@ -326,8 +343,9 @@ public partial class KnockoutPage : Page
 
             // CurrentRound is raised before the new round is created so that its RoundNumber
             // matches. Both values are stored by the same SaveChanges.
+            _db.Database.BeginTransaction();
             _tournament.CurrentRound++;
-            var newRound = new Round
+            newRound = new Round
             {
                 TournamentId = _tournament.Id, RoundNumber = _tournament.CurrentRound,
                 Date         = DateTime.Today
@@ -344,6 +362,8 @@ public partial class KnockoutPage : Page
 
             _db.Pairings.AddRange(nextPairings);
             _db.SaveChanges();
+            _db.Database.CommitTransaction();
+            savedNext = true;
 
             if (Window.GetWindow(this) is MainWindow main)
                 main.RefreshTournamentHeader();
@@ -353,6 +373,11 @@ public partial class KnockoutPage : Page
         }
         catch (Exception ex)
         {
+            if (!savedNext)
+            {
+                UndoNewRound(newRound);
+                _tournament.CurrentRound = oldCurrentRound;
+            }
             AppDialog.Error(string.Format(LocalizationManager.T("Ko_Err_GenericFmt"), ex.Message),
                 LocalizationManager.T("Ko_Title_Error"));
         }
@@ -510,6 +535,18 @@ public partial class KnockoutPage : Page
             AppDialog.Error(string.Format(LocalizationManager.T("Ko_Err_GenericFmt"), ex.Message),
                 LocalizationManager.T("Ko_Title_Error"));
         }
+    }
+
+    private void UndoNewRound(Round? round)
+    {
+        if (_db.Database.CurrentTransaction is not null)
+            _db.Database.RollbackTransaction();
+        foreach (var entry in _db.ChangeTracker.Entries()
+                     .Where(en => en.State == EntityState.Added).ToList())
+            entry.State = EntityState.Detached;
+        if (round is null) return;
+        _db.Entry(round).State = EntityState.Detached;
+        _tournament.Rounds.Remove(round);
     }
 
     private static string GetRoundLabel(int roundNumber, int totalRounds)
