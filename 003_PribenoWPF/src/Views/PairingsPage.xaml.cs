@@ -527,16 +527,16 @@ namespace Pribeno.WPF.Views
         }
 
         /// <summary>
-        /// Refuses to finish while the current round has unfinished games; with no round stored for
-        /// CurrentRound, finishing is not blocked.
+        /// Refuses to finish while any round up to CurrentRound has unfinished games; with no such
+        /// round stored, finishing is not blocked.
         /// </summary>
         private void FinishTournament()
         {
-            var currentRound = _db.Rounds.Include(r => r.Pairings).FirstOrDefault(r => r.TournamentId == _tournament.Id && r.RoundNumber == _tournament.CurrentRound);
+            var currentRound = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id && r.RoundNumber <= _tournament.CurrentRound).AsEnumerable().OrderBy(r => r.RoundNumber).FirstOrDefault(r => !r.IsComplete);
             if (currentRound != null && !currentRound.IsComplete)
             {
                 AppDialog.Warn(
-                    string.Format(Localization.LocalizationManager.T("Pair_Finish_OpenGames"), _tournament.CurrentRound),
+                    string.Format(Localization.LocalizationManager.T("Pair_Finish_OpenGames"), currentRound.RoundNumber),
                     Localization.LocalizationManager.T("Pair_Finish_NotPossibleTitle"));
                 return;
             }
@@ -812,6 +812,14 @@ namespace Pribeno.WPF.Views
                 // Opponent history is updated with the player list stored when the panel opened,
                 // before the single save that commits the pairings.
                 _service.UpdateOpponentHistory(newPairings, _manualActivePlayers);
+                _db.SaveChanges();
+
+                var allRounds = _db.Rounds
+                    .Include(r => r.Pairings)
+                    .Where(r => r.TournamentId == _tournament.Id)
+                    .ToList();
+                _service.RecalculateScoresAndColors(_db.TournamentPlayers
+                    .Where(tp => tp.TournamentId == _tournament.Id).ToList(), allRounds);
                 _db.SaveChanges();
 
                 CloseManualPanel();
