@@ -206,6 +206,8 @@ public partial class PlayerDatabaseWindow : MetroWindow
         }
         catch (Exception ex)
         {
+            if (_globalDb.Entry(player).State == EntityState.Deleted)
+                _globalDb.Entry(player).State = EntityState.Unchanged;
             AppDialog.Error("Fehler:\n" + ex.Message, "Fehler");
         }
     }
@@ -329,6 +331,8 @@ public partial class PlayerDatabaseWindow : MetroWindow
         }
         catch (Exception ex)
         {
+            foreach (var entry in _globalDb.ChangeTracker.Entries<Player>().Where(x => x.State == EntityState.Deleted).ToList())
+                entry.State = EntityState.Unchanged;
             AppDialog.Error("Fehler:\n" + ex.Message, "Fehler");
         }
     }
