@@ -148,6 +148,7 @@ namespace Pribeno.WPF.Views
                     // The player row is added even without a tournament; it then exists only in
                     // the player list.
                     _db.Players.Add(player);
+                    TournamentPlayer? entry = null;
                     if (_tournament != null)
                     {
                         // Highest starting rank so far, or 0 for an empty tournament, so ranks run
@@ -160,16 +161,23 @@ namespace Pribeno.WPF.Views
                         // The snapshot rating follows the tournament's rating system; a null
                         // rating stays null.
                         var ratingAtStart = _tournament.RatingSystem == RatingSystem.Dwz ? dwz : elo;
-                        _db.TournamentPlayers.Add(new TournamentPlayer
+                        entry = new TournamentPlayer
                         {
                             TournamentId = _tournament.Id,
                             Player       = player,
                             StartingRank = nextRank + 1,
                             RatingAtStart = ratingAtStart,
-                        });
+                        };
+                        _db.TournamentPlayers.Add(entry);
                     }
                     // One save writes both the player and its tournament entry.
-                    _db.SaveChanges();
+                    try { _db.SaveChanges(); }
+                    catch
+                    {
+                        if (entry != null) _db.TournamentPlayers.Remove(entry);
+                        _db.Players.Remove(player);
+                        throw;
+                    }
                 }
                 // Reached only after a successful save; any exception leaves the dialog open with
                 // an error message.
@@ -283,8 +291,8 @@ namespace Pribeno.WPF.Views
         /// </summary>
         private void FillFromSuggestion(Player p)
         {
-            PopupSuggestions.IsOpen = false;
             TxtLastName.Text = p.LastName;
+            PopupSuggestions.IsOpen = false;
             TxtFirstName.Text = p.FirstName;
             NumDwz.Value = p.DwzRating;
             NumElo.Value = p.FideRating;
@@ -297,8 +305,7 @@ namespace Pribeno.WPF.Views
             var titles = new[] { "", "GM", "IM", "FM", "CM", "WGM", "WIM", "WFM" };
             int i = Array.IndexOf(titles, p.Title ?? "");
             CmbTitle.SelectedIndex = i >= 0 ? i : 0;
-            // Focus leaves the last-name box so the popup does not reopen from its own text
-            // change.
+            // Focus moves on from the last-name box to the first-name box.
             TxtFirstName.Focus();
         }
     }
