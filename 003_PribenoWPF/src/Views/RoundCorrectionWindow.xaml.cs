@@ -248,6 +248,8 @@ public partial class RoundCorrectionWindow : MetroWindow
             .Include(r => r.Pairings)
             .Where(r => r.TournamentId == _t.Id)
             .OrderBy(r => r.RoundNumber)
+            .AsEnumerable()
+            .Where(r => _db.Entry(r).State != EntityState.Deleted)
             .ToList();
 
         foreach (var rd in allRounds)
