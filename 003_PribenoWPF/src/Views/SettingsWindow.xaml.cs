@@ -281,13 +281,21 @@ public partial class SettingsWindow : MetroWindow
         if (!AppDialog.Confirm("Alle Einstellungen auf Werksstandard zurücksetzen?", "Standard wiederherstellen"))
             return;
 
-        // Only the tournament defaults are replaced; the design theme stays as it is. Nothing is
+        // Only the controls show the factory tournament defaults; the design theme stays as it is. Nothing is
         // persisted until Save is clicked.
+        var current = App.Settings.Defaults;
         App.Settings.Defaults = new TournamentDefaults();
         // _loading is set again so the reload does not trigger the theme handler.
         _loading = true;
-        LoadFromSettings();
-        _loading = false;
+        try
+        {
+            LoadFromSettings();
+        }
+        finally
+        {
+            App.Settings.Defaults = current;
+            _loading = false;
+        }
     }
 
     private void BtnClose_Click(object sender, RoutedEventArgs e) => Close();
