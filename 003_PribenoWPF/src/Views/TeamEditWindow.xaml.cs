@@ -23,6 +23,10 @@ public partial class TeamEditWindow : MetroWindow
     /// </summary>
     private readonly List<TeamMemberRow> _members = [];
     private readonly Team? _existing;
+    /// <summary>
+    /// Team inserted by an earlier Save attempt in this window; reused so a retry does not insert it again.
+    /// </summary>
+    private Team? _created;
 
     public TeamEditWindow(AppDbContext db, Tournament tournament, int? existingTeamId = null)
     {
@@ -123,21 +127,27 @@ public partial class TeamEditWindow : MetroWindow
             {
                 // New team ranks after the highest existing one; with no teams yet Max gives null,
                 // so the rank is 1.
-                var nextRank = (_db.Teams
-                    .Where(t => t.TournamentId == _tournament.Id)
-                    .Select(t => (int?)t.StartingRank)
-                    .Max() ?? 0) + 1;
-                var newTeam = new Team
+                if (_created is null)
                 {
-                    TournamentId = _tournament.Id,
-                    Name = TxtTeamName.Text.Trim(),
-                    Club = TxtClub.Text.Trim(),
-                    StartingRank = nextRank
-                };
-                _db.Teams.Add(newTeam);
-                // Saved first so the database assigns newTeam.Id before members reference it.
-                _db.SaveChanges();
-                AddMembers(newTeam.Id);
+                    var nextRank = (_db.Teams
+                        .Where(t => t.TournamentId == _tournament.Id)
+                        .Select(t => (int?)t.StartingRank)
+                        .Max() ?? 0) + 1;
+                    var newTeam = new Team
+                    {
+                        TournamentId = _tournament.Id,
+                        Name = TxtTeamName.Text.Trim(),
+                        Club = TxtClub.Text.Trim(),
+                        StartingRank = nextRank
+                    };
+                    _db.Teams.Add(newTeam);
+                    // Saved first so the database assigns newTeam.Id before members reference it.
+                    _db.SaveChanges();
+                    _created = newTeam;
+                }
+                _created.Name = TxtTeamName.Text.Trim();
+                _created.Club = TxtClub.Text.Trim();
+                AddMembers(_created.Id);
             }
 
             if (_existing is not null)
@@ -157,6 +167,8 @@ public partial class TeamEditWindow : MetroWindow
         {
             // Any failure keeps the window open with the error shown; changes already saved are
             // not rolled back.
+            foreach (var entry in _db.ChangeTracker.Entries<TeamMember>().Where(en => en.State == EntityState.Added).ToList())
+                entry.State = EntityState.Detached;
             AppDialog.Error(string.Format(LocalizationManager.T("Common_ErrorFmt"), ex.Message));
         }
     }
