@@ -95,17 +95,19 @@ public partial class TeamMatchWindow : MahApps.Metro.Controls.MetroWindow
 
         // Save back to DB
         _record.BoardResultsJson = JsonSerializer.Serialize(_boards);
+        bool wasComplete = _record.IsComplete;
         TeamPairingEngine.FinalizeMatch(_record);
 
-        // Recalculate standings once the match is complete
-        if (_record.IsComplete)
+        // Recalculate standings when the match is complete or has just stopped being complete
+        if (_record.IsComplete || wasComplete)
         {
             var teams = _db.Teams.Where(t => t.TournamentId == _record.TournamentId).ToList();
             var allMatches = _db.TeamMatchRecords.Where(r => r.TournamentId == _record.TournamentId && r.IsComplete).ToList();
             // The Where above reads from the database, so the current record would be missing if
             // it only just became complete and is not yet saved; it is added here so standings
             // include it.
-            if (!allMatches.Any(r => r.Id == _record.Id)) allMatches.Add(_record);
+            if (_record.IsComplete && !allMatches.Any(r => r.Id == _record.Id)) allMatches.Add(_record);
+            allMatches.RemoveAll(r => !r.IsComplete);
             TeamPairingEngine.RecalcTeamStandings(teams, allMatches);
         }
 
