@@ -89,13 +89,21 @@ public partial class TournamentPlayerPickerWindow : MahApps.Metro.Controls.Metro
         if (!selected.Any()) return;
 
         int added = 0;
+        string? error = null;
         foreach (var row in selected)
         {
             // The player is reloaded from the global database; rows whose player no longer exists
             // are skipped and not counted.
             var globalPlayer = _globalDb.Players.Find(row.PlayerId);
             if (globalPlayer == null) continue;
-            if (AddToTournament(globalPlayer)) added++;
+            try
+            {
+                if (AddToTournament(globalPlayer)) added++;
+            }
+            catch (Exception ex)
+            {
+                error = ex.GetBaseException().Message;
+            }
         }
 
         // Alle Markierungen zurücksetzen
@@ -103,7 +111,9 @@ public partial class TournamentPlayerPickerWindow : MahApps.Metro.Controls.Metro
         UpdateButton();
 
         // Status anzeigen
-        TxtStatus.Text = selected.Count == 1
+        TxtStatus.Text = error != null
+            ? $"{added} von {selected.Count} Spieler(n) zum Turnier hinzugefügt. Fehler: {error}"
+            : selected.Count == 1
             ? (added == 1 ? $"{selected[0].FullName} zum Turnier hinzugefügt." : $"{selected[0].FullName} ist bereits im Turnier.")
             : $"{added} von {selected.Count} Spieler(n) zum Turnier hinzugefügt.";
     }
@@ -118,8 +128,8 @@ public partial class TournamentPlayerPickerWindow : MahApps.Metro.Controls.Metro
     /// </summary>
     private bool AddToTournament(Player globalPlayer)
     {
-        // Any exception counts as "not added", so a failure is reported the same way as a
-        // duplicate.
+        // On an exception, unsaved additions are discarded and the exception is passed on to
+        // the caller.
         try
         {
             // Prüfen ob Spieler bereits im Turnier ist
@@ -181,7 +191,9 @@ public partial class TournamentPlayerPickerWindow : MahApps.Metro.Controls.Metro
         }
         catch
         {
-            return false;
+            foreach (var entry in _tournamentDb.ChangeTracker.Entries().Where(en => en.State == EntityState.Added).ToList())
+                entry.State = EntityState.Detached;
+            throw;
         }
     }
 }
