@@ -17,6 +17,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
     private List<TournamentPlayer> _activePlayers = new();
     private TournamentMode _currentMode;
     private bool _updatingTc;
+    private List<TiebreakerType> _loadedTb = new();
 
     /// <summary>
     /// Index is the numeric TiebreakerType value stored on the tournament, not the position in the
@@ -52,6 +53,9 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         PopulateTiebreakerCombos();
         LoadAllSettings();
         ConfigureNavItems();
+
+        Unloaded += (_, _) => UnhookSyncEvents();
+        Loaded   += (_, _) => { if (PanelSync.Visibility == Visibility.Visible) LoadSyncSection(); };
 
         TopicList.SelectedIndex = 0; // Grunddaten beim ersten Öffnen
     }
@@ -165,6 +169,16 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
 
     private bool _syncUiLoading;
     private bool _syncEventsHooked;
+    private Services.Sync.SyncHostController? _hookedSyncCtl;
+
+    private void OnSyncClientsChanged(object? sender, object? e) => Dispatcher.Invoke(RefreshSyncClients);
+
+    private void UnhookSyncEvents()
+    {
+        if (_hookedSyncCtl != null) _hookedSyncCtl.ClientsChanged -= OnSyncClientsChanged;
+        _hookedSyncCtl = null;
+        _syncEventsHooked = false;
+    }
 
     private void LoadSyncSection()
     {
@@ -175,9 +189,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         if (!_syncEventsHooked)
         {
             _syncEventsHooked = true;
-            // The handler is hooked once per page instance and never removed. The controller can
-            // raise it from another thread, so the refresh is marshalled to the UI thread.
-            ctl.ClientsChanged += (_, _) => Dispatcher.Invoke(RefreshSyncClients);
+            // The handler is hooked while the page is loaded and removed when it unloads. The
+            // controller can raise it from another thread, so the refresh is marshalled to the UI thread.
+            _hookedSyncCtl = ctl;
+            ctl.ClientsChanged += OnSyncClientsChanged;
         }
 
         // The flag suppresses the Checked and Unchecked handlers while the UI is filled, so
@@ -512,6 +527,10 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         SelectTb(CmbTTb1, storedTb.Count > 0 ? (int)storedTb[0] : (int)TiebreakerType.BuchholzCut1);
         SelectTb(CmbTTb2, storedTb.Count > 1 ? (int)storedTb[1] : (int)TiebreakerType.BuchholzFull);
         SelectTb(CmbTTb3, storedTb.Count > 2 ? (int)storedTb[2] : (int)TiebreakerType.SonnebornBerger);
+        _loadedTb = new[] { GetTb(CmbTTb1), GetTb(CmbTTb2), GetTb(CmbTTb3) }
+            .Where(i => i >= 0)
+            .Select(i => (TiebreakerType)i)
+            .ToList();
 
         // Bedenkzeit
         LoadTcSettings();
@@ -948,7 +967,9 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         _t.FirstRoundColor    = RbTColorWhite.IsChecked == true ? FirstRoundColorRule.White
                               : RbTColorBlack.IsChecked == true ? FirstRoundColorRule.Black
                               : FirstRoundColorRule.Random;
-        if (picked.Count > 0) _t.Tiebreakers = picked;
+        // The stored list is replaced only when the boxes differ from what they showed on load, so
+        // a list longer than three keeps its further entries.
+        if (picked.Count > 0 && !picked.SequenceEqual(_loadedTb)) { _t.Tiebreakers = picked; _loadedTb = picked; }
 
         _db.SaveChanges();
         AppDialog.Info(LocalizationManager.T("TSet_Saved_Scoring"), LocalizationManager.T("Common_Saved"));
