@@ -395,6 +395,11 @@ public partial class TournamentSettingsWindow : MetroWindow
 
     private void BtnSaveTeamSettings_Click(object sender, RoutedEventArgs e)
     {
+        // In Swiss team mode the round count is checked before any value is set on the tracked
+        // entity, so a rejected save leaves nothing behind for a later save.
+        if (RbTeamRR.IsChecked != true && (int)(NumTeamRounds.Value ?? 7) < _t.CurrentRound)
+        { AppDialog.Warn($"Rundenanzahl kann nicht kleiner als die aktuelle Runde ({_t.CurrentRound}) sein.", "Ungültig"); return; }
+
         _t.TeamBoardCount  = (int)(NumTeamBoardCount.Value ?? 4);
         _t.TeamIsRoundRobin = RbTeamRR.IsChecked == true;
         _t.PairingMethod   = RbTeamSeedRandom.IsChecked == true ? PairingMethod.Random
@@ -406,10 +411,6 @@ public partial class TournamentSettingsWindow : MetroWindow
         if (!_t.TeamIsRoundRobin)
         {
             int newRounds = (int)(NumTeamRounds.Value ?? 7);
-            // Return before SaveChanges, although board count and pairing method were already set
-            // on the tracked entity. A later save would still write those values.
-            if (newRounds < _t.CurrentRound)
-            { AppDialog.Warn($"Rundenanzahl kann nicht kleiner als die aktuelle Runde ({_t.CurrentRound}) sein.", "Ungültig"); return; }
             _t.TotalRounds = newRounds;
             _t.ByeValue    = RbTeamByeDraw.IsChecked == true ? 0.5 : 1.0;
         }
