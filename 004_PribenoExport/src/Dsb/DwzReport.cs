@@ -74,7 +74,7 @@ public static class DwzReportValidator
             validation.Warnings.Add(new DwzReportIssue(DwzReportIssueKind.FideRatingWithoutId, string.Join(", ", missingFide)));
 
         var invalidVkz = players
-            .Where(p => p.Player.Vkz is { } v && v.Trim().Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(v.Trim(), @"^[A-Z]\d{3}$"))
+            .Where(p => p.Player.Vkz is { } v && v.Trim().Length > 0 && !System.Text.RegularExpressions.Regex.IsMatch(v.Trim(), @"^[0-9A-Z]{5}$"))
             .Select(p => (p.Player.LastName + ", " + p.Player.FirstName).Trim(',', ' '))
             .ToList();
         if (invalidVkz.Count > 0)
