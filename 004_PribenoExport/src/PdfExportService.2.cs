@@ -606,10 +606,11 @@ public static class PdfExportService
 
         ExportDocument(filePath, t,
             ExportStrings.T(ExportStrings.Kreuztabelle, new object[] { t.CurrentRound }),
-            col => col.Item().Table(table =>
+            col => col.Item().ScaleToFit().Table(table =>
             {
-                // One constant 20-point column per player, so page width grows with the player
-                // count. With 30 players the result columns alone take 600 points.
+                // One constant 20-point column per player, so table width grows with the player
+                // count and the table is scaled down when it is wider than the page. With 30
+                // players the result columns alone take 600 points.
                 int n = players.Count;
                 table.ColumnsDefinition(cols =>
                 {

@@ -36,6 +36,7 @@ namespace QuestPDF.Fluent
     {
         internal abstract float Measure(Ctx c, float width, TextStyle style);
         internal virtual float NaturalWidth(Ctx c, float width, TextStyle style) => width;
+        internal virtual float FixedWidth => 0;
         internal abstract void Draw(Ctx c, float x, float y, float width, float height, TextStyle style);
     }
 
@@ -45,8 +46,25 @@ namespace QuestPDF.Fluent
         public Element? Child;
         internal override float Measure(Ctx c, float width, TextStyle style) => Child?.Measure(c, width, style) ?? 0;
         internal override float NaturalWidth(Ctx c, float width, TextStyle style) => Child?.NaturalWidth(c, width, style) ?? 0;
+        internal override float FixedWidth => Child?.FixedWidth ?? 0;
         internal override void Draw(Ctx c, float x, float y, float width, float height, TextStyle style) =>
             Child?.Draw(c, x, y, width, height, style);
+    }
+
+    /// <summary>Scales its child down when the child's constant widths need more than the given width.</summary>
+    internal sealed class ScaleToFit : Wrapper
+    {
+        private float Scale(float width) => FixedWidth > width ? width / FixedWidth : 1;
+        internal override float Measure(Ctx c, float width, TextStyle style) => base.Measure(c, width / Scale(width), style) * Scale(width);
+        internal override void Draw(Ctx c, float x, float y, float width, float height, TextStyle style)
+        {
+            var scale = Scale(width);
+            var state = c.Gfx.Save();
+            c.Gfx.TranslateTransform(x, y);
+            c.Gfx.ScaleTransform(scale);
+            base.Draw(c, 0, 0, width / scale, height / scale, style);
+            c.Gfx.Restore(state);
+        }
     }
 
     internal sealed class Padding(float left, float top, float right, float bottom) : Wrapper
@@ -244,6 +262,7 @@ namespace QuestPDF.Fluent
         public void ColumnsDefinition(Action<TableColumnsDefinitionDescriptor> define) => define(_columns);
         public void Header(Action<TableCellDescriptor> header) => header(_header);
         public IContainer Cell() => _body.Cell();
+        internal override float FixedWidth => _columns.Columns.Sum(col => col.Constant);
 
         /// <summary>The header row first, then the body cells filled left to right.</summary>
         internal IEnumerable<RowElement> Rows()
@@ -334,6 +353,7 @@ namespace QuestPDF.Fluent
         public static IContainer AlignCenter(this IContainer container) => Add(container, new Align(0.5f, false));
         public static IContainer AlignRight(this IContainer container) => Add(container, new Align(1f, false));
         public static IContainer AlignTop(this IContainer container) => Add(container, new Align(0f, true));
+        public static IContainer ScaleToFit(this IContainer container) => Add(container, new ScaleToFit());
         public static IContainer Height(this IContainer container, float value) => Add(container, new FixedHeight(value));
         public static IContainer BorderBottom(this IContainer container, float value) => Add(container, new Border(value));
 
