@@ -44,9 +44,8 @@ public static class TextTableExportService
 		{
 			var table = tables[ti];
 			if (ti > 0) sb.Append("\r\n");
-			// The title line ends with a bare LF, unlike the CRLF used for every other line of the
-			// file.
-			if (table.Title is not null) sb.Append(table.Title).Append('\n');
+			// The title line ends with CRLF, like every other line of the file.
+			if (table.Title is not null) sb.Append(table.Title).Append("\r\n");
 
 			int colCount = table.Header.Length;
 			int[] widths = new int[colCount];
