@@ -24,8 +24,8 @@ public static class TrfExportService
         // regardless of input order.
         List<TournamentPlayer> active = players.OrderBy(p => p.StartingRank).ToList();
         List<Round> rs = rounds.OrderBy(r => r.RoundNumber).ToList();
-        // Only non-withdrawn players are counted, yet every player still gets a row below.
-        int n = (active).Count<Pribeno.Core.Models.TournamentPlayer>(p => !p.IsWithdrawn);
+        // Every player is counted, withdrawn ones included, since every player gets a row below.
+        int n = (active).Count;
         TrfTournament tt = new()
         {
             Name = t.Name ?? "",
