@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace Pribeno.Sync.Discovery.Windows;
@@ -116,6 +117,8 @@ public sealed class WindowsDnsSdAnnouncer : IServiceAnnouncer, IAsyncDisposable
 		var safe = new string(name.Select(c => c == '.' ? '_' : c).ToArray()).Trim();
 		if (safe.Length == 0) safe = "Pribeno";
 		if (safe.Length > 60) safe = safe[..60];
+		while (Encoding.UTF8.GetByteCount(safe) > 63) safe = safe[..^1];
+		if (safe.Length > 0 && char.IsHighSurrogate(safe[^1])) safe = safe[..^1];
 		return safe;
 	}
 }
