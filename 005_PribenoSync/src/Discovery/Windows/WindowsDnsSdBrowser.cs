@@ -64,7 +64,8 @@ public sealed class WindowsDnsSdBrowser : IServiceBrowser, IDisposable
 
 	private void OnBrowseResult(uint status, IntPtr context, IntPtr pInstance)
 	{
-		if (!_running || status != 0 || pInstance == IntPtr.Zero) return;
+		if (pInstance == IntPtr.Zero) return;
+		if (!_running || status != 0) { TryFree(pInstance); return; }
 
 		try
 		{
