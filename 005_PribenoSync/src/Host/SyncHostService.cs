@@ -54,7 +54,7 @@ public sealed class SyncHostService : IAsyncDisposable
     /// SingleReader matches the single ProcessSubmitsAsync consumer, which is what keeps result
     /// writes one at a time.
     /// </summary>
-    private readonly Channel<PendingSubmit> _submits =
+    private Channel<PendingSubmit> _submits =
         Channel.CreateUnbounded<PendingSubmit>(new UnboundedChannelOptions { SingleReader = true });
     /// <summary>
     /// Held while an event is appended and broadcast, and while a joining client gets its delta and
@@ -114,6 +114,7 @@ public sealed class SyncHostService : IAsyncDisposable
 
         // Needed for port 0, where the configured value says nothing about the real port.
         BoundPort = ResolveBoundPort(_app);
+        _submits = Channel.CreateUnbounded<PendingSubmit>(new UnboundedChannelOptions { SingleReader = true });
         _submitWorker = Task.Run(ProcessSubmitsAsync);
         _sweeper = Task.Run(SweepStaleSessionsAsync);
     }
@@ -373,6 +374,7 @@ public sealed class SyncHostService : IAsyncDisposable
 
         List<string>? missed = null;
         bool delta;
+        var full = false;
         lock (_publishLock)
         {
             // Delta is only used when the client last saw this same epoch and the log still holds
@@ -395,15 +397,28 @@ public sealed class SyncHostService : IAsyncDisposable
             }
             // Registered inside the lock, after welcome and the missed entries, so every later
             // broadcast is queued behind them.
-            _sessions[session.Id] = session;
+            full = _sessions.Count >= _options.MaxClients;
+            if (!full) _sessions[session.Id] = session;
         }
 
-        // The snapshot is built outside the lock and tagged with the log's last sequence number at
-        // that moment.
+        if (full)
+        {
+            await RejectAsync(socket, "client_limit", $"max. {_options.MaxClients}");
+            return null;
+        }
+
+        // The snapshot is built outside the lock and tagged with the log's last sequence number read
+        // before building. Events published since then are queued again behind it.
         if (!delta)
         {
+            var snapshotSeq = _log.LastSeq;
             var snapshot = await _stateProvider.BuildSnapshotAsync();
-            session.Enqueue(SyncWire.Encode("state_snapshot", snapshot, _log.LastSeq));
+            lock (_publishLock)
+            {
+                session.Enqueue(SyncWire.Encode("state_snapshot", snapshot, snapshotSeq));
+                if (_log.TryGetSince(snapshotSeq, out var later))
+                    foreach (var entry in later!) session.Enqueue(entry);
+            }
         }
 
         RaiseClientsChanged();
