@@ -117,9 +117,10 @@ public static class TrfRoundTrip
         {
             t.TieBreaks212.AddRange(tieBreaks);
             // Points is put first in the 212 line so it matches the vector used for ranking; the
-            // check ignores case.
+            // check ignores case, and a Points later in the list is moved to the head.
             if (!t.TieBreaks212[0].Equals(TieBreakIds.Points, StringComparison.OrdinalIgnoreCase))
             {
+                t.TieBreaks212.RemoveAll(tb => tb.Equals(TieBreakIds.Points, StringComparison.OrdinalIgnoreCase));
                 t.TieBreaks212.Insert(0, TieBreakIds.Points);
             }
         }
@@ -146,6 +147,10 @@ public static class TrfRoundTrip
             // from the pairing's player fields.
             foreach (Round r in rounds.OrderBy(r => r.RoundNumber))
             {
+                while (tp.Rounds.Count < r.RoundNumber - 1)
+                {
+                    tp.Rounds.Add(new TrfRound(0, '-', 'Z'));
+                }
                 Pairing? pr = r.Pairings.FirstOrDefault(x =>
                     x.WhitePlayerId == p.Id || x.BlackPlayerId == p.Id);
                 tp.Rounds.Add(ToTrfRound(pr, p.Id));
