@@ -433,13 +433,14 @@ public partial class PairingsPage : UserControl
     {
         var lastRound = _db.Rounds
             .Include(r => r.Pairings)
-            .FirstOrDefault(r => r.TournamentId == _tournament.Id && r.RoundNumber == _tournament.CurrentRound);
+            .Where(r => r.TournamentId == _tournament.Id && r.RoundNumber <= _tournament.CurrentRound)
+            .AsEnumerable().OrderBy(r => r.RoundNumber).FirstOrDefault(r => !r.IsComplete);
 
-        // Finishing is refused while the current round has open games. A missing round row does
-        // not block it.
-        if (lastRound != null && !lastRound.IsComplete)
+        // Finishing is refused while any round up to the current one has open games. A missing
+        // round row does not block it.
+        if (lastRound != null)
         {
-            AppDialog.Warn(string.Format(LocalizationManager.T("Pair_Finish_OpenGames"), _tournament.CurrentRound), LocalizationManager.T("Pair_Finish_NotPossibleTitle"));
+            AppDialog.Warn(string.Format(LocalizationManager.T("Pair_Finish_OpenGames"), lastRound.RoundNumber), LocalizationManager.T("Pair_Finish_NotPossibleTitle"));
             return;
         }
 
@@ -688,6 +689,9 @@ public partial class PairingsPage : UserControl
 
             _db.Pairings.AddRange(pairings);
             _service.UpdateOpponentHistory(pairings, _manualActivePlayers);
+            _db.SaveChanges();
+            var allRounds = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id).ToList();
+            _service.RecalculateScoresAndColors(_db.TournamentPlayers.Where(tp => tp.TournamentId == _tournament.Id).ToList(), allRounds);
             _db.SaveChanges();
             CloseManualPanel();
 
