@@ -303,12 +303,17 @@ public partial class KnockoutPage : Page
         int size   = 1 << totalRounds;
         int freilose = size - players.Count;
 
+        var oldTotalRounds = _tournament.TotalRounds;
+        var oldBracketSize = _tournament.BracketSize;
+        Round? firstRound = null;
+        var saved = false;
         try
         {
+            _db.Database.BeginTransaction();
             _tournament.TotalRounds  = totalRounds;
             _tournament.BracketSize  = size;
             _tournament.CurrentRound = 1;
-            var firstRound = new Round
+            firstRound = new Round
             {
                 TournamentId = _tournament.Id,
                 RoundNumber  = 1,
@@ -332,6 +337,8 @@ public partial class KnockoutPage : Page
 
             _db.Pairings.AddRange(bracket.Pairings);
             _db.SaveChanges();
+            _db.Database.CommitTransaction();
+            saved = true;
 
             _displayRound = _tournament.CurrentRound;
             LoadRound();
@@ -345,6 +352,13 @@ public partial class KnockoutPage : Page
         }
         catch (Exception ex)
         {
+            if (!saved)
+            {
+                UndoNewRound(firstRound);
+                _tournament.TotalRounds  = oldTotalRounds;
+                _tournament.BracketSize  = oldBracketSize;
+                _tournament.CurrentRound = 0;
+            }
             AppDialog.Error(string.Format(LocalizationManager.T("Ko_Err_GenericFmt"), ex.Message),
                 LocalizationManager.T("Ko_Title_Error"));
         }
@@ -382,6 +396,9 @@ public partial class KnockoutPage : Page
             return;
         }
 
+        var oldCurrentRound = _tournament.CurrentRound;
+        Round? nextRound = null;
+        var savedNext = false;
         try
         {
             // All registered players, withdrawn ones included, are passed so the engine can look
@@ -401,8 +418,9 @@ public partial class KnockoutPage : Page
 
             // The counter is raised first so the new round's RoundNumber matches it, and both are
             // written by the same save, which also supplies nextRound.Id for the pairings.
+            _db.Database.BeginTransaction();
             _tournament.CurrentRound++;
-            var nextRound = new Round
+            nextRound = new Round
             {
                 TournamentId = _tournament.Id,
                 RoundNumber  = _tournament.CurrentRound,
@@ -420,6 +438,8 @@ public partial class KnockoutPage : Page
 
             _db.Pairings.AddRange(nextPairings);
             _db.SaveChanges();
+            _db.Database.CommitTransaction();
+            savedNext = true;
 
             if (Window.GetWindow(this) is MainWindow mw1)
                 mw1.RefreshTournamentHeader();
@@ -429,9 +449,30 @@ public partial class KnockoutPage : Page
         }
         catch (Exception ex)
         {
+            if (!savedNext)
+            {
+                UndoNewRound(nextRound);
+                _tournament.CurrentRound = oldCurrentRound;
+            }
             AppDialog.Error(string.Format(LocalizationManager.T("Ko_Err_GenericFmt"), ex.Message),
                 LocalizationManager.T("Ko_Title_Error"));
         }
+    }
+
+    /// <summary>
+    /// Rolls back an unfinished round creation: the open transaction, every entity still waiting
+    /// to be added, and the round itself.
+    /// </summary>
+    private void UndoNewRound(Round? round)
+    {
+        if (_db.Database.CurrentTransaction is not null)
+            _db.Database.RollbackTransaction();
+        foreach (var entry in _db.ChangeTracker.Entries()
+                     .Where(en => en.State == EntityState.Added).ToList())
+            entry.State = EntityState.Detached;
+        if (round is null) return;
+        _db.Entry(round).State = EntityState.Detached;
+        _tournament.Rounds.Remove(round);
     }
 
     /// <summary>
