@@ -43,7 +43,7 @@ public class RoundRobinPairingEngine
                 $"Runde {roundNumber} nicht mit {active.Count} Spielern und dem gewaehlten Rundenrobin-Modus erreichbar.");
 
         // Bei ungerader Spielerzahl steht der Index oddSize-1 fuer das Freilos.
-        var tableTable = system switch
+        var roundTables = system switch
         {
             RrPairingSystem.SlideForward  => CircleTable(oddSize, isEqualNumbers: false),
             RrPairingSystem.SlideBackward => CircleTable(oddSize, isEqualNumbers: true),
@@ -53,7 +53,7 @@ public class RoundRobinPairingEngine
         };
         // The Berger branch is used only when FideBergerTables has a table for the slot count;
         // otherwise the rotation-based fallback is built.
-        var table = tableTable[localRound - 1];
+        var table = roundTables[localRound - 1];
         var pairings = new List<Pairing>();
         int boardNum = 1;
 
@@ -122,12 +122,12 @@ public class RoundRobinPairingEngine
     /// </summary>
     private static List<(int, int, bool)>[] BuildBergerTable(int c, bool hasBye)
     {
-        var tableTables = FideBergerTables.GetTable(c);
-        var result = new List<(int, int, bool)>[tableTables.Length];
-        for (int round = 0; round < tableTables.Length; round++)
+        var roundTables = FideBergerTables.GetTable(c);
+        var result = new List<(int, int, bool)>[roundTables.Length];
+        for (int round = 0; round < roundTables.Length; round++)
         {
-            var list = new List<(int, int, bool)>(tableTables[round].Length);
-            foreach (var b in tableTables[round])
+            var list = new List<(int, int, bool)>(roundTables[round].Length);
+            foreach (var b in roundTables[round])
             {
                 // Converts the 1-based table entries to 0-based slots; the third value is always
                 // true, so the first listed player gets White.
