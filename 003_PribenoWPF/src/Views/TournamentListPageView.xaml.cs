@@ -91,7 +91,7 @@ public partial class TournamentListPage : System.Windows.Controls.UserControl
 
         if (Directory.Exists(dir))
         {
-            int num = 1;
+            int number = 1;
             // The shared player database uses the same extension but holds no tournament, so it is
             // skipped by name, ignoring case.
             foreach (var file in Directory.GetFiles(dir, "*.sfdb")
@@ -136,7 +136,7 @@ public partial class TournamentListPage : System.Windows.Controls.UserControl
 
                         _allEntries.Add(new TournamentListEntry
                         {
-                            Number       = num++,
+                            Number       = number++,
                             FilePath     = file,
                             Name         = t.Name,
                             StartDate    = t.StartDate,
