@@ -25,7 +25,7 @@ public static class TrfExportService
         List<TournamentPlayer> active = players.OrderBy(p => p.StartingRank).ToList();
         List<Round> rs = rounds.OrderBy(r => r.RoundNumber).ToList();
         // Every player is counted, withdrawn ones included, since every player gets a row below.
-        int n = (active).Count;
+        int n = active.Count;
         TrfTournament tt = new()
         {
             Name = t.Name ?? "",

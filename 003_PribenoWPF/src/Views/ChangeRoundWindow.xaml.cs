@@ -18,7 +18,7 @@ public partial class ChangeRoundWindow
     {
         // An emptied field leaves Value null, so the dialog stays open until a round is entered.
         if (NumRound.Value is null) return;
-        SelectedRound = (int)(NumRound.Value ?? 0);
+        SelectedRound = (int)NumRound.Value;
         DialogResult = true;
         Close();
     }
