@@ -431,16 +431,16 @@ public partial class PairingsPage : UserControl
 
     private void FinishTournament()
     {
-        var lastRound = _db.Rounds
+        var openRound = _db.Rounds
             .Include(r => r.Pairings)
             .Where(r => r.TournamentId == _tournament.Id && r.RoundNumber <= _tournament.CurrentRound)
             .AsEnumerable().OrderBy(r => r.RoundNumber).FirstOrDefault(r => !r.IsComplete);
 
         // Finishing is refused while any round up to the current one has open games. A missing
         // round row does not block it.
-        if (lastRound != null)
+        if (openRound != null)
         {
-            AppDialog.Warn(string.Format(LocalizationManager.T("Pair_Finish_OpenGames"), lastRound.RoundNumber), LocalizationManager.T("Pair_Finish_NotPossibleTitle"));
+            AppDialog.Warn(string.Format(LocalizationManager.T("Pair_Finish_OpenGames"), openRound.RoundNumber), LocalizationManager.T("Pair_Finish_NotPossibleTitle"));
             return;
         }
 

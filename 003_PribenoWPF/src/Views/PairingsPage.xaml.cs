@@ -532,11 +532,11 @@ namespace Pribeno.WPF.Views
         /// </summary>
         private void FinishTournament()
         {
-            var currentRound = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id && r.RoundNumber <= _tournament.CurrentRound).AsEnumerable().OrderBy(r => r.RoundNumber).FirstOrDefault(r => !r.IsComplete);
-            if (currentRound != null && !currentRound.IsComplete)
+            var openRound = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id && r.RoundNumber <= _tournament.CurrentRound).AsEnumerable().OrderBy(r => r.RoundNumber).FirstOrDefault(r => !r.IsComplete);
+            if (openRound != null)
             {
                 AppDialog.Warn(
-                    string.Format(Localization.LocalizationManager.T("Pair_Finish_OpenGames"), currentRound.RoundNumber),
+                    string.Format(Localization.LocalizationManager.T("Pair_Finish_OpenGames"), openRound.RoundNumber),
                     Localization.LocalizationManager.T("Pair_Finish_NotPossibleTitle"));
                 return;
             }
