@@ -106,8 +106,7 @@ public partial class TeamMatchWindow : MahApps.Metro.Controls.MetroWindow
             // The Where above reads from the database, so the current record would be missing if
             // it only just became complete and is not yet saved; it is added here so standings
             // include it.
-            if (_record.IsComplete && !allMatches.Any(r => r.Id == _record.Id)) allMatches.Add(_record);
-            allMatches.RemoveAll(r => !r.IsComplete);
+            if (!allMatches.Any(r => r.Id == _record.Id)) allMatches.Add(_record);
             TeamPairingEngine.RecalcTeamStandings(teams, allMatches);
         }
 
