@@ -395,7 +395,7 @@ public class KnockoutEngine
         return (int)Math.Ceiling(Math.Log2(Math.Max(bracketSize, 2)));
     }
 
-    private static List<int> BracketOrder(int size)
+    internal static List<int> BracketOrder(int size)
     {
         // Slot indices in bracket order, e.g. 8 → 0, 7, 3, 4, 1, 6, 2, 5.
         var order = new List<int> { 0 };

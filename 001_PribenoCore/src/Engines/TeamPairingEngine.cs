@@ -549,9 +549,10 @@ public class TeamPairingEngine
             }
             else
             {
-                // Standard Bracket Seeding
-                int idxHome = i;
-                int idxAway = bracketSize - 1 - i;
+                // Standard Bracket Seeding, matches in bracket order (1v8, 4v5, 2v7, 3v6), so
+                // seeds 1 and 2 can meet only in the final
+                int idxHome = KnockoutEngine.BracketOrder(bracketSize)[2 * i];
+                int idxAway = bracketSize - 1 - idxHome;
 
                 home = idxHome < sorted.Count ? sorted[idxHome] : null;
                 away = idxAway < sorted.Count ? sorted[idxAway] : null;
