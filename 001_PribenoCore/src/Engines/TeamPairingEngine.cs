@@ -533,6 +533,7 @@ public class TeamPairingEngine
         // pairs i with size-1-i, e.g. 1v8.
         bool isDutch = tournament.PairingMethod == PairingMethod.Dutch;
         int half = bracketSize / 2;
+        var slotOrder = KnockoutEngine.BracketOrder(bracketSize);
 
         for (int i = 0; i < bracketSize / 2; i++)
         {
@@ -551,7 +552,7 @@ public class TeamPairingEngine
             {
                 // Standard Bracket Seeding, matches in bracket order (1v8, 4v5, 2v7, 3v6), so
                 // seeds 1 and 2 can meet only in the final
-                int idxHome = KnockoutEngine.BracketOrder(bracketSize)[2 * i];
+                int idxHome = slotOrder[2 * i];
                 int idxAway = bracketSize - 1 - idxHome;
 
                 home = idxHome < sorted.Count ? sorted[idxHome] : null;

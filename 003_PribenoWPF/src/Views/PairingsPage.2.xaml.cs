@@ -690,9 +690,7 @@ public partial class PairingsPage : UserControl
             _db.Pairings.AddRange(pairings);
             _service.UpdateOpponentHistory(pairings, _manualActivePlayers);
             _db.SaveChanges();
-            var allRounds = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id).ToList();
-            _service.RecalculateScoresAndColors(_db.TournamentPlayers.Where(tp => tp.TournamentId == _tournament.Id).ToList(), allRounds);
-            _db.SaveChanges();
+            RecalculateAndSave();
             CloseManualPanel();
 
             _displayRound = _tournament.CurrentRound;
@@ -747,10 +745,7 @@ public partial class PairingsPage : UserControl
         }
 
         // Scores/Farben EINMAL am Ende aus allen Pairings rekalkulieren.
-        var playersLatest = _db.TournamentPlayers.Where(tp => tp.TournamentId == _tournament.Id).ToList();
-        var roundsLatest  = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id).ToList();
-        _service.RecalculateScoresAndColors(playersLatest, roundsLatest);
-        _db.SaveChanges();
+        RecalculateAndSave();
 
         _displayRound = 1;
         LoadPairings();
@@ -800,10 +795,7 @@ public partial class PairingsPage : UserControl
         _service.UpdateOpponentHistory(pairings, activePlayers);
         _db.SaveChanges();
 
-        var players = _db.TournamentPlayers.Where(tp => tp.TournamentId == _tournament.Id).ToList();
-        var rounds = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id).ToList();
-        _service.RecalculateScoresAndColors(players, rounds);
-        _db.SaveChanges();
+        RecalculateAndSave();
 
         _displayRound = _tournament.CurrentRound;
         LoadPairings();
@@ -815,6 +807,15 @@ public partial class PairingsPage : UserControl
                 ? string.Format(LocalizationManager.T("Pair_Gen_LastRound"), _tournament.CurrentRound)
                 : string.Format(LocalizationManager.T("Pair_Gen_Round"), _tournament.CurrentRound),
             lastRound ? LocalizationManager.T("Pair_LastRoundTitle") : LocalizationManager.T("Common_Done"));
+    }
+
+    /// <summary>Rebuilds every player's score and colours from all stored pairings and saves them.</summary>
+    private void RecalculateAndSave()
+    {
+        var players = _db.TournamentPlayers.Where(tp => tp.TournamentId == _tournament.Id).ToList();
+        var rounds = _db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == _tournament.Id).ToList();
+        _service.RecalculateScoresAndColors(players, rounds);
+        _db.SaveChanges();
     }
 
     private void BtnPrint_Click(object sender, RoutedEventArgs e)
