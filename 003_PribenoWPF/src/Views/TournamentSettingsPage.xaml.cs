@@ -168,7 +168,6 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         (Window.GetWindow(this) as MainWindow)?.SyncController;
 
     private bool _syncUiLoading;
-    private bool _syncEventsHooked;
     private Services.Sync.SyncHostController? _hookedSyncCtl;
 
     private void OnSyncClientsChanged(object? sender, object? e) => Dispatcher.Invoke(RefreshSyncClients);
@@ -177,7 +176,6 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
     {
         if (_hookedSyncCtl != null) _hookedSyncCtl.ClientsChanged -= OnSyncClientsChanged;
         _hookedSyncCtl = null;
-        _syncEventsHooked = false;
     }
 
     private void LoadSyncSection()
@@ -186,9 +184,8 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         PanelSync.IsEnabled = ctl != null;
         if (ctl == null) return;
 
-        if (!_syncEventsHooked)
+        if (_hookedSyncCtl is null)
         {
-            _syncEventsHooked = true;
             // The handler is hooked while the page is loaded and removed when it unloads. The
             // controller can raise it from another thread, so the refresh is marshalled to the UI thread.
             _hookedSyncCtl = ctl;
@@ -527,10 +524,7 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
         SelectTb(CmbTTb1, storedTb.Count > 0 ? (int)storedTb[0] : (int)TiebreakerType.BuchholzCut1);
         SelectTb(CmbTTb2, storedTb.Count > 1 ? (int)storedTb[1] : (int)TiebreakerType.BuchholzFull);
         SelectTb(CmbTTb3, storedTb.Count > 2 ? (int)storedTb[2] : (int)TiebreakerType.SonnebornBerger);
-        _loadedTb = new[] { GetTb(CmbTTb1), GetTb(CmbTTb2), GetTb(CmbTTb3) }
-            .Where(i => i >= 0)
-            .Select(i => (TiebreakerType)i)
-            .ToList();
+        _loadedTb = PickedTiebreakers();
 
         // Bedenkzeit
         LoadTcSettings();
@@ -938,15 +932,18 @@ public partial class TournamentSettingsPage : System.Windows.Controls.UserContro
 
     // ── Speichern: Wertung ────────────────────────────────────────────────────
 
-    private void BtnSaveWertung_Click(object sender, RoutedEventArgs e)
-    {
-        // An entry of -1, the "None" choice, is dropped before the indices are cast to
-        // TiebreakerType. Picking "None" in the middle box therefore shifts the third choice up to
-        // second place.
-        var picked = new[] { GetTb(CmbTTb1), GetTb(CmbTTb2), GetTb(CmbTTb3) }
+    // An entry of -1, the "None" choice, is dropped before the indices are cast to
+    // TiebreakerType. Picking "None" in the middle box therefore shifts the third choice up to
+    // second place.
+    private List<TiebreakerType> PickedTiebreakers() =>
+        new[] { GetTb(CmbTTb1), GetTb(CmbTTb2), GetTb(CmbTTb3) }
             .Where(i => i >= 0)
             .Select(i => (TiebreakerType)i)
             .ToList();
+
+    private void BtnSaveWertung_Click(object sender, RoutedEventArgs e)
+    {
+        var picked = PickedTiebreakers();
 
         // An empty selection counts as unchanged and keeps the stored list. A plain reorder, such
         // as swapping the first two entries, counts as a change and needs the ExtendedTiebreaks
