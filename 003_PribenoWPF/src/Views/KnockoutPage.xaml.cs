@@ -306,7 +306,6 @@ public partial class KnockoutPage : Page
         var oldTotalRounds = _tournament.TotalRounds;
         var oldBracketSize = _tournament.BracketSize;
         Round? firstRound = null;
-        var saved = false;
         try
         {
             _db.Database.BeginTransaction();
@@ -338,7 +337,6 @@ public partial class KnockoutPage : Page
             _db.Pairings.AddRange(bracket.Pairings);
             _db.SaveChanges();
             _db.Database.CommitTransaction();
-            saved = true;
 
             _displayRound = _tournament.CurrentRound;
             LoadRound();
@@ -352,7 +350,8 @@ public partial class KnockoutPage : Page
         }
         catch (Exception ex)
         {
-            if (!saved)
+            // A transaction still open means the bracket was not committed.
+            if (_db.Database.CurrentTransaction is not null)
             {
                 UndoNewRound(firstRound);
                 _tournament.TotalRounds  = oldTotalRounds;
@@ -398,7 +397,6 @@ public partial class KnockoutPage : Page
 
         var oldCurrentRound = _tournament.CurrentRound;
         Round? nextRound = null;
-        var savedNext = false;
         try
         {
             // All registered players, withdrawn ones included, are passed so the engine can look
@@ -439,7 +437,6 @@ public partial class KnockoutPage : Page
             _db.Pairings.AddRange(nextPairings);
             _db.SaveChanges();
             _db.Database.CommitTransaction();
-            savedNext = true;
 
             if (Window.GetWindow(this) is MainWindow mw1)
                 mw1.RefreshTournamentHeader();
@@ -449,7 +446,7 @@ public partial class KnockoutPage : Page
         }
         catch (Exception ex)
         {
-            if (!savedNext)
+            if (_db.Database.CurrentTransaction is not null)
             {
                 UndoNewRound(nextRound);
                 _tournament.CurrentRound = oldCurrentRound;
@@ -465,8 +462,7 @@ public partial class KnockoutPage : Page
     /// </summary>
     private void UndoNewRound(Round? round)
     {
-        if (_db.Database.CurrentTransaction is not null)
-            _db.Database.RollbackTransaction();
+        _db.Database.RollbackTransaction();
         foreach (var entry in _db.ChangeTracker.Entries()
                      .Where(en => en.State == EntityState.Added).ToList())
             entry.State = EntityState.Detached;
