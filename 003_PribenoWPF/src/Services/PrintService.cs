@@ -168,17 +168,49 @@ public static class PrintService
         pd.PrintDocument(Paginator(doc), "Pribeno – " + ExportStrings.T("Doc_Report"));
     }
 
-    static Table BuildStandingsTable(AppDbContext db, Tournament t)
-    {
+    /// <summary>The standings order, also used by the table exports.</summary>
+    internal static List<TournamentPlayer> RankedPlayers(AppDbContext db, Tournament t) =>
         // This order is Points, then Buchholz Cut 1, then full Buchholz, then Sonneborn-Berger.
         // Players still tied keep database order. Withdrawn players are not ranked.
-        var players = db.TournamentPlayers.Include(tp => tp.Player)
+        db.TournamentPlayers.Include(tp => tp.Player)
             .Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
             .OrderByDescending(tp => tp.Points)
             .ThenByDescending(tp => tp.BuchholzCut1)
             .ThenByDescending(tp => tp.BuchholzFull)
             .ThenByDescending(tp => tp.SonnebornBerger)
             .ToList();
+
+    /// <summary>The cross table's players, also used by the table exports.</summary>
+    internal static List<TournamentPlayer> CrossTablePlayers(AppDbContext db, Tournament t) =>
+        // Withdrawn players are left out of the grid. Their games against listed players are
+        // therefore not shown, and a listed player's total can be higher than the visible cells
+        // add up to.
+        db.TournamentPlayers.Include(tp => tp.Player)
+            .Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
+            .OrderByDescending(tp => tp.Points).ThenByDescending(tp => tp.BuchholzCut1).ThenBy(tp => tp.StartingRank)
+            .ToList();
+
+    /// <summary>The cross table's games, also used by the table exports.</summary>
+    internal static List<Pairing> CrossTableGames(AppDbContext db, Tournament t) =>
+        // Byes and unplayed games are removed, so those cells stay at the dash placeholder.
+        db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == t.Id)
+            .SelectMany(r => r.Pairings)
+            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.HalfPointBye)
+            .ToList();
+
+    /// <summary>The team standings order, also used by the table exports.</summary>
+    internal static List<Team> RankedTeams(AppDbContext db, Tournament t)
+    {
+        var teams = db.Teams.Include(team => team.Members).Where(team => team.TournamentId == t.Id).ToList();
+        // Ties fall through to board points, then to the starting rank ascending.
+        return (t.TeamScoringMode == TeamScoringMode.BerlinerWertung
+            ? teams.OrderByDescending(x => x.BerlinerPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank)
+            : teams.OrderByDescending(x => x.MatchPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank)).ToList();
+    }
+
+    static Table BuildStandingsTable(AppDbContext db, Tournament t)
+    {
+        var players = RankedPlayers(db, t);
 
         // A width of 0 makes the name and club columns share the remaining width.
         var table = MakeTable(32, 42, 0, 0, 52, 52, 58, 58, 58);
@@ -205,19 +237,8 @@ public static class PrintService
         var t = db.Tournaments.FirstOrDefault();
         if (t == null) return;
 
-        // Withdrawn players are left out of the grid. Their games against listed players are
-        // therefore not shown, and a listed player's total can be higher than the visible cells
-        // add up to.
-        var players = db.TournamentPlayers.Include(tp => tp.Player)
-            .Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
-            .OrderByDescending(tp => tp.Points).ThenByDescending(tp => tp.BuchholzCut1).ThenBy(tp => tp.StartingRank)
-            .ToList();
-
-        // Byes and unplayed games are removed, so those cells stay at the dash placeholder.
-        var pairings = db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == t.Id)
-            .SelectMany(r => r.Pairings)
-            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.HalfPointBye)
-            .ToList();
+        var players = CrossTablePlayers(db, t);
+        var pairings = CrossTableGames(db, t);
 
         // Ergebnis aus Sicht „spaltenspieler gegen zeilenspieler" rekonstruieren
         var cell = new Dictionary<(int w, int b), GameResult>();
@@ -379,11 +400,7 @@ public static class PrintService
         // The scoring mode decides both the sort key and whether the extra Berlin column appears.
         // The header and data rows must keep the same column count in both branches.
         bool berlin = t.TeamScoringMode == TeamScoringMode.BerlinerWertung;
-        var teams = db.Teams.Include(team => team.Members).Where(team => team.TournamentId == t.Id).ToList();
-        // Ties fall through to board points, then to the starting rank ascending.
-        teams = (berlin
-            ? teams.OrderByDescending(x => x.BerlinerPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank)
-            : teams.OrderByDescending(x => x.MatchPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank)).ToList();
+        var teams = RankedTeams(db, t);
 
         Table table;
         TableRowGroup g;

@@ -50,10 +50,7 @@ public static class TabularExports
     {
         var t = db.Tournaments.FirstOrDefault();
         if (t == null) return;
-        var rows = db.TournamentPlayers.Include(tp => tp.Player)
-            .Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
-            .OrderByDescending(tp => tp.Points).ThenByDescending(tp => tp.BuchholzCut1)
-            .ThenByDescending(tp => tp.BuchholzFull).ThenByDescending(tp => tp.SonnebornBerger).ToList()
+        var rows = PrintService.RankedPlayers(db, t)
             .Select((p, i) => new[]
             {
                 (i + 1).ToString(), p.Player.Title ?? "", p.Player.FullName, p.Player.Club ?? "", p.RatingAtStart?.ToString() ?? "–",
@@ -69,11 +66,8 @@ public static class TabularExports
     {
         var t = db.Tournaments.FirstOrDefault();
         if (t == null) return;
-        var players = db.TournamentPlayers.Include(tp => tp.Player)
-            .Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
-            .OrderByDescending(tp => tp.Points).ThenByDescending(tp => tp.BuchholzCut1).ThenBy(tp => tp.StartingRank).ToList();
-        var games = db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == t.Id).SelectMany(r => r.Pairings)
-            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.HalfPointBye).ToList();
+        var players = PrintService.CrossTablePlayers(db, t);
+        var games = PrintService.CrossTableGames(db, t);
         var score = new Dictionary<(int, int), string>();
         foreach (var g in games.Where(g => g.WhitePlayerId.HasValue && g.BlackPlayerId.HasValue))
         {
@@ -98,10 +92,7 @@ public static class TabularExports
         var t = db.Tournaments.FirstOrDefault();
         if (t == null) return;
         bool berlin = t.TeamScoringMode == TeamScoringMode.BerlinerWertung;
-        var teams = db.Teams.Include(team => team.Members).Where(team => team.TournamentId == t.Id).ToList();
-        teams = (berlin
-            ? teams.OrderByDescending(x => x.BerlinerPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank)
-            : teams.OrderByDescending(x => x.MatchPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank)).ToList();
+        var teams = PrintService.RankedTeams(db, t);
         var header = berlin
             ? new[] { ExportStrings.T("Col_Rank"), ExportStrings.T("Col_Team"), "MP", "BP", "BW", ExportStrings.T("Col_Boards") }
             : new[] { ExportStrings.T("Col_Rank"), ExportStrings.T("Col_Team"), "MP", "BP", ExportStrings.T("Col_Boards") };
