@@ -127,8 +127,7 @@ public class KnockoutEngine
         
         var nextPairings = new List<Pairing>();
 
-        // Boards 1+2, 3+4 … feed one match each; an odd trailing board is ignored and its winner
-        // does not advance.
+        // Boards 1+2, 3+4 … feed one match each; the winner of an odd trailing board gets a bye.
         for (int i = 0; i + 1 < orderedPairings.Count; i += 2)
         {
             var m1 = orderedPairings[i];
@@ -152,6 +151,19 @@ public class KnockoutEngine
                 BlackPlayerId = (w1.LastColor == 'B' || w1.ColorBalance <= 0) ? w2.Id : w1.Id,
                 BlackPlayer = (w1.LastColor == 'B' || w1.ColorBalance <= 0) ? w2 : w1,
                 Result = GameResult.Ongoing
+            });
+        }
+
+        if (orderedPairings.Count % 2 == 1 && GetWinner(orderedPairings[^1], playerLookup) is { } byePlayer)
+        {
+            nextPairings.Add(new Pairing
+            {
+                RoundId = roundId,
+                BoardNumber = orderedPairings.Count / 2 + 1,
+                WhitePlayerId = byePlayer.Id,
+                WhitePlayer = byePlayer,
+                BlackPlayerId = null,
+                Result = GameResult.Bye
             });
         }
 

@@ -145,7 +145,7 @@ public class KnockoutEngine
 
         // Boards are taken in pairs (1 with 2, 3 with 4, ...), so the previous round's board
         // numbers must follow bracket order. With an odd count the last board has no partner and
-        // its winner is not carried forward.
+        // its winner gets a bye after the loop.
         for (int i = 0; i + 1 < sortedPrevious.Count; i += 2)
         {
             var winner = GetWinner(sortedPrevious[i], playerById);
@@ -174,6 +174,19 @@ public class KnockoutEngine
                     Result = GameResult.Ongoing
                 });
             }
+        }
+
+        if (sortedPrevious.Count % 2 == 1 && GetWinner(sortedPrevious[^1], playerById) is { } byePlayer)
+        {
+            winners.Add(new Pairing
+            {
+                RoundId = roundId,
+                BoardNumber = sortedPrevious.Count / 2 + 1,
+                WhitePlayerId = byePlayer.Id,
+                WhitePlayer = byePlayer,
+                BlackPlayerId = null,
+                Result = GameResult.Bye
+            });
         }
 
         // Exactly two previous pairings means the semifinals were just played, so the result holds

@@ -39,4 +39,19 @@ public class SwissDrawTests
         }
         Assert.Equal(3, byes.Distinct().Count());
     }
+
+    [Fact]
+    public void KnockoutWinnerOfAnUnpartneredLastBoardAdvancesWithABye()
+    {
+        var players = Enumerable.Range(1, 6).Select(i => new TournamentPlayer { Id = i, StartingRank = i, ColorHistory = "", Player = new Player { Id = i } }).ToList();
+        var previous = Enumerable.Range(0, 3).Select(b => new Pairing
+        {
+            BoardNumber = b + 1, WhitePlayerId = 2 * b + 1, BlackPlayerId = 2 * b + 2, Result = GameResult.WhiteWins
+        }).ToList();
+
+        var next = new Pribeno.Core.Engines.KnockoutEngine().GenerateNextRound(previous, players, roundId: 2);
+
+        Assert.Equal(2, next.Count);
+        Assert.Equal(5, Assert.Single(next, p => p.IsBye).WhitePlayerId);
+    }
 }
