@@ -1,6 +1,7 @@
 using Pribeno.Core.Fide;
 using Pribeno.Core.Models;
 using Pribeno.Core.Licensing;
+using Pribeno.Core.Services;
 
 namespace Pribeno.Export;
 
@@ -26,6 +27,10 @@ public static class TrfExportService
         List<Round> rs = rounds.OrderBy(r => r.RoundNumber).ToList();
         // Every player is counted, withdrawn ones included, since every player gets a row below.
         int n = active.Count;
+        // The rank field holds the final standing; withdrawn players, left out of the standings,
+        // take the places after everyone ranked.
+        List<TournamentPlayer> places = new TournamentService().GetStandings(t, players)
+            .Concat(active.Where(p => p.IsWithdrawn)).ToList();
         TrfTournament tt = new()
         {
             Name = t.Name ?? "",
@@ -57,7 +62,7 @@ public static class TrfExportService
                 FideId = tp.Player.FideId ?? "",
                 BirthDate = tp.Player.BirthYear is > 0 ? $"{tp.Player.BirthYear:0000}/01/01" : "",
                 Points = tp.Points,
-                Rank = tp.StartingRank,
+                Rank = places.IndexOf(tp) + 1,
             };
             foreach (Round round in rs)
             {

@@ -40,10 +40,10 @@ public static class TrfWriter
         sb.Append("062 ").Append(t.NumberOfPlayers).Append('\n');
         sb.Append("072 ").Append(t.RatedPlayers).Append('\n');
         sb.Append("082 ").Append(t.NumberOfTeams).Append('\n');
-        sb.Append("022 ").Append(t.TypeDescription).Append('\n');
+        sb.Append("092 ").Append(t.TypeDescription).Append('\n');
         sb.Append("162 ").Append(TrfText.Asciify(t.Arbiter ?? "")).Append('\n');
         sb.Append("172 ").Append(t.TimeControlText ?? "").Append('\n');
-        sb.Append("092 ").Append(t.TotalRounds).Append('\n');
+        sb.Append("142 ").Append(t.TotalRounds).Append('\n');
         sb.Append("102 ").Append(ColorDigit(t.FirstRoundColorOfRankOne)).Append('\n');
     }
 
@@ -58,10 +58,10 @@ public static class TrfWriter
         lines.Add("062 " + t.NumberOfPlayers);
         lines.Add("072 " + t.RatedPlayers);
         if (t.Teams.Count > 0 || t.NumberOfTeams > 0) lines.Add("082 " + (t.Teams.Count > 0 ? t.Teams.Count : t.NumberOfTeams));
-        lines.Add("022 " + t.TypeDescription);
+        lines.Add("092 " + t.TypeDescription);
         if (!string.IsNullOrWhiteSpace(t.Arbiter)) lines.Add("162 " + TrfText.Asciify(t.Arbiter));
         if (!string.IsNullOrWhiteSpace(t.TimeControlText)) lines.Add("172 " + t.TimeControlText);
-        lines.Add("092 " + t.TotalRounds);
+        lines.Add("142 " + t.TotalRounds);
         lines.Add("102 " + (char.ToLowerInvariant(t.FirstRoundColorOfRankOne) == 'b' ? '1' : '0'));
 
         if (t.ScoringSystem?.Points is { Count: > 0 })
@@ -204,7 +204,7 @@ public static class TrfWriter
             if (!string.IsNullOrEmpty(p.FideId)) TrfText.Put(buf, 58, p.FideId.Length > 11 ? p.FideId[..11] : p.FideId);
             if (!string.IsNullOrEmpty(p.BirthDate)) TrfText.Put(buf, 70, p.BirthDate);   // YYYY/MM/DD
         }
-        TrfText.Put(buf, 82, p.Points.ToString("0.0", CultureInfo.InvariantCulture));
+        TrfText.PutRight(buf, 81, 4, p.Points.ToString("0.0", CultureInfo.InvariantCulture));
         TrfText.PutRight(buf, 86, 4, p.Rank.ToString());
         for (var i = 0; i < nRounds; i++)
         {

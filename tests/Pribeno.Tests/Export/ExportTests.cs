@@ -32,7 +32,9 @@ public class ExportTests
     public void Trf_export_model_round_trips_through_the_trf_import()
     {
         var (t, players, rounds) = FinishedTournament();
-        var text = TrfWriter.Write(TrfExportService.BuildModel(t, players, rounds), TrfWriteMode.Full);
+        var model = TrfExportService.BuildModel(t, players, rounds);
+        model.Players[2].Points = 10.5; // a points field of four characters
+        var text = TrfWriter.Write(model, TrfWriteMode.Full);
 
         var back = TrfImportService.ParseForValidation(text);
         Assert.Equal(["Anna Berg", "Carl Dorn", "Dora Eck"], back.Players.Select(p => p.Player!.FullName));
@@ -40,6 +42,8 @@ public class ExportTests
         Assert.Equal(GameResult.WhiteWins, r1.Pairings.Single(p => !p.IsBye).Result);
         Assert.Equal(GameResult.Draw, back.Tournament.Rounds.Single(r => r.RoundNumber == 2).Pairings.Single(p => !p.IsBye).Result);
         Assert.Equal(1.5, back.Players[0].Points);
+        Assert.Equal("Jena", back.Header.City);
+        Assert.Equal([(1.5, 1), (0.5, 3), (10.5, 2)], back.DeclaredResults.OrderBy(d => d.Key).Select(d => (d.Value.Points!.Value, d.Value.Rank!.Value)));
     }
 
     [Fact]
