@@ -127,6 +127,7 @@ public static class TrfRoundTrip
 
         // Rounds that start beyond the largest round number are never padded.
         int maxRound = rounds.Count == 0 ? 0 : rounds.Max(r => r.RoundNumber);
+        Dictionary<int, int> startNoById = players.ToDictionary(p => p.Id, p => p.StartingRank);
         foreach (TournamentPlayer p in players.OrderBy(p => p.StartingRank))
         {
             TrfPlayer tp = new()
@@ -143,8 +144,7 @@ public static class TrfRoundTrip
                 Rank = rankBySno[p.StartingRank]
             };
 
-            // Pairings are searched by internal Id, but opponent numbers written out below come
-            // from the pairing's player fields.
+            // Pairings are searched by internal Id; opponent ids are written out as start numbers.
             foreach (Round r in rounds.OrderBy(r => r.RoundNumber))
             {
                 while (tp.Rounds.Count < r.RoundNumber - 1)
@@ -153,7 +153,7 @@ public static class TrfRoundTrip
                 }
                 Pairing? pr = r.Pairings.FirstOrDefault(x =>
                     x.WhitePlayerId == p.Id || x.BlackPlayerId == p.Id);
-                tp.Rounds.Add(ToTrfRound(pr, p.Id));
+                tp.Rounds.Add(ToTrfRound(pr, p.Id, startNoById));
             }
 
             // Players who joined later carry unplayed-round markers (Z) up to the
@@ -169,7 +169,7 @@ public static class TrfRoundTrip
         return t;
     }
 
-    private static TrfRound ToTrfRound(Pairing? pr, int playerId)
+    private static TrfRound ToTrfRound(Pairing? pr, int playerId, Dictionary<int, int> startNoById)
     {
         // A round with no pairing for this player is written as unplayed.
         if (pr == null)
@@ -185,8 +185,8 @@ public static class TrfRoundTrip
         }
 
         bool asWhite = pr.WhitePlayerId == playerId;
-        // A missing opponent id becomes 0, the same value used for a bye.
-        int oppSno = asWhite ? pr.BlackPlayerId ?? 0 : pr.WhitePlayerId ?? 0;
+        // A missing or unknown opponent id becomes 0, the same value used for a bye.
+        int oppSno = startNoById.GetValueOrDefault(asWhite ? pr.BlackPlayerId ?? 0 : pr.WhitePlayerId ?? 0);
         char color = asWhite ? 'w' : 'b';
 
         char result = pr.Result switch

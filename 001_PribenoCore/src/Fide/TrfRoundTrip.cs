@@ -144,6 +144,7 @@ public static class TrfRoundTrip
         // This is the highest round number, not the number of rounds; with rounds 1, 2 and 4 each
         // line gets a padded entry for round 3 between the entries for rounds 2 and 4.
         int roundCount = rounds.Count == 0 ? 0 : rounds.Max(r => r.RoundNumber);
+        var startNoById = players.ToDictionary(p => p.Id, p => p.StartingRank);
 
         foreach (TournamentPlayer player in players.OrderBy(p => p.StartingRank))
         {
@@ -172,7 +173,7 @@ public static class TrfRoundTrip
                 // Uses the first pairing that contains the player; if there is none, ToTrfRound
                 // yields an unplayed 'Z' entry.
                 Pairing? pairing = round.Pairings.FirstOrDefault(pa => pa.WhitePlayerId == player.Id || pa.BlackPlayerId == player.Id);
-                line.Rounds.Add(ToTrfRound(pairing, player.Id));
+                line.Rounds.Add(ToTrfRound(pairing, player.Id, startNoById));
             }
 
             // Pad missing rounds with unplayed entries so every line has a consistent width.
@@ -187,7 +188,7 @@ public static class TrfRoundTrip
         return tournament;
     }
 
-    private static TrfRound ToTrfRound(Pairing? pairing, int playerId)
+    private static TrfRound ToTrfRound(Pairing? pairing, int playerId, Dictionary<int, int> startNoById)
     {
         if (pairing is null)
         {
@@ -202,8 +203,8 @@ public static class TrfRoundTrip
         }
 
         bool playerIsWhite = pairing.WhitePlayerId == playerId;
-        // A missing opponent ID becomes 0.
-        int opp = playerIsWhite ? (pairing.BlackPlayerId ?? 0) : (pairing.WhitePlayerId ?? 0);
+        // The opponent's ID is written as its start number; a missing or unknown ID becomes 0.
+        int opp = startNoById.GetValueOrDefault(playerIsWhite ? (pairing.BlackPlayerId ?? 0) : (pairing.WhitePlayerId ?? 0));
         char color = playerIsWhite ? 'w' : 'b';
 
         // Results are read from this player's side, so a white win is '1' for White and '0' for

@@ -73,4 +73,16 @@ public class TiebreakerCalculatorTests
         Assert.Equal(new[] { "BH/C1" }, report.AppliedTieBreaks);
         Assert.Equal(new[] { 1, 3 }, report.Issues.Select(i => i.StartNo).Order());
     }
+
+    [Fact]
+    public void RoundTripWritesOpponentsByStartNumberNotById()
+    {
+        var (players, rounds) = Swiss();
+        foreach (var p in players) { p.StartingRank = 7 - p.Id; p.Player = new Player { Id = p.Id, LastName = $"P{p.Id}" }; }
+
+        var model = TrfRoundTrip.ToWriteModel(new TrfImportResult { Players = players, Rounds = rounds, Header = new TrfHeader { NumberOfRounds = 3 } });
+
+        // Player 1 (start number 6) met players 4, 3 and 2, whose start numbers are 3, 4 and 5.
+        Assert.Equal(new[] { 3, 4, 5 }, model.Players.Single(p => p.StartNo == 6).Rounds.Select(r => r.OpponentStartNo));
+    }
 }
