@@ -207,10 +207,12 @@ public partial class ManualPairingsPanel : System.Windows.Controls.UserControl
 
     private void BtnSave_Click(object sender, RoutedEventArgs e)
     {
-        // Validierung: kein Duplikat, kein Spieler gegen sich selbst
+        // Validierung: jedes Brett mit Weiß, kein Duplikat, kein Spieler gegen sich selbst
         var seen = new HashSet<int>();
         foreach (var r in _rows)
         {
+            if (r.WhiteEntry?.Player == null)
+            { AppDialog.Warn(string.Format(LocalizationManager.T("MPW_NoWhite_Fmt"), r.BoardNumber), LocalizationManager.T("MPW_Invalid_Title")); return; }
             if (r.WhiteEntry?.Player != null && !seen.Add(r.WhiteEntry.Player!.Id))
             { AppDialog.Warn(string.Format(LocalizationManager.T("MPW_Dup_AnyFmt"), r.WhiteEntry.Display), LocalizationManager.T("MPW_Dup_Title")); return; }
             if (r.BlackEntry?.Player != null && !seen.Add(r.BlackEntry.Player!.Id))
