@@ -83,7 +83,7 @@ public static class PdfDocumentExports
         var players = db.TournamentPlayers.Include(tp => tp.Player).Where(tp => tp.TournamentId == t.Id && !tp.IsWithdrawn)
             .OrderByDescending(tp => tp.Points).ThenByDescending(tp => tp.BuchholzCut1).ThenBy(tp => tp.StartingRank).ToList();
         var pairings = db.Rounds.Include(r => r.Pairings).Where(r => r.TournamentId == t.Id).SelectMany(r => r.Pairings)
-            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.Ongoing).ToList();
+            .Where(p => p.Result != GameResult.Ongoing && p.Result != GameResult.Bye && p.Result != GameResult.HalfPointBye).ToList();
         Save(t, LocalizationManager.T("Exp_File_CrossTable"), path => PdfExportService.ExportCrossTablePdf(t, players, pairings, path));
     }
 
@@ -111,9 +111,9 @@ public static class PdfDocumentExports
     {
         var t = db.Tournaments.FirstOrDefault();
         if (t is null || !GatePdf()) return;
-        var isScore = t.TeamScoringMode == TeamScoringMode.MatchPoints;
+        var isBerliner = t.TeamScoringMode == TeamScoringMode.BerlinerWertung;
         var teams = db.Teams.Include(team => team.Members).Where(team => team.TournamentId == t.Id).ToList();
-        teams = isScore
+        teams = isBerliner
             ? teams.OrderByDescending(x => x.BerlinerPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank).ToList()
             : teams.OrderByDescending(x => x.MatchPoints).ThenByDescending(x => x.BoardPoints).ThenBy(x => x.StartingRank).ToList();
         Save(t, LocalizationManager.T("Exp_File_TeamStandings"), path => PdfExportService.ExportTeamStandingsPdf(t, teams, path));
