@@ -95,8 +95,9 @@ public static class PlayerImportService
         // skipped instead of failing the import.
         for (int i = 1; i < lines.Length; i++)
         {
-            var line = lines[i].Trim();
-            if (string.IsNullOrEmpty(line)) continue;
+            // The line is not trimmed: a tab separator in front stands for an empty first cell.
+            var line = lines[i];
+            if (string.IsNullOrWhiteSpace(line)) continue;
             var cells = SplitLine(line, sep).ToArray();
             var player = BuildPlayer(cells, mapping);
             if (player is not null) players.Add(player);
@@ -144,9 +145,9 @@ public static class PlayerImportService
         var ws = workbook.Worksheets.First();
         var headerRow = ws.Row(1);
 
-        var headers = headerRow.Cells()
-            .Where(c => !c.IsEmpty())
-            .Select(c => c.GetString().Trim())
+        // Empty header cells are kept, so that header positions line up with the column numbers.
+        var headers = Enumerable.Range(1, headerRow.LastCellUsed()?.Address.ColumnNumber ?? 0)
+            .Select(i => headerRow.Cell(i).GetString().Trim())
             .ToArray();
 
         var mapping = MapColumns(headers);
