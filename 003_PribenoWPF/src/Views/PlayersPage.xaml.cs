@@ -442,7 +442,13 @@ public partial class PlayersPage : UserControl
             _db.SaveChanges();
             return true;
         }
-        catch { return false; }
+        catch (Exception ex)
+        {
+            foreach (var entry in _db.ChangeTracker.Entries().Where(en => en.State == EntityState.Added).ToList())
+                entry.State = EntityState.Detached;
+            AppDialog.Error(string.Format(LocalizationManager.T("Pl_Err_Add"), ex.Message));
+            return false;
+        }
     }
 
     private void BtnRemovePlayers_Click(object sender, RoutedEventArgs e)
