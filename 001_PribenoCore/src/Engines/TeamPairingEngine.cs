@@ -234,6 +234,13 @@ public class TeamPairingEngine
                 }).ToList()
             }).ToList();
 
+        // A Swiss bye leaves no record, so an active team missing from a played round had the
+        // bye there; it goes in as a bye, so that neither engine gives the team a second one.
+        foreach (var r in prevRounds)
+            r.Pairings.AddRange(activeTeams
+                .Where(t => !r.Pairings.Any(p => p.WhitePlayerId == t.Id || p.BlackPlayerId == t.Id))
+                .Select(t => new Pairing { WhitePlayerId = t.Id, Result = GameResult.Bye }));
+
         // Teams als TournamentPlayer-Liste für BBP:
         // Id = team.Id (one-to-one), Points = Mannschaftspunkte / 2, Rating = Durchschnitt der Mitglieder
         var tournamentPlayers = activeTeams.Select(t => new TournamentPlayer
@@ -243,7 +250,7 @@ public class TeamPairingEngine
             Points = t.MatchPoints / 2.0,
             RatingAtStart = t.Members.Count > 0 ? (int?)Math.Round(t.Members.Average(m => m.TournamentPlayer?.RatingAtStart ?? 0)) : null,
             Player = new Player { Id = t.Id, LastName = t.Name },
-            ReceivedBye = false,
+            ReceivedBye = prevRounds.Any(r => r.Pairings.Any(p => p.IsBye && p.WhitePlayerId == t.Id)),
             IsAbsent = false,
             IsWithdrawn = false
         }).ToList();
