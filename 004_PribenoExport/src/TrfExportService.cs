@@ -71,8 +71,8 @@ public static class TrfExportService
                 // 'Z'.
                 if (pr == null) { tr.Rounds.Add(new TrfRound(0, '-', 'Z')); continue; }
                 // A bye is checked before colour, since a bye pairing has no real opponent to look
-                // up.
-                if (pr.IsBye) { tr.Rounds.Add(new TrfRound(0, '-', 'U')); continue; }
+                // up; a half-point bye is 'H', every other bye 'U'.
+                if (pr.IsBye) { tr.Rounds.Add(new TrfRound(0, '-', pr.Result == GameResult.HalfPointBye ? 'H' : 'U')); continue; }
                 bool white = pr.WhitePlayerId == tp.Id;
                 int? oppId = white ? pr.BlackPlayerId : pr.WhitePlayerId;
                 // The opponent is looked up by id among all players; an id not found gives
@@ -88,6 +88,7 @@ public static class TrfExportService
                     GameResult.Draw => '=',
                     GameResult.WhiteWinsForfeit => white ? '+' : '-',
                     GameResult.BlackWinsForfeit => white ? '-' : '+',
+                    GameResult.BothLoseForfeit => '-',
                     _ => ' ',
                 };
                 tr.Rounds.Add(new TrfRound(opponentNo, white ? 'w' : 'b', res));

@@ -32,6 +32,7 @@ public class ExportTests
     public void Trf_export_model_round_trips_through_the_trf_import()
     {
         var (t, players, rounds) = FinishedTournament();
+        rounds[0].Pairings[1].Result = GameResult.HalfPointBye;
         var model = TrfExportService.BuildModel(t, players, rounds);
         model.Players[2].Points = 10.5; // a points field of four characters
         var text = TrfWriter.Write(model, TrfWriteMode.Full);
@@ -40,6 +41,7 @@ public class ExportTests
         Assert.Equal(["Anna Berg", "Carl Dorn", "Dora Eck"], back.Players.Select(p => p.Player!.FullName));
         var r1 = back.Tournament.Rounds.Single(r => r.RoundNumber == 1);
         Assert.Equal(GameResult.WhiteWins, r1.Pairings.Single(p => !p.IsBye).Result);
+        Assert.Equal(GameResult.HalfPointBye, r1.Pairings.Single(p => p.IsBye).Result);
         Assert.Equal(GameResult.Draw, back.Tournament.Rounds.Single(r => r.RoundNumber == 2).Pairings.Single(p => !p.IsBye).Result);
         Assert.Equal(1.5, back.Players[0].Points);
         Assert.Equal("Jena", back.Header.City);
